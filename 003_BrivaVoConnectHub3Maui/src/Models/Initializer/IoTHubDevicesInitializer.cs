@@ -1,0 +1,57 @@
+using Newtonsoft.Json.Linq;
+
+using BrivaVo.ConnectHub3.Core.Utility;
+using BrivaVo.ConnectHub3.Core.Cloud.IoTHub;
+using BrivaVo.ConnectHub3.Core.Dlls;
+using BrivaVo.ConnectHub3.Core.Cloud;
+
+using print = BrivaVo.Common;
+
+namespace BrivaVo.ConnectHub3.Maui.Models.Initializer;
+
+class IoTHubDevicesInitializer : IIoTHubDevicesInitializer
+{
+  /// <summary>
+  /// Returns null for an unknown machine id.
+  /// </summary>
+  public print.PrinterParameter GetPrinterParameter(string machineid)
+  {
+    var commander = DIContainer.PrinterCommanderInstance();
+    var dictionary = commander.PrinterList;
+    if(!dictionary.ContainsKey(machineid))
+    {
+      return null;
+    }
+    return dictionary[machineid].Parameter;
+  }
+
+  /// <summary>
+  /// Returns null for an unknown machine id.
+  /// </summary>
+  public print.PrinterModel GetPrinterModel(string machineid)
+  {
+    var commander = DIContainer.PrinterCommanderInstance();
+    var dictionary = commander.PrinterList;
+    if(!dictionary.ContainsKey(machineid))
+    {
+      return null;
+    }
+    return dictionary[machineid];
+  }
+
+  /// <summary>
+  /// The cast assumes PrinterList is an ObservableCollection of key/value pairs; any other type
+  /// throws InvalidCastException.
+  /// </summary>
+  public void SetPrinterListChangedNotificationHandler(System.Collections.Specialized.NotifyCollectionChangedEventHandler handler)
+  {
+    ((System.Collections.ObjectModel.ObservableCollection<ObservableKeyValuePair<string, print.PrinterModel>>)DIContainer.PrinterCommanderInstance().PrinterList).CollectionChanged += handler;
+  }
+
+  public DLLManager GetDLLManagerInstance() => DIContainer.DLLManagerInstance();
+  public IAccountManager GetAccountManagerInstance() => DIContainer.AccountManagerInstance();
+  /// <summary>
+  /// Returns the shared uploader's function, not a per-machine one.
+  /// </summary>
+  public Func<JObject, Task<JObject>> GetD2CInvokeFunction() => DIContainer.CloudUploaderInstance().D2CInvoke;
+}

@@ -1,0 +1,40 @@
+using Microsoft.Extensions.DependencyInjection;
+using BrivaVo.ConnectHub3.Maui.Controls;
+using BrivaVo.ConnectHub3.Maui.Interfaces;
+using BrivaVo.ConnectHub3.Maui.Resources;
+using ConnectHub3.CommonUtility.Logger;
+using ConnectHub3.CommonUtility.Services;
+using ConnectHub3.CommonModel.Enums;
+using ConnectHub3.CommonUtility.Helpers;
+using ConnectHub3.CommonModel.Custom.EventArgs;
+using ConnectHub3.CommonModel.Printer.ProductInfo;
+using ConnectHub3.CommonModel.Printer;
+
+namespace BrivaVo.ConnectHub3.Maui.Views;
+
+
+public partial class RegisterPrinterView : ContentView
+{
+    internal static ControlTemplate CreatePresenterTemplate()
+    {
+        // The factory runs once for each control using this template, so each control gets its own
+        // presenter, frame and grid.
+        return new ControlTemplate(() =>
+        {
+            // Shows the Content of whichever control this template is applied to.
+            var presenter = new ContentPresenter();
+            // Frame pads its content by default, so padding is zeroed to let content reach the
+            // edges.
+            var frame = new Frame
+            {
+                Padding = new Thickness(0),
+                Margin = new Thickness(0),
+                BackgroundColor = Colors.Transparent,
+                Content = presenter
+            };
+            var grid = new Grid();
+            grid.Children.Add(frame);
+            return grid;
+        });
+    }
+}
