@@ -6,16 +6,6 @@ using BrivaVo.ConnectHub3.Core.Dlls;
 
 namespace BrivaVo.ConnectHub3.Core.Communications
 {
-    public interface ICommunicationInitializer
-    {
-        public void ProcessSocketCommand(string machineid, SocketCommand command);
-        public string TranslateIPAddressToMachineid(IPAddress address);
-        public IPAddress TranslateMachineidToIPAddress(string machineid);
-        public string TranslateMachineidToSymbol(string machineid);
-        public void SetSendResult(string machineid, SendResult result);
-        public DLLManager GetDllManagerInstance();
-    }
-
     /// <summary>
     /// Communication
     /// 

@@ -23,6 +23,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
 		/// No errors occurred and the printer processed the command successfully.
 		/// </summary>
 		NO_ERROR,
+		OK = NO_ERROR,
 		/// <summary>
 		/// The printer could not be found on the network.
 		/// </summary>
@@ -34,6 +35,10 @@ namespace BrivaVo.ConnectHub3.Core.Communications
 		/// <summary>
 		/// The printer received the command but reported an error.
 		/// </summary>
-		COMMAND_ERROR
+		COMMAND_ERROR,
+		/// <summary>
+		/// The command was withdrawn before it reached the printer.
+		/// </summary>
+		CANCELED
 	}
 }

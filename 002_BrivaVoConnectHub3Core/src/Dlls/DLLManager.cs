@@ -11,23 +11,9 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using BrivaVo.Common.Utility;
 using BrivaVo.ConnectHub3.Core.Utility;
-using BrivaVo.ConnectHub3.Core.Utility.Archiver;
 
 namespace BrivaVo.ConnectHub3.Core.Dlls
 {
-    public interface IDLLManagerInitializer
-    {
-        public Type ControlBaseType();
-        public Task<Dictionary<string, Version>> GetDefaultDllVersions(bool cache = false);
-        public Task<Dictionary<string, Version>> GetLatestVersions(HashSet<string> dllNames);
-        public Dictionary<string, Version> GetLocalDllVersions(HashSet<string> dllNames);
-        public Task<bool> DownloadDLLs(HashSet<string> dllNames);
-        public Task<bool> ReleaseDLLs();
-        public Assembly GetDllAssembly(string dllName);
-        public List<string> GetDeviceIdList();
-        public IoTHubDevices GetIoTHubDevicesInstance();
-    }
-
     /// <summary>
     /// DLLManager
     /// 

@@ -24,8 +24,6 @@ using BrivaVo.Common.Utility;
 using BrivaVo.ConnectHub3.Core.Cloud;
 using BrivaVo.ConnectHub3.Core.Cloud.API;
 using BrivaVo.ConnectHub3.Core.Commander;
-using BrivaVo.ConnectHub3.Core.DataBase;
-using BrivaVo.ConnectHub3.Core.DllDownload;
 using BrivaVo.ConnectHub3.Core.Utility;
 
 namespace BrivaVo.ConnectHub3.Core.Scheduler
