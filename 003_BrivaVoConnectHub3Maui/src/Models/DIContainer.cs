@@ -8,6 +8,7 @@ using BrivaVo.ConnectHub3.Core.Commander;
 using BrivaVo.ConnectHub3.Core.Dlls;
 using BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor;
 using BrivaVo.ConnectHub3.Core.Scheduler;
+using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub3.WPF.Models.Initializer;
 using BrivaVo.ConnectHub3.Maui.Models.Initializer;
 using System;
@@ -54,19 +55,19 @@ public class DIContainer
         // machine below with different addresses.
         services.AddHttpClient("D2C", httpclient =>
         {
-            httpclient.BaseAddress = new Uri("https://api.cloud.example/d2c-hub/prod/");
+            httpclient.BaseAddress = new Uri(CloudAddress.Resolve("https://api.cloud.example/d2c-hub/prod/"));
         });
         services.AddHttpClient("Notification", httpclient =>
         {
-            httpclient.BaseAddress = new Uri("https://notify-hub.cloud.example/api/");
+            httpclient.BaseAddress = new Uri(CloudAddress.Resolve("https://notify-hub.cloud.example/api/"));
         });
         services.AddHttpClient("CheckConnection", httpClient =>
         {
-            httpClient.BaseAddress = new Uri("https://clients3.google.com/generate_204");
+            httpClient.BaseAddress = new Uri(CloudAddress.Resolve("https://clients3.google.com/generate_204"));
         });
         services.AddHttpClient("D2AAD", httpclient =>
         {
-            httpclient.BaseAddress = new Uri("https://api.cloud.example/d2aad-hub/prod/");
+            httpclient.BaseAddress = new Uri(CloudAddress.Resolve("https://api.cloud.example/d2aad-hub/prod/"));
         });
         return services.BuildServiceProvider();
     }
@@ -104,19 +105,19 @@ public class DIContainer
         services.AddTransient<CloudUploader>();
         services.AddHttpClient("D2C", httpclient =>
         {
-            httpclient.BaseAddress = new Uri("https://api.cloud.example/d2c-dll/prod/");
+            httpclient.BaseAddress = new Uri(CloudAddress.Resolve("https://api.cloud.example/d2c-dll/prod/"));
         });
         services.AddHttpClient("Notification", httpclient =>
         {
-            httpclient.BaseAddress = new Uri("https://notify-model.cloud.example/api/");
+            httpclient.BaseAddress = new Uri(CloudAddress.Resolve("https://notify-model.cloud.example/api/"));
         });
         services.AddHttpClient("CheckConnection", httpClient =>
         {
-            httpClient.BaseAddress = new Uri("https://clients3.google.com/generate_204");
+            httpClient.BaseAddress = new Uri(CloudAddress.Resolve("https://clients3.google.com/generate_204"));
         });
         services.AddHttpClient("D2AAD", httpclient =>
         {
-            httpclient.BaseAddress = new Uri("https://api.cloud.example/d2aad-hub/prod/");
+            httpclient.BaseAddress = new Uri(CloudAddress.Resolve("https://api.cloud.example/d2aad-hub/prod/"));
         });
         var service = services.BuildServiceProvider();
         // TryAdd keeps the first provider if two callers race on the same id; the loser's uploader

@@ -131,7 +131,11 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             {
                 // Follow-system reads the macOS "AppleInterfaceStyle" default, which is "Dark"
                 // only in dark mode; a missing key falls to the default branch and gives Light.
+#if MACCATALYST
                 switch (Foundation.NSUserDefaults.StandardUserDefaults.StringForKey("AppleInterfaceStyle"))
+#else
+                switch (Application.Current.RequestedTheme.ToString())
+#endif
                 {
                     case DARK:
                         Application.Current.UserAppTheme = AppTheme.Dark;

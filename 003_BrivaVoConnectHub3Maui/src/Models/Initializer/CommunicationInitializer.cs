@@ -2,7 +2,6 @@ using BrivaVo.Common;
 using BrivaVo.ConnectHub3.Core.Commander;
 using BrivaVo.ConnectHub3.Core.Communications;
 using BrivaVo.ConnectHub3.Core.Dlls;
-using BrivaVo.ConnectHub3.Core.Models;
 using System.Net;
 
 namespace BrivaVo.ConnectHub3.Maui.Models.Initializer;

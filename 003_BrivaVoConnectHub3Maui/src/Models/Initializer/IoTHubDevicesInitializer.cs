@@ -48,6 +48,15 @@ class IoTHubDevicesInitializer : IIoTHubDevicesInitializer
     ((System.Collections.ObjectModel.ObservableCollection<ObservableKeyValuePair<string, print.PrinterModel>>)DIContainer.PrinterCommanderInstance().PrinterList).CollectionChanged += handler;
   }
 
+  /// <summary>
+  /// The registered printer's Request; null for an unknown machine id.
+  /// </summary>
+  public Func<JObject, Action<bool, JObject>, bool> GetPrinterModelRequestFunction(string machineid)
+  {
+    var model = GetPrinterModel(machineid);
+    return model == null ? null : model.Request;
+  }
+
   public DLLManager GetDLLManagerInstance() => DIContainer.DLLManagerInstance();
   public IAccountManager GetAccountManagerInstance() => DIContainer.AccountManagerInstance();
   /// <summary>

@@ -1,9 +1,6 @@
 using BrivaVo.ConnectHub3.Core.Cloud;
 using BrivaVo.ConnectHub3.Core.Cloud.API;
-using BrivaVo.ConnectHub3.Maui.Models.Cloud;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
-using BrivaVo.ConnectHub3.Maui.ViewModels.DeviceControlPages;
-using BrivaVo.ConnectHub3.Maui.Views.DeviceControlPages;
 
 namespace BrivaVo.ConnectHub3.Maui.Models.Initializer;
 

@@ -1,14 +1,10 @@
 using Newtonsoft.Json.Linq;
 
-using BrivaVo.ConnectHub3.Core.MachineQueue;
 using BrivaVo.ConnectHub3.Core.Cloud;
 using BrivaVo.ConnectHub3.Core.Cloud.API;
 using BrivaVo.ConnectHub3.Core.Commander;
 using BrivaVo.ConnectHub3.Core.Dlls;
 
-using BrivaVo.ConnectHub3.Maui.ViewModels.ControlPanelPages;
-using BrivaVo.ConnectHub3.Maui.ViewModels.DeviceControlPages;
-using BrivaVo.ConnectHub3.Maui.Views.DeviceControlPages;
 using print = BrivaVo.Common;
 
 namespace BrivaVo.ConnectHub3.Maui.Models.Initializer;

@@ -1,7 +1,6 @@
 using System.IO;
 
 using print = BrivaVo.Common;
-using rgcnc = BrivaVo.ConnectHub3.Core.LocalResource.SQLiteDataModel;
 using BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor;
 
 namespace BrivaVo.ConnectHub3.Maui.Models.Initializer;

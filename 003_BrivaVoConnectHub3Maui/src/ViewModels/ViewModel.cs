@@ -1,0 +1,11 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace BrivaVo.ConnectHub3.Maui.ViewModels
+{
+    /// <summary>
+    /// Base of the app's view models: property change notification through the MVVM toolkit.
+    /// </summary>
+    public abstract partial class ViewModel : ObservableObject
+    {
+    }
+}

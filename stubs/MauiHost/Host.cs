@@ -1,0 +1,176 @@
+// Stand-in for MAUI's platform layer (not available here): a short program that does the host's
+// part and no more. It builds the app, gives MAUI a UI thread and the Essentials services the app
+// calls, creates the app's window, shows each page the shell navigates to, and logs each page,
+// alert and popup that would be on screen. It runs until the app quits.
+using System.Reflection;
+using BrivaVo.ConnectHub3.Maui;
+using Microsoft.Maui.Controls.Internals;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Handlers;
+
+namespace MauiHost;
+
+public static class Host
+{
+  public static event Action<string> Logged;
+
+  /// <summary>
+  /// Answers an alert the way a user would: null leaves it open. By default the answer is read
+  /// from the console (1 for the first button, 2 for the second); at its end the alert stays.
+  /// </summary>
+  public static Func<AlertArguments, bool?> AnswerAlert = ReadAnswer;
+
+  public static Window Window { get; private set; }
+
+  public static void Log(string line)
+  {
+    Console.WriteLine(line);
+    Logged?.Invoke(line);
+  }
+
+  public static int Main(string[] args)
+  {
+    Start();
+    Thread.Sleep(Timeout.Infinite);
+    return 0;
+  }
+
+  /// <summary>
+  /// Starts the app on the host's UI thread and returns its window.
+  /// </summary>
+  public static Window Start()
+  {
+    var dispatcher = new HostDispatcher();
+    DispatcherProvider.SetCurrent(dispatcher);
+    Essentials.Install(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrivaVo Connect", "preferences.json"));
+
+    var started = new TaskCompletionSource<Window>();
+    dispatcher.Dispatch(() =>
+    {
+      var mauiApp = MauiProgram.CreateMauiApp();
+      var context = new MauiContext(mauiApp.Services);
+      var app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
+      app.ModalPushed += (s, e) => ShowModal(e.Modal, context);
+      app.ModalPopped += (s, e) => Log($"[popup closed] {e.Modal.GetType().Name}");
+
+      Window = (Window)((IApplication)app).CreateWindow(null);
+      Window.Handler = new HostHandler(context);
+      SubscribeAlerts(Window);
+      ((IWindow)Window).Created();
+      ((IWindow)Window).Activated();
+      if (Window.Page is Shell shell)
+      {
+        shell.PropertyChanged += (s, e) =>
+        {
+          if (e.PropertyName == nameof(Shell.CurrentItem) || e.PropertyName == nameof(Shell.CurrentState))
+          {
+            ShowCurrent(shell, context);
+          }
+        };
+        ShowCurrent(shell, context);
+      }
+      started.SetResult(Window);
+    });
+    return started.Task.GetAwaiter().GetResult();
+  }
+
+  /// <summary>
+  /// The shell creates a page only when a platform shows it: the host does that for the page the
+  /// shell is on.
+  /// </summary>
+  private static void ShowCurrent(Shell shell, IMauiContext context)
+  {
+    var content = shell.CurrentItem?.CurrentItem?.CurrentItem;
+    if (content == null)
+    {
+      return;
+    }
+    var page = ((IShellContentController)content).GetOrCreateContent();
+    if (page.Handler != null)
+    {
+      return;
+    }
+    page.Handler = new HostHandler(context);
+    Log($"[page] {page.GetType().Name} ({shell.CurrentState?.Location})");
+    ((IPageController)page).SendAppearing();
+  }
+
+  private static void ShowModal(Page page, IMauiContext context)
+  {
+    page.Handler ??= new HostHandler(context);
+    var texts = page.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).Where(t => !string.IsNullOrEmpty(t));
+    Log($"[popup] {page.GetType().Name}: {string.Join(" | ", texts)}");
+    ((IPageController)page).SendAppearing();
+  }
+
+  /// <summary>
+  /// MAUI hands alerts to a subscription that only its platforms provide; the host gives it one
+  /// that logs them.
+  /// </summary>
+  private static void SubscribeAlerts(Window window)
+  {
+    const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+    var manager = typeof(Window).GetProperty("AlertManager", flags).GetValue(window);
+    var subscription = typeof(Page).Assembly.GetType("Microsoft.Maui.Controls.Platform.IAlertManagerSubscription");
+    var proxy = typeof(DispatchProxy).GetMethods().First(m => m.Name == nameof(DispatchProxy.Create) && m.IsGenericMethod)
+      .MakeGenericMethod(subscription, typeof(AlertLog)).Invoke(null, null);
+    manager.GetType().GetField("_subscription", flags).SetValue(manager, proxy);
+  }
+
+  private static bool? ReadAnswer(AlertArguments alert)
+  {
+    Console.WriteLine(alert.Accept == null ? $"  (enter closes it)" : $"  answer: 1 = {alert.Accept}, 2 = {alert.Cancel}");
+    var line = Console.ReadLine();
+    return line == null ? null : alert.Accept != null && line.Trim() == "1";
+  }
+
+  public class AlertLog : DispatchProxy
+  {
+    protected override object Invoke(MethodInfo method, object[] args)
+    {
+      switch (args?.ElementAtOrDefault(1))
+      {
+        case AlertArguments alert:
+          Log($"[alert] {alert.Title}: {alert.Message} [{string.Join(" / ", new[] { alert.Accept, alert.Cancel }.Where(b => b != null))}]");
+          _ = Task.Run(() =>
+          {
+            if (AnswerAlert(alert) is bool answer)
+            {
+              alert.SetResult(answer);
+            }
+          });
+          break;
+        case ActionSheetArguments sheet:
+          Log($"[action sheet] {sheet.Title}: {string.Join(" / ", sheet.Buttons)}");
+          break;
+        case PromptArguments prompt:
+          Log($"[prompt] {prompt.Title}: {prompt.Message}");
+          break;
+      }
+      return null;
+    }
+  }
+
+  /// <summary>
+  /// A handler with no platform view behind it: it lets MAUI treat the element as shown.
+  /// </summary>
+  private sealed class HostHandler : IViewHandler, IWindowHandler
+  {
+    public HostHandler(IMauiContext context) => MauiContext = context;
+    public IMauiContext MauiContext { get; private set; }
+    public IElement VirtualView { get; private set; }
+    IView IViewHandler.VirtualView => VirtualView as IView;
+    IWindow IWindowHandler.VirtualView => VirtualView as IWindow;
+    public object PlatformView => null;
+    object IWindowHandler.PlatformView => null;
+    public bool HasContainer { get; set; }
+    public object ContainerView => null;
+    public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
+    public void SetVirtualView(IElement view) => VirtualView = view;
+    public void UpdateValue(string property) { }
+    public void Invoke(string command, object args = null) { }
+    public void DisconnectHandler() { }
+    public Size GetDesiredSize(double widthConstraint, double heightConstraint) => Size.Zero;
+    public void PlatformArrange(Rect frame) { }
+  }
+}
