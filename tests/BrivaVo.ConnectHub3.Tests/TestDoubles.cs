@@ -40,7 +40,7 @@ namespace BrivaVo.ConnectHub3.Tests
     /// Everything the core asks of the app, answered from a temp folder; plug-ins come from this
     /// test assembly, and the cloud from a function the test sets.
     /// </summary>
-    public sealed class TestHost : IDLLManagerInitializer, IPrinterCommanderInitializer, IEventSchedulerInitializer, ISQLiteAccessorInitializer, IAccountManagerInitializer
+    public sealed class TestHost : IDLLManagerInitializer, IPrinterCommanderInitializer, IEventSchedulerInitializer, ISQLiteAccessorInitializer, IAccountManagerInitializer, IIoTHubDevicesInitializer
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "connecthub-tests", Guid.NewGuid().ToString("N"));
         public Func<JObject, Task<JObject>> D2C = _ => Task.FromResult(new JObject { ["result"] = false });
@@ -60,8 +60,9 @@ namespace BrivaVo.ConnectHub3.Tests
         // IDLLManagerInitializer
         public Task<bool> DownloadDLLs(HashSet<string> dllNames) => Task.FromResult(true);
         public Task<Dictionary<string, Version>> GetLatestVersions(HashSet<string> dllNames) => Task.FromResult(new Dictionary<string, Version>());
-        public Task<Dictionary<string, Version>> GetDefaultDllVersions(bool force = false) => Task.FromResult(new Dictionary<string, Version>());
-        public Dictionary<string, Version> GetLocalDllVersions(HashSet<string> dllNames) => new Dictionary<string, Version>();
+        // The default plug-in is this test assembly, always up to date.
+        public Task<Dictionary<string, Version>> GetDefaultDllVersions(bool force = false) => Task.FromResult(new Dictionary<string, Version> { ["TestPrinter.dll"] = new Version(1, 0) });
+        public Dictionary<string, Version> GetLocalDllVersions(HashSet<string> dllNames) => dllNames.ToDictionary(name => name, name => new Version(1, 0));
         public Assembly GetDllAssembly(string dllName) => dllName == "TestPrinter.dll" ? typeof(TestPrinterModel).Assembly : null;
         public Type ControlBaseType() => typeof(BrivaVo.CommonUtility.CommonUtilityControl);
         public IoTHubDevices GetIoTHubDevicesInstance() => null;
@@ -87,6 +88,14 @@ namespace BrivaVo.ConnectHub3.Tests
 
         // IAccountManagerInitializer
         public BrivaVo.Common.Interface.ILocalResourceAccessor GetLocalResourceAccessorInstance() => Accessor;
+
+        // IIoTHubDevicesInitializer
+        public void SetPrinterListChangedNotificationHandler(System.Collections.Specialized.NotifyCollectionChangedEventHandler handler) => Commander.PrinterList.CollectionChanged += handler;
+        public Func<JObject, Action<bool, JObject>, bool> GetPrinterModelRequestFunction(string machineid) => Commander.PrinterList.TryGetValue(machineid, out var model) ? model.Request : null;
+        public PrinterParameter GetPrinterParameter(string machineid) => Commander.PrinterList.TryGetValue(machineid, out var model) ? model.Parameter : null;
+        public PrinterModel GetPrinterModel(string machineid) => Commander.PrinterList.TryGetValue(machineid, out var model) ? model : null;
+        public DLLManager GetDLLManagerInstance() => DllManager;
+        public IAccountManager GetAccountManagerInstance() => Account;
     }
 
     /// <summary>

@@ -74,8 +74,8 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
                 Version latestVersion = new(ConnectHubLatestVersion); // 最新のバージョン
                 ConnectHubInstallerUrl = new Uri(JsonParser.ToObject<string>(content["url"])
                     ?? (OperatingSystem.IsWindows()
-                        ? @"https://downloads.example/contents/software_parts/BrivaVo_Connect_Setup.zip"
-                        : @"https://downloads.example/contents/software_parts/BrivaVoConnectHub-installer.dmg"));
+                        ? Utility.CloudAddress.Resolve(@"https://downloads.example/contents/software_parts/BrivaVo_Connect_Setup.zip")
+                        : Utility.CloudAddress.Resolve(@"https://downloads.example/contents/software_parts/BrivaVoConnectHub-installer.dmg")));
 
                 return currentVersion < latestVersion;
             }
@@ -94,8 +94,8 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
         /// 最新のConnectHubインストーラのURL
         /// </summary>
         private static Uri _connectHubInstallerUrl = new(OperatingSystem.IsWindows()
-            ? @"https://downloads.example/contents/software_parts/BrivaVo_Connect_Setup.zip"
-            : @"https://downloads.example/contents/software_parts/BrivaVoConnectHub-installer.dmg");
+            ? Utility.CloudAddress.Resolve(@"https://downloads.example/contents/software_parts/BrivaVo_Connect_Setup.zip")
+            : Utility.CloudAddress.Resolve(@"https://downloads.example/contents/software_parts/BrivaVoConnectHub-installer.dmg"));
 
         /// <summary>
         /// 最新のConnectHubインストーラのURL

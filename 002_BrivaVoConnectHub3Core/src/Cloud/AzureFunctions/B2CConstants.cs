@@ -23,7 +23,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
         /// AzureADB2CHostname, and the three authorities below the policy names. The trailing slash
         /// lets a policy name be appended directly.
         /// </summary>
-        public static string AuthorityBase = $"https://{AzureADB2CHostname}/tfp/{Tenant}/";
+        public static string AuthorityBase = Utility.CloudAddress.Resolve($"https://{AzureADB2CHostname}/tfp/{Tenant}/");
         public static string AuthoritySignIn = AuthorityBase + PolicySignIn;
         public static string AuthoritySignUp = AuthorityBase + PolicySignUp;
         public static string AuthorityResetPassword = AuthorityBase + PolicyResetPassword;

@@ -129,7 +129,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions {
         /// query string and is the only credential.
         /// </summary>
         private ShareDirectoryClient GetStorageClient(string storageAccountName, string storageFileSharePath, string token) {
-            var sasTokenUriBuilder = new UriBuilder("https://" + storageAccountName + ".file.core.windows.net/" + storageFileSharePath);
+            var sasTokenUriBuilder = new UriBuilder(Utility.CloudAddress.Resolve("https://" + storageAccountName + ".file.core.windows.net/" + storageFileSharePath));
             if (!string.IsNullOrEmpty(token)) {
                 sasTokenUriBuilder.Query = token;
             }

@@ -1,0 +1,118 @@
+using System.Net;
+using System.Net.Http.Json;
+using BrivaVo.ConnectHub3.Core.Cloud;
+using BrivaVo.ConnectHub3.Core.Cloud.API;
+using BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions;
+using BrivaVo.ConnectHub3.Core.Cloud.IoTHub;
+using BrivaVo.ConnectHub3.Core.Utility;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BrivaVo.ConnectHub3.Tests
+{
+    /// <summary>
+    /// Against the cloud stand-in that stubs/standin.sh starts (README).
+    /// </summary>
+    public class CloudStandInTests
+    {
+        public const string User = "user@example.com";
+        public const string Password = "Passw0rd!";
+
+        public static string CloudUrl => Environment.GetEnvironmentVariable(CloudAddress.SETTING)
+            ?? throw new InvalidOperationException("Run the tests through stubs/standin.sh, as the README says.");
+
+        public static IHttpClientFactory Clients()
+        {
+            var services = new ServiceCollection();
+            services.AddHttpClient("D2C", c => c.BaseAddress = new Uri(CloudAddress.Resolve("https://api.cloud.example/d2c-hub/prod/")));
+            services.AddHttpClient("CheckConnection", c => c.BaseAddress = new Uri(CloudAddress.Resolve("https://clients3.google.com/generate_204")));
+            return services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        }
+
+        private static async Task<TestHost> SignedIn()
+        {
+            _ = CloudUrl;
+            var host = new TestHost();
+            host.Account = new AzureAccountManager(host);
+            host.Account.SetSigninInfo(User, Password);
+            Assert.True(await host.Account.SignIn(true));
+            host.D2C = new CloudUploader(host.Account, Clients()).D2CInvoke;
+            return host;
+        }
+
+        [Fact]
+        public async Task AccountSignsInWithTheStoredIdAndPasswordAndRefusesAWrongOne()
+        {
+            _ = CloudUrl;
+            var host = new TestHost();
+            var account = new AzureAccountManager(host);
+            account.SetSigninInfo(User, "wrong");
+            Assert.False(await account.SignIn(true));
+            Assert.False(account.IsSignIn);
+
+            account.SetSigninInfo(User, Password);
+            Assert.True(await account.SignIn(true));
+            var company = await account.CompanyContext();
+            Assert.Equal(("user", "Example Company", User), (company.CompanyIdentifier, company.CompanyName, company.EmailAddress));
+            Assert.False(string.IsNullOrEmpty(await account.AccessToken()));
+            // The sign-in stored the ID and the encrypted password.
+            var stored = await host.Accessor.ReadData("SigninInfo", new BrivaVo.Common.Interface.ResourceList());
+            Assert.Equal(User, stored.Single().Data.Find(x => x.Title == "ID").Data);
+        }
+
+        [Fact]
+        public async Task CloudApiRoundTrips()
+        {
+            var host = await SignedIn();
+            var model = new TestPrinterModel("CLOUD-" + Guid.NewGuid().ToString("N")[..8], "1.0", IPAddress.Loopback, _ => true, null, null);
+
+            Assert.True(await MachineInfo.UploadMachineInfo(model, host.D2C));
+            Assert.Equal(1, await MachineInfo.CheckMachineStatus(model.MachineID, host.D2C));
+            Assert.Empty((await MachineInfo.GetNickname(new List<string> { model.MachineID }, host.D2C)).Where(n => !string.IsNullOrEmpty(n.Nickname)));
+            Assert.True(await MachineInfo.RevokeCompanyID(model.MachineID, host.D2C));
+            Assert.Equal("standard", (await UserInfo.CheckSubscription(host.D2C))["plan"].ToString());
+
+            Assert.True(await ConnectHubVersionChecker.CheckHubUpdate(host.D2C, new Version(3, 0, 0)));
+            Assert.False(await ConnectHubVersionChecker.CheckHubUpdate(host.D2C, new Version(99, 0, 0)));
+            Assert.StartsWith(CloudUrl, ConnectHubVersionChecker.ConnectHubInstallerUrl.ToString());
+        }
+
+        [Fact]
+        public async Task SplashReachesFinishOnceSignedIn()
+        {
+            var host = await SignedIn();
+            var scheduler = new BrivaVo.ConnectHub3.Core.Scheduler.EventScheduler(host);
+            Assert.True(await scheduler.SplashProcess(true));
+            Assert.Equal(BrivaVo.ConnectHub3.Core.Scheduler.EventScheduler.SplashProcessStage.FINISH, scheduler.SplashStage);
+            Assert.Equal("standard", host.Account.SubscriptionPlan["plan"]?.ToString());
+            Assert.False(string.IsNullOrEmpty(host.Account.GetSendGridAPIKey()));
+        }
+
+        [Fact]
+        public async Task DirectMethodPostedToTheHubComesBackFromTheHandler()
+        {
+            var host = await SignedIn();
+            var hub = new IoTHubDevices(host.Account, host, Clients());
+            hub.InitializeIoTHub();
+            Assert.True(await host.Commander.RegisterPrinter("M-DM", "1.0", IPAddress.Parse("127.0.0.41"), "TestPrinter.dll"));
+            host.Commander.PrinterList["M-DM"].Parameter.SetParameter("ipconfig", new JObject { ["dhcp"] = true });
+
+            var deviceId = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                .First(i => i.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up && i.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback && i.GetPhysicalAddress().ToString() != "")
+                .GetPhysicalAddress().ToString();
+            using var client = new HttpClient { BaseAddress = new Uri(CloudUrl) };
+            JObject answer = null;
+            for (int i = 0; i < 60 && answer?["status"]?.Value<int>() != 200; i++)
+            {
+                var response = await client.PostAsJsonAsync($"/twins/{deviceId}/methods", new { methodName = "GetSettings", payload = new { machineid = "M-DM", setting = "ipconfig/dhcp" }, responseTimeoutInSeconds = 5 });
+                answer = response.IsSuccessStatusCode ? JObject.Parse(await response.Content.ReadAsStringAsync()) : null;
+                if (answer == null) { await Task.Delay(500); }
+            }
+            await hub.FinalizeIoTHub();
+
+            Assert.Equal(0, answer["payload"]["result"].Value<int>());
+            Assert.True(answer["payload"]["values"]["ipconfig/dhcp"].Value<bool>());
+        }
+    }
+}
