@@ -11,6 +11,7 @@ public class AppShell : Shell
   {
     FlyoutBehavior = FlyoutBehavior.Disabled;
     Items.Add(new ShellContent { Route = "SplashContent", ContentTemplate = new DataTemplate(() => OnFirstAppearing(new SplashContent(), page => page.Initialize())) });
+    Items.Add(new ShellContent { Route = "WelcomePage", ContentTemplate = new DataTemplate(() => new WelcomePage()) });
   }
 
   static T OnFirstAppearing<T>(T page, Action<T> start) where T : Page

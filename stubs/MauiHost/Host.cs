@@ -1,7 +1,10 @@
 // Stand-in for MAUI's platform layer (not available here): a short program that does the host's
 // part and no more. It builds the app, gives MAUI a UI thread and the Essentials services the app
 // calls, creates the app's window, shows each page the shell navigates to, and logs each page,
-// alert and popup that would be on screen. It runs until the app quits.
+// alert and popup that would be on screen. Lines typed on the console stand for the user's hand:
+// "1"/"2" answer an open alert, "type <entry name> <text>", "tap <button text>", "show". It runs
+// until the app quits.
+using System.Collections.Concurrent;
 using System.Reflection;
 using BrivaVo.ConnectHub3.Maui;
 using Microsoft.Maui.Controls.Internals;
@@ -15,10 +18,11 @@ public static class Host
   public static event Action<string> Logged;
 
   /// <summary>
-  /// Answers an alert the way a user would: null leaves it open. By default the answer is read
-  /// from the console (1 for the first button, 2 for the second); at its end the alert stays.
+  /// Answers an alert the way a user would: null leaves it open until a console line answers it.
   /// </summary>
-  public static Func<AlertArguments, bool?> AnswerAlert = ReadAnswer;
+  public static Func<AlertArguments, bool?> AnswerAlert = alert => null;
+
+  private static readonly ConcurrentQueue<AlertArguments> OpenAlerts = new();
 
   public static Window Window { get; private set; }
 
@@ -31,8 +35,90 @@ public static class Host
   public static int Main(string[] args)
   {
     Start();
+    string line;
+    while ((line = Console.ReadLine()) != null)
+    {
+      Input(line.Trim());
+    }
     Thread.Sleep(Timeout.Infinite);
     return 0;
+  }
+
+  /// <summary>
+  /// One console line: an answer to the open alert, or an action on the page on top.
+  /// </summary>
+  private static void Input(string line)
+  {
+    if ((line == "1" || line == "2") && OpenAlerts.TryDequeue(out var alert))
+    {
+      alert.SetResult(line == "1" && alert.Accept != null);
+      return;
+    }
+    var words = line.Split(' ', 3);
+    Window.Dispatcher.Dispatch(() =>
+    {
+      var page = Window.Navigation.ModalStack.LastOrDefault() ?? (Window.Page as Shell)?.CurrentPage;
+      var shown = page?.GetVisualTreeDescendants().OfType<VisualElement>().Where(IsShown).ToList() ?? new();
+      switch (words[0])
+      {
+        case "show":
+          Log(Describe(page));
+          break;
+        case "type" when words.Length == 3:
+          if (shown.Select(e => e.FindByName(words[1])).OfType<InputView>().FirstOrDefault() is InputView entry)
+          {
+            entry.Text = words[2];
+          }
+          else
+          {
+            Log($"[host] no entry named {words[1]}");
+          }
+          break;
+        case "tap" when words.Length >= 2:
+          var text = line.Substring(4).Trim();
+          if (shown.OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsEnabled) is Button button)
+          {
+            // As a click does: its command runs and Clicked is raised.
+            ((IButtonController)button).SendClicked();
+          }
+          else
+          {
+            Log($"[host] no button {text}");
+          }
+          break;
+        default:
+          Log("[host] 1 | 2 | show | type <entry name> <text> | tap <button text>");
+          break;
+      }
+    });
+  }
+
+  private static bool IsShown(Element element)
+  {
+    for (var e = element; e != null && e is not Page; e = e.Parent)
+    {
+      if (e is VisualElement visual && !visual.IsVisible)
+      {
+        return false;
+      }
+    }
+    return true;
+  }
+
+  /// <summary>
+  /// What a person would see: the texts, [buttons] and &lt;entries&gt; that are visible.
+  /// </summary>
+  private static string Describe(Page page)
+  {
+    var parts = page?.GetVisualTreeDescendants().OfType<VisualElement>().Where(IsShown).Select(e => e switch
+    {
+      Label label => label.Text,
+      Button button => $"[{button.Text}]",
+      InputView input => $"<{input.Text}>",
+      _ => null,
+    }).Where(t => !string.IsNullOrEmpty(t)) ?? Enumerable.Empty<string>();
+    var name = (page as ContentPage)?.Content is CommunityToolkit.Maui.Views.Popup popup ? popup.GetType().Name : page?.GetType().Name;
+    return $"{name}: {string.Join(" | ", parts)}";
   }
 
   /// <summary>
@@ -91,15 +177,14 @@ public static class Host
       return;
     }
     page.Handler = new HostHandler(context);
-    Log($"[page] {page.GetType().Name} ({shell.CurrentState?.Location})");
+    Log($"[page] {Describe(page)}");
     ((IPageController)page).SendAppearing();
   }
 
   private static void ShowModal(Page page, IMauiContext context)
   {
     page.Handler ??= new HostHandler(context);
-    var texts = page.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).Where(t => !string.IsNullOrEmpty(t));
-    Log($"[popup] {page.GetType().Name}: {string.Join(" | ", texts)}");
+    Log($"[popup] {Describe(page)}");
     ((IPageController)page).SendAppearing();
   }
 
@@ -117,13 +202,6 @@ public static class Host
     manager.GetType().GetField("_subscription", flags).SetValue(manager, proxy);
   }
 
-  private static bool? ReadAnswer(AlertArguments alert)
-  {
-    Console.WriteLine(alert.Accept == null ? $"  (enter closes it)" : $"  answer: 1 = {alert.Accept}, 2 = {alert.Cancel}");
-    var line = Console.ReadLine();
-    return line == null ? null : alert.Accept != null && line.Trim() == "1";
-  }
-
   public class AlertLog : DispatchProxy
   {
     protected override object Invoke(MethodInfo method, object[] args)
@@ -132,11 +210,16 @@ public static class Host
       {
         case AlertArguments alert:
           Log($"[alert] {alert.Title}: {alert.Message} [{string.Join(" / ", new[] { alert.Accept, alert.Cancel }.Where(b => b != null))}]");
+          Log(alert.Accept == null ? "  (1 closes it)" : $"  (1 = {alert.Accept}, 2 = {alert.Cancel})");
           _ = Task.Run(() =>
           {
             if (AnswerAlert(alert) is bool answer)
             {
               alert.SetResult(answer);
+            }
+            else
+            {
+              OpenAlerts.Enqueue(alert);
             }
           });
           break;

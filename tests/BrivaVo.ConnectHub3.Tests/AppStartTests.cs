@@ -1,49 +1,63 @@
 using System.Collections.Concurrent;
-using BrivaVo.ConnectHub3.Core.Scheduler;
-using BrivaVo.ConnectHub3.Maui.Models;
-using BrivaVo.ConnectHub3.Maui.ViewModels;
 using MauiHost;
 using Xunit;
 
 namespace BrivaVo.ConnectHub3.Tests
 {
-    public class AppStartTests
+    /// <summary>
+    /// The app, started once as the host starts it, against the stand-ins, with no one signed in.
+    /// </summary>
+    public sealed class AppFixture
     {
-        [Fact]
-        public async Task AppStartsToTheSplashWhichAsksForSignInThenGoesOnToTheEnd()
+        public readonly string AppData = Path.Combine(Path.GetTempPath(), "connecthub-tests", Guid.NewGuid().ToString("N"));
+        public readonly ConcurrentQueue<string> Log = new();
+        public readonly Window Window;
+
+        public AppFixture()
         {
             _ = CloudStandInTests.CloudUrl;
-            var appData = Path.Combine(Path.GetTempPath(), "connecthub-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(appData);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", appData);
+            Directory.CreateDirectory(AppData);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", AppData);
             // The cloud serves this test assembly as a default plug-in.
             var defaults = Path.Combine(Environment.GetEnvironmentVariable("CONNECTHUB_STANDIN_DATA"), "cloud", "dlls", "default", "defaultdll2");
-            File.Copy(typeof(AppStartTests).Assembly.Location, Path.Combine(defaults, "DefaultTest.dll"), true);
-            var log = new ConcurrentQueue<string>();
-            Host.Logged += log.Enqueue;
+            File.Copy(typeof(AppFixture).Assembly.Location, Path.Combine(defaults, "DefaultTest.dll"), true);
+            Host.Logged += Log.Enqueue;
+            Window = Host.Start();
+        }
 
-            var window = Host.Start();
+        public Page CurrentPage => Window.Navigation.ModalStack.LastOrDefault() ?? (Window.Page as Shell)?.CurrentPage;
 
-            // No one signed in on this machine yet: the splash stops there.
-            VmSplashContent splash = null;
-            for (int i = 0; i < 100 && (splash?.Message ?? string.Empty) != "No signin..."; i++)
+        public async Task<T> WaitFor<T>(Func<T> value, Func<T, bool> done, int seconds = 20)
+        {
+            T current = value();
+            for (int i = 0; i < seconds * 10 && !done(current); i++)
             {
                 await Task.Delay(100);
-                splash = (window.Page as Shell)?.CurrentPage?.BindingContext as VmSplashContent;
+                current = await Window.Dispatcher.DispatchAsync(value);
             }
-            Assert.Contains("[page] SplashContent (//SplashContent)", log);
-            Assert.Equal("No signin...", splash?.Message);
-            Assert.StartsWith("Ver. 3.0.", splash.Version);
+            return current;
+        }
+    }
 
-            // Once signed in, the start goes on to its end and brings the default plug-ins.
-            var account = DIContainer.AccountManagerInstance();
-            account.SetSigninInfo(CloudStandInTests.User, CloudStandInTests.Password);
-            Assert.True(await account.SignIn(true));
-            var scheduler = DIContainer.EventSchedulerInstance();
-            Assert.True(await scheduler.SplashProcess(true));
-            Assert.Equal(EventScheduler.SplashProcessStage.FINISH, scheduler.SplashStage);
-            Assert.True(File.Exists(Path.Combine(appData, "BrivaVo Connect", "dlls", "DefaultTest.dll")));
-            Assert.Equal("standard", account.SubscriptionPlan["plan"]?.ToString());
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<AppFixture> { }
+
+    [Collection("App")]
+    public class AppStartTests
+    {
+        private readonly AppFixture _app;
+
+        public AppStartTests(AppFixture app) => _app = app;
+
+        [Fact]
+        public async Task AppStartsToTheSplashWhichStopsAtTheSignInAndShowsTheWelcomePage()
+        {
+            await _app.WaitFor(() => _app.Log.Any(l => l.StartsWith("[page] WelcomePage")), done => done);
+            // The splash raises the welcome page only when no one is signed in.
+            Assert.Contains(_app.Log, l => l.StartsWith("[page] SplashContent"));
+            var welcome = _app.Log.First(l => l.StartsWith("[page] WelcomePage"));
+            Assert.Contains($"[{BrivaVo.ConnectHub3.Maui.Properties.Resources.SignIn}]", welcome);
+            Assert.Contains("Ver. 3.0.", welcome);
         }
     }
 }

@@ -1,0 +1,73 @@
+using BrivaVo.ConnectHub3.Core.Scheduler;
+using BrivaVo.ConnectHub3.Maui.Models;
+using BrivaVo.ConnectHub3.Maui.Properties;
+using BrivaVo.ConnectHub3.Maui.ViewModels;
+using BrivaVo.ConnectHub3.Maui.Views;
+using CommunityToolkit.Maui.Views;
+using Xunit;
+
+namespace BrivaVo.ConnectHub3.Tests
+{
+    [Collection("App")]
+    public class WelcomeTests
+    {
+        private readonly AppFixture _app;
+
+        public WelcomeTests(AppFixture app) => _app = app;
+
+        [Fact]
+        public async Task SignInThroughThePopupGoesOnToTheEndOfTheStart()
+        {
+            var welcome = await _app.WaitFor(() => _app.CurrentPage?.BindingContext as VmWelcomePage, vm => vm != null);
+            await _app.Window.Dispatcher.DispatchAsync(() => welcome.SignInClickedCommand.Execute(null));
+            var popup = await _app.WaitFor(() => (_app.CurrentPage as ContentPage)?.Content as SigninFlowPopup, p => p != null);
+            Assert.NotNull(popup);
+
+            await _app.Window.Dispatcher.DispatchAsync(() =>
+            {
+                popup.FindByName<Entry>("mailaddress").Text = CloudStandInTests.User;
+                popup.viewmodel.NextButtonCommand.Execute(null);
+            });
+            await _app.WaitFor(() => popup.viewmodel.PasswordVisibility, shown => shown);
+            await _app.Window.Dispatcher.DispatchAsync(() =>
+            {
+                popup.FindByName<Entry>("password").Text = CloudStandInTests.Password;
+                popup.viewmodel.NextButtonCommand.Execute(null);
+            });
+
+            var stage = await _app.WaitFor(() => DIContainer.EventSchedulerInstance().SplashStage, s => s == EventScheduler.SplashProcessStage.FINISH, 60);
+            Assert.Equal(EventScheduler.SplashProcessStage.FINISH, stage);
+            Assert.Empty(_app.Window.Navigation.ModalStack);
+            Assert.True(DIContainer.AccountManagerInstance().IsSignIn);
+            Assert.True(File.Exists(Path.Combine(_app.AppData, "BrivaVo Connect", "dlls", "DefaultTest.dll")));
+            Assert.Equal("standard", DIContainer.AccountManagerInstance().SubscriptionPlan["plan"]?.ToString());
+        }
+
+        [Fact]
+        public async Task EmptyFieldsAndAWrongPasswordShowTheirMessages()
+        {
+            var entries = new Dictionary<string, string> { ["mailaddress"] = " ", ["password"] = "" };
+            var vm = new VmSigninFlowPopup(new Popup());
+            vm.GetEntryText += name => Task.FromResult(entries[name]);
+            vm.Initialize();
+
+            await vm.NextButtonCommand.ExecuteAsync(null);
+            Assert.Equal((true, Resources.SigninFlow_EmptyMailAddressMsg, false), (vm.MessageVisibility, vm.MessageText, vm.MainContentsVisibility));
+            await vm.PrevButtonCommand.ExecuteAsync(null);
+            Assert.True(vm.MailAddressEntryVisibility);
+
+            entries["mailaddress"] = CloudStandInTests.User;
+            await vm.NextButtonCommand.ExecuteAsync(null);
+            Assert.Equal((true, CloudStandInTests.User), (vm.PasswordVisibility, vm.MailAddressText));
+            await vm.NextButtonCommand.ExecuteAsync(null);
+            Assert.Equal(Resources.SigninFlow_EmptyPasswordMsg, vm.MessageText);
+            await vm.PrevButtonCommand.ExecuteAsync(null);
+
+            entries["password"] = "wrong";
+            await vm.NextButtonCommand.ExecuteAsync(null);
+            Assert.Equal((true, Resources.SigninFlow_FailedMsg), (vm.MessageVisibility, vm.MessageText));
+            await vm.PrevButtonCommand.ExecuteAsync(null);
+            Assert.True(vm.PasswordVisibility);
+        }
+    }
+}
