@@ -8,23 +8,46 @@ data="${CONNECTHUB_STANDIN_DATA:-$root/.standin}"
 port="${CONNECTHUB_STANDIN_PORT:-5443}"
 mkdir -p "$data"
 
-dotnet build "$root/stubs/CloudStandIn/CloudStandIn.csproj" -nologo -v q -clp:ErrorsOnly
-dotnet "$root/stubs/CloudStandIn/bin/Debug/net10.0/CloudStandIn.dll" "$data/cloud" "$port" > "$data/cloud.log" 2>&1 &
-cloud=$!
-trap 'kill $cloud 2>/dev/null || true' EXIT
-for _ in $(seq 1 120); do
-  grep -q "ready" "$data/cloud.log" && break
-  kill -0 $cloud 2>/dev/null || { cat "$data/cloud.log"; exit 1; }
-  sleep 0.5
+for project in CloudStandIn PrinterStandIn Plugins/EVLEBEXPrinterSearch Plugins/USBPrinterSearch Plugins/PanelApkSender Plugins/StandInPrinter; do
+  dotnet build "$root/stubs/$project/$(basename $project).csproj" -nologo -v q -clp:ErrorsOnly
 done
+
+# The cloud hands the plug-ins out: the search and panel plug-ins as default DLLs, the printer's
+# as its series (named after BrivaVo.Common's version, "-maccatalyst" off Windows).
+mkdir -p "$data/cloud/dlls/default/defaultdll2" "$data/cloud/dlls/series/1-0-0" "$data/cloud/dlls/series/1-0-0-maccatalyst"
+for plugin in EVLEBEXPrinterSearch USBPrinterSearch PanelApkSender; do
+  cp "$root/stubs/Plugins/$plugin/bin/Debug/net10.0/$plugin.dll" "$data/cloud/dlls/default/defaultdll2/"
+done
+for series in 1-0-0 1-0-0-maccatalyst; do
+  cp "$root/stubs/Plugins/StandInPrinter/bin/Debug/net10.0/StandInPrinter.dll" "$data/cloud/dlls/series/$series/"
+done
+
+pids=()
+trap 'kill ${pids[@]} 2>/dev/null || true' EXIT
+start() { # name, dll, args...
+  local name=$1 dll=$2
+  shift 2
+  dotnet "$root/stubs/$name/bin/Debug/net10.0/$dll" "$@" > "$data/$name.log" 2>&1 &
+  pids+=($!)
+  for _ in $(seq 1 120); do
+    grep -q "ready" "$data/$name.log" && return 0
+    kill -0 ${pids[-1]} 2>/dev/null || { cat "$data/$name.log"; exit 1; }
+    sleep 0.5
+  done
+  echo "$name did not start" >&2
+  exit 1
+}
+start CloudStandIn CloudStandIn.dll "$data/cloud" "$port"
+start PrinterStandIn PrinterStandIn.dll "$data/printers"
 
 export CONNECTHUB_CLOUD_URL="https://localhost:$port"
 export SSL_CERT_FILE="$data/cloud/ca-bundle.pem"
 export CONNECTHUB_STANDIN_DATA="$data"
+export CONNECTHUB_USB_DEVICES="$data/printers/usb"
 if [ $# -eq 0 ]; then
-  echo "Stand-ins running (log: $data/cloud.log). In another shell:"
-  echo "  export CONNECTHUB_CLOUD_URL=$CONNECTHUB_CLOUD_URL SSL_CERT_FILE=$SSL_CERT_FILE"
-  wait $cloud
+  echo "Stand-ins running (logs: $data/CloudStandIn.log, $data/PrinterStandIn.log). In another shell:"
+  echo "  export CONNECTHUB_CLOUD_URL=$CONNECTHUB_CLOUD_URL SSL_CERT_FILE=$SSL_CERT_FILE CONNECTHUB_USB_DEVICES=$CONNECTHUB_USB_DEVICES"
+  wait
 else
   "$@"
 fi

@@ -87,12 +87,10 @@ public sealed class FrameSession(Store store, Printer p)
         return Build(ACK, cmd, type, data);
     }
 
-    /// <summary>
-    /// 8 status bytes: 0 state (0 idle, 1 printing, 2 paused), 1 error, 4 and 7 the data of the
-    /// last type-0x00 command: the first poll says busy (0x40); then, as the two byte orders read the
-    /// flags and the size from bytes 4 and 7 the other way round, both hold the size when it is a
-    /// byte without the flag bits 0x60 (read with 0x0003), else both hold 0x20 (read as a stream).
-    /// </summary>
+    // 8 status bytes: 0 state (0 idle, 1 printing, 2 paused), 1 error, 4 and 7 the data of the last
+    // type-0x00 command: the first poll says busy (0x40); then, as the two byte orders read flags and
+    // size from bytes 4 and 7 the other way round, both hold the size when it is a byte without the
+    // flag bits 0x60 (read with 0x0003), else both hold 0x20 (read as a stream).
     private byte[] Status()
     {
         byte[] status = new byte[8];
@@ -106,10 +104,8 @@ public sealed class FrameSession(Store store, Printer p)
         return status;
     }
 
-    /// <summary>
-    /// The next stream block: 03, length (2 bytes) = payload + 1, 00, payload, checksum. A block of
-    /// length 2 or less ends the stream, so a payload is never a single byte; length 1 is the end.
-    /// </summary>
+    // The next stream block: 03, length (2 bytes) = payload + 1, 00, payload, checksum. A block of
+    // length 2 or less ends the stream, so a payload is never a single byte; length 1 is the end.
     private byte[] StreamBlock(out string log)
     {
         int left = pending == null ? 0 : pendingData.Length - streamOffset;
@@ -127,7 +123,7 @@ public sealed class FrameSession(Store store, Printer p)
 
     private byte[]? Register(string name) => (string?)p.Registers[name] is string hex ? Convert.FromHexString(hex) : null;
 
-    /// <summary>03, length (argument + 4, big endian), ack, cmd (big endian), type, argument, checksum.</summary>
+    // 03, length (argument + 4, big endian), ack, cmd (big endian), type, argument, checksum.
     private static byte[] Build(byte ack, ushort cmd, byte type, byte[] argument)
     {
         byte[] frame = new byte[argument.Length + 8];
@@ -138,7 +134,7 @@ public sealed class FrameSession(Store store, Printer p)
         return frame;
     }
 
-    /// <summary>The complement of the sum of every byte but the last, so that the frame sums to 0xFF.</summary>
+    // The complement of the sum of every byte but the last, so that the frame sums to 0xFF.
     private static byte Checksum(byte[] frame)
     {
         byte sum = 0;

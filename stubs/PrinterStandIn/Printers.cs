@@ -15,15 +15,12 @@ public static class Log
 {
     public static void Write(string who, string text) => Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {who} {text}");
 
-    /// <summary>Hex of some bytes for the log, shortened when long.</summary>
     public static string Hex(byte[] bytes) =>
         bytes.Length <= 32 ? Convert.ToHexString(bytes) : $"{Convert.ToHexString(bytes, 0, 32)}... ({bytes.Length} bytes)";
 }
 
-/// <summary>
-/// One printer: its entry in printers.json (machineid, connection "network"|"usb", address,
-/// version, dllname, driver, parameters, snmp, registers, svmode, servicerequest).
-/// </summary>
+// One printer: its entry in printers.json (machineid, connection "network"|"usb", address, version,
+// dllname, driver, parameters, snmp, registers, svmode, servicerequest).
 public sealed class Printer
 {
     public JObject Data { get; }
@@ -49,7 +46,7 @@ public sealed class Printer
     };
 }
 
-/// <summary>All printers and the file they persist in. Lock before reading or changing a printer.</summary>
+// All printers and the file they persist in. Lock before reading or changing a printer.
 public sealed class Store
 {
     public readonly object Lock = new object();
@@ -101,10 +98,8 @@ public sealed class Store
     }
 }
 
-/// <summary>
-/// UDP notifications from a network printer's own address to the hub (UDPReceiver, port 9500).
-/// The USB printer has no address, so it sends none.
-/// </summary>
+// UDP notifications from a network printer's own address to the hub (UDPReceiver, port 9500).
+// The USB printer has no address, so it sends none.
 public static class Notifier
 {
     public static IPEndPoint Hub = new IPEndPoint(IPAddress.Loopback, 9500);
@@ -127,12 +122,12 @@ public static class Notifier
     }
 }
 
-/// <summary>The 4-byte big-endian length + UTF-8 JSON framing of ports 9510 and 9530 and of USB.</summary>
+// The 4-byte big-endian length + UTF-8 JSON framing of ports 9510 and 9530 and of USB.
 public static class Wire
 {
     public const int MaxLength = 16 * 1024 * 1024;
 
-    /// <summary>Reads exactly count bytes; false when the peer closed first.</summary>
+    // Reads exactly count bytes; false when the peer closed first.
     public static bool ReadFull(Stream stream, byte[] buffer, int offset, int count)
     {
         for (int read; count > 0; offset += read, count -= read)
@@ -142,7 +137,7 @@ public static class Wire
         return true;
     }
 
-    /// <summary>The body of the next message, or null when the peer closed.</summary>
+    // The body of the next message, or null when the peer closed.
     public static byte[]? ReadMessage(Stream stream)
     {
         byte[] header = new byte[4];
@@ -163,7 +158,7 @@ public static class Wire
     }
 }
 
-/// <summary>The JSON UI commands (UICommandSender's "command" object).</summary>
+// The JSON UI commands (UICommandSender's "command" object).
 public static class UiCommands
 {
     private static readonly string[] Settable = { "sleep", "language", "ipconfig" };
@@ -241,11 +236,9 @@ public static class UiCommands
 
     private static string? Text(JToken? token) => token?.Type == JTokenType.String ? (string?)token : null;
 
-    /// <summary>
-    /// Sets a settable parameter ("sleep", or a path in it such as "sleep/minutes"). An object value
-    /// is merged into the object it replaces; every name in it must exist there with the same kind
-    /// of value. Returns the changed top-level parameter, or null when the set is refused.
-    /// </summary>
+    // Sets a settable parameter ("sleep", or a path in it such as "sleep/minutes"). An object value is
+    // merged into the object it replaces; every name in it must exist there with the same kind of
+    // value. Returns the changed top-level parameter, or null when the set is refused.
     private static JObject? Set(Printer p, string key, JToken? value)
     {
         string[] path = key.Split('/');

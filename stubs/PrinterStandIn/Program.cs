@@ -66,9 +66,8 @@ Store store;
 try
 {
     store = new Store(args[0]);
-    foreach (Printer printer in store.Printers)
+    foreach (Printer p in store.Printers)
     {
-        Printer p = printer;
         if (p.IsUsb)
         {
             UsbPrinter.Start(store, p);

@@ -18,7 +18,7 @@ public static class Snmp
 
     private record struct Tlv(byte Tag, byte[] Value, byte[] Raw);
 
-    /// <summary>Binds UDP 161 on the printer's address now, then answers requests.</summary>
+    // Binds UDP 161 on the printer's address now, then answers requests.
     public static void Start(Store store, Printer p)
     {
         UdpClient udp;
@@ -34,34 +34,24 @@ public static class Snmp
         {
             while (true)
             {
-                UdpReceiveResult received;
-                byte[]? reply = null;
-                string log = "malformed message, dropped";
                 try
                 {
-                    received = await udp.ReceiveAsync();
+                    UdpReceiveResult received = await udp.ReceiveAsync();
+                    byte[]? reply = Answer(store, p, received.Buffer, out string log);
+                    Log.Write(p.MachineId, "snmp " + log);
+                    if (reply != null) await udp.SendAsync(reply, reply.Length, received.RemoteEndPoint);
                 }
-                catch (SocketException)
-                {
-                    continue;
-                }
-                try
-                {
-                    reply = Answer(store, p, received.Buffer, out log);
-                }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     // Not BER, or not an SNMP message: no answer.
+                    Log.Write(p.MachineId, $"snmp malformed message dropped ({ex.GetType().Name})");
                 }
-                Log.Write(p.MachineId, "snmp " + log);
-                if (reply != null) await udp.SendAsync(reply, reply.Length, received.RemoteEndPoint);
             }
         });
     }
 
     private static byte[]? Answer(Store store, Printer p, byte[] message, out string log)
     {
-        log = "malformed message, dropped";
         List<Tlv> parts = Parse(Parse(message)[0].Value);
         int version = (int)new BigInteger(parts[0].Value, false, true);
         string community = Encoding.UTF8.GetString(parts[1].Value);
@@ -111,7 +101,7 @@ public static class Snmp
         return Encode(0x30, Integer(version), parts[1].Raw, response);
     }
 
-    /// <summary>The encoded value of a known OID, or null.</summary>
+    // The encoded value of a known OID, or null.
     private static byte[]? Get(Printer p, string oid) => oid switch
     {
         SysDescr => Text($"{p.Parameters["model"]} {p.Parameters["firmware"]}"),
@@ -127,7 +117,7 @@ public static class Snmp
 
     private static byte[] Integer(int value) => Encode(0x02, new BigInteger(value).ToByteArray(false, true));
 
-    /// <summary>Splits a concatenation of TLVs (short or long form lengths).</summary>
+    // Splits a concatenation of TLVs (short or long form lengths).
     private static List<Tlv> Parse(byte[] buffer)
     {
         List<Tlv> items = new List<Tlv>();

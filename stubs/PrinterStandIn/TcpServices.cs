@@ -9,14 +9,14 @@ namespace PrinterStandIn;
 
 public static class TcpServices
 {
-    /// <summary>TCP 9510: answers each framed JSON command until the hub closes.</summary>
+    // TCP 9510: answers each framed JSON command until the hub closes.
     public static void Ui(Store store, Printer p, NetworkStream stream)
     {
         stream.ReadTimeout = 30000;
         while (Wire.ReadMessage(stream) is byte[] body) stream.Write(Wire.Frame(UiCommands.Handle(store, p, body, "ui")));
     }
 
-    /// <summary>TCP 9520: stores every byte until the hub closes, then notifies the hub.</summary>
+    // TCP 9520: stores every byte until the hub closes, then notifies the hub.
     public static void Bulk(Store store, Printer p, NetworkStream stream)
     {
         stream.ReadTimeout = 30000;
@@ -33,10 +33,8 @@ public static class TcpServices
         Notifier.Send(p, new JObject { ["type"] = "bulk", ["received"] = received });
     }
 
-    /// <summary>
-    /// TCP 9530: {"type":"panel","size":N} then N raw bytes; progress replies as they arrive, then
-    /// status 2 (UPDATE_SUCCESS), -5 (ERROR_COM_RECV_DATA: fewer bytes) or -1 (ERROR_DATA: bad header).
-    /// </summary>
+    // TCP 9530: {"type":"panel","size":N} then N raw bytes; progress replies as they arrive, then
+    // status 2 (UPDATE_SUCCESS), -5 (ERROR_COM_RECV_DATA: fewer bytes) or -1 (ERROR_DATA: bad header).
     public static void Panel(Store store, Printer p, NetworkStream stream)
     {
         stream.ReadTimeout = 10000;

@@ -38,10 +38,8 @@ public static class UsbPrinter
     [DllImport("libc", SetLastError = true)] private static extern nint write(int fd, byte[] buffer, nint count);
     [DllImport("libc", SetLastError = true)] private static extern int poll(ref PollFd fds, nuint count, int timeout);
 
-    /// <summary>
-    /// Opens the pseudo-terminal, makes <data>/usb/<machineid>/ (lp, ieee1284_id, driver, info.json)
-    /// and answers the framed JSON commands on a background thread.
-    /// </summary>
+    // Opens the pseudo-terminal, makes <data>/usb/<machineid>/ (lp, ieee1284_id, driver, info.json)
+    // and answers the framed JSON commands on a background thread.
     public static void Start(Store store, Printer p)
     {
         int master = Check(posix_openpt(O_RDWR | O_NOCTTY), "posix_openpt");

@@ -63,7 +63,8 @@ namespace BrivaVo.ConnectHub3.Tests
         // The default plug-in is this test assembly, always up to date.
         public Task<Dictionary<string, Version>> GetDefaultDllVersions(bool force = false) => Task.FromResult(new Dictionary<string, Version> { ["TestPrinter.dll"] = new Version(1, 0) });
         public Dictionary<string, Version> GetLocalDllVersions(HashSet<string> dllNames) => dllNames.ToDictionary(name => name, name => new Version(1, 0));
-        public Assembly GetDllAssembly(string dllName) => dllName == "TestPrinter.dll" ? typeof(TestPrinterModel).Assembly : null;
+        public Assembly SearchPlugin;
+        public Assembly GetDllAssembly(string dllName) => dllName == "TestPrinter.dll" ? typeof(TestPrinterModel).Assembly : dllName == "EVLEBEXPrinterSearch.dll" ? SearchPlugin : null;
         public Type ControlBaseType() => typeof(BrivaVo.CommonUtility.CommonUtilityControl);
         public IoTHubDevices GetIoTHubDevicesInstance() => null;
 

@@ -12,7 +12,8 @@ namespace BrivaVo.ConnectHub3.Core.Communications
     /// its symbol (a device path).
     ///   Linux: the usblp driver exposes it as /sys/class/usbmisc/&lt;name&gt;/device/ieee1284_id,
     ///          where &lt;name&gt; is the file name of the device path (lp0 for /dev/usb/lp0).
-    ///          A symbol that is itself a readable file ending in "ieee1284_id" is read directly.
+    ///          A symbol that is itself a readable file ending in "ieee1284_id" is read directly,
+    ///          and an "ieee1284_id" file beside the device path is read before sysfs.
     ///   Windows: IOCTL_USBPRINT_GET_1284_ID on the device interface path.
     ///
     /// Request data: none (ignored).
@@ -59,9 +60,10 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 }
                 else
                 {
+                    string beside = Path.Combine(Path.GetDirectoryName(symbol.TrimEnd('/')) ?? string.Empty, ID_FILE_NAME);
                     string path = isIdFile
                         ? symbol
-                        : Path.Combine("/sys/class/usbmisc", Path.GetFileName(symbol.TrimEnd('/')), "device", ID_FILE_NAME);
+                        : File.Exists(beside) ? beside : Path.Combine("/sys/class/usbmisc", Path.GetFileName(symbol.TrimEnd('/')), "device", ID_FILE_NAME);
                     deviceId = await File.ReadAllTextAsync(path, Encoding.UTF8);
                 }
             }

@@ -169,7 +169,7 @@ namespace BrivaVo.StandInPrinter
 
                 case "remote":
                     details["type"] = data["type"]?.ToString() ?? string.Empty;
-                    details["cmd"] = (data["cmd"]?.ToObject<ushort>() ?? 0).ToString("x4");
+                    details["cmd"] = (data["cmd"]?.ToObject<ushort>() ?? 0).ToString("X4", CultureInfo.InvariantCulture);
                     details["argument"] = HexOfBytes(data["argument"]);
                     return result;
 

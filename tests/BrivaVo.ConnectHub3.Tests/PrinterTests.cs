@@ -1,0 +1,92 @@
+using System.Net;
+using System.Reflection;
+using BrivaVo.Common;
+using BrivaVo.ConnectHub3.Core.Commander;
+using BrivaVo.ConnectHub3.Core.Scheduler;
+using BrivaVo.ConnectHub3.Maui.Models;
+using BrivaVo.ConnectHub3.Maui.Models.Initializer;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BrivaVo.ConnectHub3.Tests
+{
+    /// <summary>
+    /// The hub's own classes against the printer stand-in and the plug-ins the cloud stand-in
+    /// hands out (stubs/standin.sh).
+    /// </summary>
+    [Collection("App")]
+    public class PrinterTests
+    {
+        private readonly AppFixture _app;
+
+        public PrinterTests(AppFixture app) => _app = app;
+
+        private static async Task SignedIn()
+        {
+            var account = DIContainer.AccountManagerInstance();
+            if (!account.IsSignIn)
+            {
+                account.SetSigninInfo(CloudStandInTests.User, CloudStandInTests.Password);
+                Assert.True(await account.SignIn(true));
+            }
+            Assert.True(await DIContainer.EventSchedulerInstance().SplashProcess(true));
+        }
+
+        private static JObject Request(RequestJsonModel.REQUEST_KEYS key, JObject value) =>
+            JObject.FromObject(new RequestJsonModel { Key = key, Value = value });
+
+        [Fact]
+        public async Task SearchedPrinterIsRegisteredDrivenThroughTheSendQueueAndFoundAgainAfterARestart()
+        {
+            await SignedIn();
+            var found = await DIContainer.DLLManagerInstance().EVLEBEXSearch(IPAddress.Parse("127.0.0.2"));
+            Assert.Equal("SIM-0001", found["machineid"]?.ToString());
+            var commander = DIContainer.PrinterCommanderInstance();
+            Assert.True(await commander.RegisterPrinter("SIM-0001", found["version"].ToString(), IPAddress.Parse("127.0.0.2"), found["dllname"].ToString()));
+            var model = commander.PrinterList["SIM-0001"];
+            Assert.Equal("SV", model.PrinterType);
+
+            // Connecting makes the scheduler send Initialize and Sync: the printer's parameters arrive.
+            Assert.True(await commander.RequestChangePrinterConnectSetting(model, PrinterConnectSettingsEnum.AutoReconnect, true));
+            Assert.Equal("SV-100", await _app.WaitFor(() => model.Parameter.GetParameter("model")?.ToString(), m => m != null));
+
+            // A setting goes out through the send queue and the printer's answer comes back.
+            int minutes = Random.Shared.Next(1, 60);
+            var answered = new TaskCompletionSource<bool>();
+            Assert.True(model.Request(Request(RequestJsonModel.REQUEST_KEYS.PUT_UI_COMMAND, new JObject { ["type"] = "UI_COMMAND", ["argument"] = new JObject { ["key"] = "sleep", ["value"] = new JObject { ["minutes"] = minutes } } }),
+                (ok, details) => answered.TrySetResult(ok)));
+            Assert.True(await answered.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(minutes, model.Parameter.GetParameter("sleep")["minutes"].Value<int>());
+            Assert.Equal(PrinterConnectStatusEnum.Online, model.ConnectionStatus);
+            // A refused setting reports the printer's reason.
+            var refused = new TaskCompletionSource<JObject>();
+            model.Request(Request(RequestJsonModel.REQUEST_KEYS.PUT_UI_COMMAND, new JObject { ["type"] = "UI_COMMAND", ["argument"] = new JObject { ["key"] = "model", ["value"] = "X" } }),
+                (ok, details) => refused.TrySetResult(ok ? null : details));
+            Assert.Equal(-2, (await refused.Task.WaitAsync(TimeSpan.FromSeconds(10)))["reason"].Value<int>());
+
+            var restarted = new PrinterCommander(new PrinterCommanderInitializer());
+            Assert.True(await restarted.Initialize());
+            Assert.Equal(IPAddress.Parse("127.0.0.2"), restarted.PrinterList["SIM-0001"].GetPort());
+        }
+
+        [Fact]
+        public async Task PeriodicSearchTakesTheAddressFromAPrinterThatLostIt()
+        {
+            // The search plug-in as the cloud hands it out.
+            var search = Assembly.LoadFrom(Path.Combine(Environment.GetEnvironmentVariable("CONNECTHUB_STANDIN_DATA"), "cloud", "dlls", "default", "defaultdll2", "EVLEBEXPrinterSearch.dll"));
+            var host = new TestHost { SearchPlugin = search };
+            host.Account = new BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.AzureAccountManager(host);
+            Assert.True(await host.Commander.RegisterPrinter("GHOST", "1.0", IPAddress.Parse("127.0.0.2"), "TestPrinter.dll"));
+            Assert.True(await host.Commander.RegisterPrinter("IDLE", "1.0", IPAddress.Parse("127.0.0.3"), "TestPrinter.dll"));
+            host.Commander.PrinterList["GHOST"].ConnectionStatus = PrinterConnectStatusEnum.Online;
+
+            // Offline start: at its end the periodic search runs at once.
+            Assert.True(await new EventScheduler(host).SplashProcess(false));
+            var zero = new IPAddress(new byte[4]);
+            await _app.WaitFor(() => host.Commander.PrinterList["IDLE"].GetPort(), port => Equals(port, zero));
+
+            Assert.Equal((zero, PrinterConnectStatusEnum.CLOSE), (host.Commander.PrinterList["GHOST"].GetPort(), host.Commander.PrinterList["GHOST"].ConnectionStatus));
+            Assert.Equal((zero, PrinterConnectStatusEnum.NONE), (host.Commander.PrinterList["IDLE"].GetPort(), host.Commander.PrinterList["IDLE"].ConnectionStatus));
+        }
+    }
+}
