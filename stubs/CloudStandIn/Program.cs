@@ -1,6 +1,6 @@
 // Stand-in for the cloud (not reachable here): one loopback HTTPS server that plays the D2C REST
 // API, the notification endpoints, generate_204, the Azure AD B2C token endpoint, an Azure Files
-// share and the IoT Hub, with its state in JSON files in a data folder.
+// share, the IoT Hub and the product's web pages, with its state in JSON files in a data folder.
 //
 // Run: dotnet run --project stubs/CloudStandIn -- <dataFolder> [port, default 5443]
 // Clients trust its self-signed certificate through SSL_CERT_FILE=<dataFolder>/ca-bundle.pem.
@@ -54,6 +54,7 @@ app.MapPost("/api/{**endpoint}", async (string endpoint, HttpRequest request) =>
 tokens.Map(app);
 D2C.Map(app, store, tokens);
 new IoTHub(store).Map(app);
+Pages.Map(app, store);
 FileShareStandIn.Map(app, store);
 
 await app.StartAsync();

@@ -160,6 +160,15 @@ namespace BrivaVo.ConnectHub3.Core.Commander
                 {
                     if (Activator.CreateInstance(type, args) is PrinterModel model)
                     {
+                        // A printer that moves to another port is stored with it.
+                        model.PropertyChanged += async (s, e) =>
+                        {
+                            if (e.PropertyName == "Port" && _registered.TryGetValue(machineid, out var stored))
+                            {
+                                stored.Port = model.GetPort()?.ToString() ?? string.Empty;
+                                await Save();
+                            }
+                        };
                         return model;
                     }
                 }
@@ -178,6 +187,10 @@ namespace BrivaVo.ConnectHub3.Core.Commander
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(ListFilePath) ?? ".");
                 await File.WriteAllTextAsync(ListFilePath, JsonConvert.SerializeObject(_registered.Values.ToList(), Formatting.Indented));
+            }
+            catch (Exception ex)
+            {
+                Log.logger.Error($"Failed to store the printer list: {ex.Message}");
             }
             finally
             {

@@ -118,7 +118,7 @@ public partial class VmCheckNewWhatsNewWindow : ViewModel
         // ネットワーク接続確認
         var client = new HttpClient() 
         { 
-            BaseAddress = new Uri("https://clients3.google.com/generate_204") 
+            BaseAddress = new Uri(CloudAddress.Resolve("https://clients3.google.com/generate_204")) 
         };
 
         // Everything below runs only when this check reports a connection; otherwise the command

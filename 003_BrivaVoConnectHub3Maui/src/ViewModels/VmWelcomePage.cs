@@ -16,6 +16,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         /// Shows the popup and gives back whether it ended with success.
         /// </summary>
         public event Func<Popup, Task<bool>> ShowPopup;
+        /// <summary>
+        /// Closes a popup this page showed.
+        /// </summary>
         public event Action<Popup> ClosePopup;
 
         [ObservableProperty]
@@ -54,28 +57,16 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         [ObservableProperty]
         private double _margin3 = 10.0;
 
-        private Popup _signinPopup;
-
         public VmWelcomePage()
         {
             var version = typeof(VmWelcomePage).Assembly.GetName().Version ?? new Version(0, 0, 0);
             Version = $"Ver. {version.Major}.{version.Minor}.{version.Build}";
-            // A sign-in that completes elsewhere closes the sign-in popup still open here.
-            DIContainer.AccountManagerInstance().AddSignInChangedNotification(signedIn =>
-            {
-                if (signedIn && _signinPopup is Popup popup)
-                {
-                    ClosePopup?.Invoke(popup);
-                }
-            });
         }
 
         [RelayCommand]
         private async Task SignInClicked()
         {
-            _signinPopup = new SigninFlowPopup();
-            var success = ShowPopup != null && await ShowPopup.Invoke(_signinPopup);
-            _signinPopup = null;
+            var success = ShowPopup != null && await ShowPopup.Invoke(new SigninFlowPopup());
             if (success)
             {
                 await ContinueStartUp();

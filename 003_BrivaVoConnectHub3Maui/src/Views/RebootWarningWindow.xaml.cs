@@ -1,6 +1,5 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using BrivaVo.ConnectHub3.CommonModel.Popup;
 using BrivaVo.ConnectHub3.Maui;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
 using System;

@@ -1,5 +1,4 @@
 using BrivaVo.Common;
-using BrivaVo.ConnectHub3.Core;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
 using BrivaVo.ConnectHub3.Maui.Views.Dictionary;
 using System;

@@ -1,0 +1,18 @@
+using BrivaVo.ConnectHub3.Core.Utility;
+
+namespace BrivaVo.ConnectHub3.Maui.Utility;
+
+/// <summary>
+/// The product's web pages the app opens in the browser, on the product site; like the cloud
+/// hosts, they follow CONNECTHUB_CLOUD_URL when it is set.
+/// </summary>
+public static class ProductPages
+{
+  public static string WhatsNew => CloudAddress.Resolve("https://connect.brivavo.com/whatsnew");
+
+  public static string Licenses => CloudAddress.Resolve("https://connect.brivavo.com/licenses");
+
+  public static string Policy => CloudAddress.Resolve("https://connect.brivavo.com/policy");
+
+  public static string Help => CloudAddress.Resolve("https://connect.brivavo.com/help");
+}
