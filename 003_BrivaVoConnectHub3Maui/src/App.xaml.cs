@@ -27,7 +27,11 @@ public partial class App : Application
   {
     var window = new Window(new AppShell());
     // Loops that wait to show popups stop once the window goes.
-    window.Destroying += (s, e) => Core.Application.IsAppClosing = true;
+    window.Destroying += async (s, e) =>
+    {
+      Core.Application.IsAppClosing = true;
+      await Models.DIContainer.IoTHubDevicesInstance().FinalizeIoTHub();
+    };
 #if MACCATALYST
     window.Created += async (s, e) => await (IPlatformApplication.Current?.Services.GetService<Services.ITrayService>()?.Initialize(window) ?? Task.CompletedTask);
 #endif

@@ -12,6 +12,7 @@ public class AppShell : Shell
     FlyoutBehavior = FlyoutBehavior.Disabled;
     Items.Add(new ShellContent { Route = "SplashContent", ContentTemplate = new DataTemplate(() => OnFirstAppearing(new SplashContent(), page => page.Initialize())) });
     Items.Add(new ShellContent { Route = "WelcomePage", ContentTemplate = new DataTemplate(() => new WelcomePage()) });
+    Items.Add(new ShellContent { Route = "MainPage", ContentTemplate = new DataTemplate(() => OnFirstAppearing(new MainPage(), page => page.Initialize())) });
   }
 
   static T OnFirstAppearing<T>(T page, Action<T> start) where T : Page

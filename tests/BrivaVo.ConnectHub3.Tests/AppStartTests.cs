@@ -27,6 +27,15 @@ namespace BrivaVo.ConnectHub3.Tests
 
         public Page CurrentPage => Window.Navigation.ModalStack.LastOrDefault() ?? (Window.Page as Shell)?.CurrentPage;
 
+        /// <summary>
+        /// Goes to the shell's page as the app does and gives its view model.
+        /// </summary>
+        public async Task<T> Show<T>(string route) where T : class
+        {
+            await Window.Dispatcher.DispatchAsync(() => Shell.Current.GoToAsync(route));
+            return await WaitFor(() => CurrentPage?.BindingContext as T, vm => vm != null);
+        }
+
         public async Task<T> WaitFor<T>(Func<T> value, Func<T, bool> done, int seconds = 20)
         {
             T current = value();

@@ -18,7 +18,7 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task SignInThroughThePopupGoesOnToTheEndOfTheStart()
         {
-            var welcome = await _app.WaitFor(() => _app.CurrentPage?.BindingContext as VmWelcomePage, vm => vm != null);
+            var welcome = await _app.Show<VmWelcomePage>("//WelcomePage");
             await _app.Window.Dispatcher.DispatchAsync(() => welcome.SignInClickedCommand.Execute(null));
             var popup = await _app.WaitFor(() => (_app.CurrentPage as ContentPage)?.Content as SigninFlowPopup, p => p != null);
             Assert.NotNull(popup);

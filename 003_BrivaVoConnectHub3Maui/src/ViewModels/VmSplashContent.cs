@@ -122,6 +122,10 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                             break;
                     }
                 }
+                if (scheduler.OnlineMode)
+                {
+                    DIContainer.IoTHubDevicesInstance().InitializeIoTHub();
+                }
                 ShowMainWindow?.Invoke();
             }
             catch (Exception ex)

@@ -100,6 +100,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 Log.logger.Error($"Start-up stopped at {DIContainer.EventSchedulerInstance().SplashStage}.");
                 return;
             }
+            DIContainer.IoTHubDevicesInstance().InitializeIoTHub();
             try
             {
                 await Shell.Current.Dispatcher.DispatchAsync(async () =>

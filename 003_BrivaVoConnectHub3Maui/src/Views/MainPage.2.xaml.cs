@@ -1,20 +1,9 @@
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls.Shapes;
-using BrivaVo.ConnectHub3.CommonUtility;
-using BrivaVo.ConnectHub3.Core.CommunityToolkitMvvm;
-using BrivaVo.ConnectHub3.Core.Services;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
 using System.Collections.Concurrent;
-using BrivaVo.ConnectHub3.CommonModel;
-using BrivaVo.ConnectHub3.CommonModel.MessageObjects;
-using BrivaVo.ConnectHub3.Core.Utilities.CommandUtility;
-using BrivaVo.ConnectHub3.CommonModel.Enums;
-using BrivaVo.ConnectHub3.Maui.Helpers;
 using CommunityToolkit.Maui.Core;
-using BrivaVo.ConnectHub3.Core.Utilities.EventBusUtility;
 using BrivaVo.ConnectHub3.Maui.Models;
-using BrivaVo.ConnectHub3.Maui.Events;
-using BrivaVo.ConnectHub3.Maui.AuditLog;
 
 namespace BrivaVo.ConnectHub3.Maui.Views;
 

@@ -1,10 +1,5 @@
 using System.Collections.Concurrent;
-using ConnectHub3.Core.Microsoft;
-using ConnectHub3.Core.Utility.Printer;
-using BrivaVo.ConnectHub3.Core;
-using BrivaVo.ConnectHub3.Core.Microsoft;
 using BrivaVo.ConnectHub3.Core.Utility;
-using BrivaVo.ConnectHub3.Core.Utility.Printer;
 using BrivaVo.ConnectHub3.Maui.Properties;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
 using static BrivaVo.ConnectHub3.Maui.ViewModels.MainPage;
@@ -154,7 +149,7 @@ namespace BrivaVo.ConnectHub3.Maui.Views
 			{
 				Dispatcher.DispatchAsync(async () => 
 				{
-					HttpClient httpClient = new HttpClient();
+					HttpClient httpClient = new HttpClient { BaseAddress = new Uri(CloudAddress.Resolve("https://clients3.google.com/generate_204")) };
 					// The browser is opened only when the network check succeeds; otherwise the
 					// request is silently dropped.
 					if ( await Network.IsConnectedNetwork(httpClient) )
@@ -199,6 +194,7 @@ namespace BrivaVo.ConnectHub3.Maui.Views
                 Dispatcher.DispatchAsync(() =>
                 {
                     CheckUpdateWindow popup = new CheckUpdateWindow(action);
+                    popup.viewmodel.ShowRebootWarningWindow += ViewModel.RequestRestart;
                     popupQueue.Enqueue(popup);
                 });
             };
