@@ -19,6 +19,7 @@ public static class Pages
         app.MapGet("/licenses", () => Results.Content(Page("Licenses", "<p>Connect Hub uses open-source software under these licenses: .NET MAUI (MIT), CommunityToolkit.Mvvm (MIT), Newtonsoft.Json (MIT), NLog (BSD-3-Clause).</p>"), "text/html; charset=utf-8"));
         app.MapGet("/policy", () => Results.Content(Page("Privacy Policy", "<p>Connect Hub sends the cloud your account, your printers' identities and the data you ask it to upload.</p>"), "text/html; charset=utf-8"));
         app.MapGet("/help", () => Results.Content(Page("Help", "<p>Register a printer from the main page; open its settings to check, connect or remove it.</p>"), "text/html; charset=utf-8"));
+        app.MapGet("/drivers/sv-300", () => Results.Content(Page("SV-300 Printer Driver", "<p>Install this driver to connect an SV-300 printer by USB, then register it by its driver.</p>"), "text/html; charset=utf-8"));
     }
 
     private static string Page(string title, string body) =>

@@ -15,4 +15,12 @@ public static class ProductPages
   public static string Policy => CloudAddress.Resolve("https://connect.brivavo.com/policy");
 
   public static string Help => CloudAddress.Resolve("https://connect.brivavo.com/help");
+
+  /// <summary>
+  /// The printer drivers, by the name the driver download window shows, and their download pages.
+  /// </summary>
+  public static IReadOnlyList<(string Name, string Link)> Drivers => new[]
+  {
+    ("SV-300 Printer Driver", CloudAddress.Resolve("https://connect.brivavo.com/drivers/sv-300")),
+  };
 }

@@ -13,6 +13,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using System.Threading.Tasks;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Core.Extensions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace BrivaVo.ConnectHub3.Maui.ViewModels;
 
@@ -263,6 +265,40 @@ public partial class VmAutoSearchDevicePopup : ViewModel
 		_ = await _popup.CloseAsync();
 	}
 
+	/// <summary>
+	/// The devices of a search (DLLManager.EVLEBEXSearchBymDNS results) that this popup offers:
+	/// those neither registered nor offered before. They are recorded in
+	/// EventScheduler.AutoFoundDevices (a JSON array of machine ids), so each is offered once.
+	/// </summary>
+	public static List<CandidatePrinter> NewlyFoundDevices(JArray found)
+	{
+		var scheduler = DIContainer.EventSchedulerInstance();
+		var shown = new List<string>();
+		try
+		{
+			shown = JsonConvert.DeserializeObject<List<string>>(scheduler.AutoFoundDevices ?? string.Empty) ?? shown;
+		}
+		catch (JsonException)
+		{
+		}
+
+		var newDevices = new List<CandidatePrinter>();
+		foreach (JToken device in found)
+		{
+			CandidatePrinter printer = CandidatePrinter.FromSearchResult(device);
+			if (!string.IsNullOrEmpty(printer.Machineid) && !shown.Contains(printer.Machineid) && !DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(printer.Machineid))
+			{
+				shown.Add(printer.Machineid);
+				newDevices.Add(printer);
+			}
+		}
+		if (0 < newDevices.Count)
+		{
+			scheduler.AutoFoundDevices = JsonConvert.SerializeObject(shown);
+		}
+		return newDevices;
+	}
+
 	public partial class CandidatePrinter : ViewModel
 	{
 		private readonly string _machineid;
@@ -300,6 +336,14 @@ public partial class VmAutoSearchDevicePopup : ViewModel
 		public string Port
 		{
 			get { return _port; }
+		}
+
+		/// <summary>
+		/// A candidate from one result of DLLManager.EVLEBEXSearch or EVLEBEXSearchBymDNS.
+		/// </summary>
+		public static CandidatePrinter FromSearchResult(JToken found)
+		{
+			return new CandidatePrinter(found["machineid"]?.ToString() ?? string.Empty, found["version"]?.ToString(), found["dllname"]?.ToString(), found["ipaddress"]?.ToString());
 		}
 	}
 }

@@ -23,7 +23,7 @@ public partial class DirverDownloadWindow : Popup
             {
                 // The page opens only when this check returns true; otherwise the click does
                 // nothing.
-                if (await BrivaVo.ConnectHub3.Core.Utility.Network.IsConnectedNetwork(new HttpClient() { BaseAddress = new System.Uri("https://clients3.google.com/generate_204") }) == true)
+                if (await BrivaVo.ConnectHub3.Core.Utility.Network.IsConnectedNetwork(new HttpClient() { BaseAddress = new System.Uri(BrivaVo.ConnectHub3.Core.Utility.CloudAddress.Resolve("https://clients3.google.com/generate_204")) }) == true)
                 {
                     try
                     {

@@ -1,14 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using BrivaVo.ConnectHub3.Maui.Controls;
-using BrivaVo.ConnectHub3.Maui.Interfaces;
-using BrivaVo.ConnectHub3.Maui.Resources;
-using ConnectHub3.CommonUtility.Logger;
-using ConnectHub3.CommonUtility.Services;
-using ConnectHub3.CommonModel.Enums;
-using ConnectHub3.CommonUtility.Helpers;
-using ConnectHub3.CommonModel.Custom.EventArgs;
-using ConnectHub3.CommonModel.Printer.ProductInfo;
-using ConnectHub3.CommonModel.Printer;
 
 namespace BrivaVo.ConnectHub3.Maui.Views;
 

@@ -4,7 +4,6 @@ using BrivaVo.ConnectHub3.Maui.ViewModels;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using System.Threading.Tasks;
-using Microsoft.Maui.Controls.PlatformConfiguration.WindowsSpecific;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
@@ -33,6 +32,7 @@ namespace BrivaVo.ConnectHub3.Maui.Views
         public RegisterPrinterView(Action close)
         {
             InitializeComponent();
+            DefineTemplate();
 
             if (DeviceInfo.Platform == DevicePlatform.MacCatalyst)
             {

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 
 using Microsoft.Maui;
 
-using BrivaVo.ConnectHub3.Maui.CustomControl;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
 
 namespace BrivaVo.ConnectHub3.Maui.Views.Dictionary;
