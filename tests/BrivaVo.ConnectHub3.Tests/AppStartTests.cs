@@ -32,6 +32,14 @@ namespace BrivaVo.ConnectHub3.Tests
         /// </summary>
         public async Task<T> Show<T>(string route) where T : class
         {
+            // Popups the app left open (the auto-found devices, say) are closed as a user would.
+            await Window.Dispatcher.DispatchAsync(() =>
+            {
+                foreach (var popup in Window.Navigation.ModalStack.OfType<ContentPage>().Select(p => p.Content).OfType<CommunityToolkit.Maui.Views.Popup>().ToList())
+                {
+                    popup.Close();
+                }
+            });
             await Window.Dispatcher.DispatchAsync(() => Shell.Current.GoToAsync(route));
             return await WaitFor(() => CurrentPage?.BindingContext as T, vm => vm != null);
         }

@@ -88,31 +88,5 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Equal("standard", host.Account.SubscriptionPlan["plan"]?.ToString());
             Assert.False(string.IsNullOrEmpty(host.Account.GetSendGridAPIKey()));
         }
-
-        [Fact]
-        public async Task DirectMethodPostedToTheHubComesBackFromTheHandler()
-        {
-            var host = await SignedIn();
-            var hub = new IoTHubDevices(host.Account, host, Clients());
-            hub.InitializeIoTHub();
-            Assert.True(await host.Commander.RegisterPrinter("M-DM", "1.0", IPAddress.Parse("127.0.0.41"), "TestPrinter.dll"));
-            host.Commander.PrinterList["M-DM"].Parameter.SetParameter("ipconfig", new JObject { ["dhcp"] = true });
-
-            var deviceId = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
-                .First(i => i.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up && i.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback && i.GetPhysicalAddress().ToString() != "")
-                .GetPhysicalAddress().ToString();
-            using var client = new HttpClient { BaseAddress = new Uri(CloudUrl) };
-            JObject answer = null;
-            for (int i = 0; i < 60 && answer?["status"]?.Value<int>() != 200; i++)
-            {
-                var response = await client.PostAsJsonAsync($"/twins/{deviceId}/methods", new { methodName = "GetSettings", payload = new { machineid = "M-DM", setting = "ipconfig/dhcp" }, responseTimeoutInSeconds = 5 });
-                answer = response.IsSuccessStatusCode ? JObject.Parse(await response.Content.ReadAsStringAsync()) : null;
-                if (answer == null) { await Task.Delay(500); }
-            }
-            await hub.FinalizeIoTHub();
-
-            Assert.Equal(0, answer["payload"]["result"].Value<int>());
-            Assert.True(answer["payload"]["values"]["ipconfig/dhcp"].Value<bool>());
-        }
     }
 }

@@ -111,6 +111,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             _ = ShowAccount();
             CheckUpdate();
             _ = CheckWhatsNew();
+            _ = ShowNewlyFoundDevices();
             // The default plug-ins bring their controls once, for the whole hub.
             _ = Task.Run(async () =>
             {
@@ -163,6 +164,18 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             catch (Exception ex)
             {
                 Log.logger.Info($"What's New not checked: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Printers on the network that were never registered nor shown before: the auto-found popup.
+        /// </summary>
+        private async Task ShowNewlyFoundDevices()
+        {
+            var devices = VmAutoSearchDevicePopup.NewlyFoundDevices(await DIContainer.DLLManagerInstance().EVLEBEXSearchBymDNS());
+            if (devices.Count > 0)
+            {
+                await Application.Current.Dispatcher.DispatchAsync(() => ShowPopup?.Invoke(new AutoSearchDevicePopup(devices)));
             }
         }
 
