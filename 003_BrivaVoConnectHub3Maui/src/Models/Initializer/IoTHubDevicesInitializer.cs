@@ -46,6 +46,8 @@ class IoTHubDevicesInitializer : IIoTHubDevicesInitializer
   public void SetPrinterListChangedNotificationHandler(System.Collections.Specialized.NotifyCollectionChangedEventHandler handler)
   {
     ((System.Collections.ObjectModel.ObservableCollection<ObservableKeyValuePair<string, print.PrinterModel>>)DIContainer.PrinterCommanderInstance().PrinterList).CollectionChanged += handler;
+    // The printers registered before the handler was set are handed over as a reset of the list.
+    handler(DIContainer.PrinterCommanderInstance().PrinterList, new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
   }
 
   /// <summary>
