@@ -12,8 +12,10 @@ using Xunit;
 namespace BrivaVo.ConnectHub3.Tests
 {
     /// <summary>
-    /// Against the cloud stand-in that stubs/standin.sh starts (README).
+    /// Against the cloud stand-in that stubs/standin.sh starts (README). In the app's collection,
+    /// as its IoT Hub device (DirectMethodTests) has the same device ID as the one tested here.
     /// </summary>
+    [Collection("App")]
     public class CloudStandInTests
     {
         public const string User = "user@example.com";
