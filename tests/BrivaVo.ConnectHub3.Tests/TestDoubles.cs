@@ -10,6 +10,10 @@ using BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor;
 using BrivaVo.ConnectHub3.Core.Scheduler;
 using Newtonsoft.Json.Linq;
 
+// The tests drive real sockets with the senders' one-second timeouts, and the app's shared host:
+// run one at a time so that none waits on a thread another holds.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BrivaVo.ConnectHub3.Tests
 {
     /// <summary>
