@@ -2,7 +2,8 @@
 // part and no more. It builds the app, gives MAUI a UI thread and the Essentials services the app
 // calls, creates the app's window, shows each page the shell navigates to, and logs each page,
 // alert and popup that would be on screen. Lines typed on the console stand for the user's hand:
-// "1"/"2" answer an open alert, "type <entry name> <text>", "tap <button text>", "show". It runs
+// "1"/"2" answer an open alert, "type <entry name> <text>", "tap <button text>", "check <n>" (the
+// n-th check box), "show". It runs
 // until the app quits.
 using System.Collections.Concurrent;
 using System.Reflection;
@@ -86,8 +87,18 @@ public static class Host
             Log($"[host] no button {text}");
           }
           break;
+        case "check" when words.Length == 2 && int.TryParse(words[1], out var n):
+          if (shown.OfType<CheckBox>().Where(c => c.IsEnabled).ElementAtOrDefault(n - 1) is CheckBox box)
+          {
+            box.IsChecked = !box.IsChecked;
+          }
+          else
+          {
+            Log($"[host] no check box {n}");
+          }
+          break;
         default:
-          Log("[host] 1 | 2 | show | type <entry name> <text> | tap <button text>");
+          Log("[host] 1 | 2 | show | type <entry name> <text> | tap <button text> | check <n>");
           break;
       }
     });
@@ -115,6 +126,7 @@ public static class Host
       Label label => label.Text,
       Button button => $"[{button.Text}]",
       InputView input => $"<{input.Text}>",
+      CheckBox box => box.IsChecked ? "[x]" : "[ ]",
       _ => null,
     }).Where(t => !string.IsNullOrEmpty(t)) ?? Enumerable.Empty<string>();
     var name = (page as ContentPage)?.Content is CommunityToolkit.Maui.Views.Popup popup ? popup.GetType().Name : page?.GetType().Name;
