@@ -3,7 +3,9 @@ using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BrivaVo.CommonUtility;
+using BrivaVo.ConnectHub3.Core.Dlls;
 using BrivaVo.ConnectHub3.Core.Utility;
+using Microsoft.Extensions.DependencyInjection;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Utility;
 using BrivaVo.ConnectHub3.Maui.Views;
@@ -115,7 +117,8 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             // The default plug-ins bring their controls once, for the whole hub.
             _ = Task.Run(async () =>
             {
-                foreach (var dll in DIContainer.DLLManagerInstance().processDllList.ToList())
+                var dlls = await DIContainer.Services.GetRequiredService<IDLLManagerInitializer>().GetDefaultDllVersions();
+                foreach (var dll in dlls.Keys)
                 {
                     await DIContainer.DLLManagerInstance().CreateDefaultModuleControl(dll, new object[] { DIContainer.SQLiteAccessorInstance() });
                 }
