@@ -17,6 +17,21 @@ public static class ProductPages
   public static string Help => CloudAddress.Resolve("https://connect.brivavo.com/help");
 
   /// <summary>
+  /// Opens the page in the browser; a failure is logged, not thrown.
+  /// </summary>
+  public static async Task Open(string address)
+  {
+    try
+    {
+      await Browser.Default.OpenAsync(address);
+    }
+    catch (Exception ex)
+    {
+      Log.logger.Error($"Failed to open {address}: {ex.Message}");
+    }
+  }
+
+  /// <summary>
   /// The printer drivers, by the name the driver download window shows, and their download pages.
   /// </summary>
   public static IReadOnlyList<(string Name, string Link)> Drivers => new[]

@@ -7,5 +7,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
     /// </summary>
     public abstract partial class ViewModel : ObservableObject
     {
+        /// <summary>
+        /// The version of the running hub.
+        /// </summary>
+        protected static Version AppVersion { get; } = typeof(ViewModel).Assembly.GetName().Version ?? new Version(0, 0, 0);
     }
 }

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub3.Maui.Utility;
 
 namespace BrivaVo.ConnectHub3.Maui.ViewModels
@@ -33,21 +32,10 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
 
         public VmAboutSettingsContent()
         {
-            var version = typeof(VmAboutSettingsContent).Assembly.GetName().Version ?? new Version(0, 0, 0);
-            VersionString = $"{version.Major}.{version.Minor}.{version.Build}";
+            VersionString = $"{AppVersion.Major}.{AppVersion.Minor}.{AppVersion.Build}";
         }
 
         [RelayCommand]
-        private async Task OpenAbout()
-        {
-            try
-            {
-                await Browser.Default.OpenAsync(ProductPages.Help);
-            }
-            catch (Exception ex)
-            {
-                Log.logger.Error($"Failed to open the help: {ex.Message}");
-            }
-        }
+        private Task OpenAbout() => ProductPages.Open(ProductPages.Help);
     }
 }

@@ -136,8 +136,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         /// </summary>
         public void Initialize()
         {
-            var current = typeof(VmCheckUpdateWindow).Assembly.GetName().Version ?? new Version(0, 0, 0);
-            CurrentVersion = string.Format(Resources.CheckUpdateWindow_CurrentVersion, $"{current.Major}.{current.Minor}.{current.Build}");
+            CurrentVersion = string.Format(Resources.CheckUpdateWindow_CurrentVersion, $"{AppVersion.Major}.{AppVersion.Minor}.{AppVersion.Build}");
             LatestVersion = string.Format(Resources.CheckUpdateWindow_LatestVersion, ConnectHubVersionChecker.ConnectHubLatestVersion);
             IsVisibleProgressBar = false;
             ProgressValue = 0.0;
@@ -154,7 +153,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 IsVisibleCurrentVersion = false;
                 IsEnabledExecuteButton = true;
             }
-            else if (IsNewer(ConnectHubVersionChecker.ConnectHubLatestVersion, current))
+            else if (IsNewer(ConnectHubVersionChecker.ConnectHubLatestVersion, AppVersion))
             {
                 Description = Resources.CheckUpdateWindow_NewVersionMsg;
                 ExecuteButtonStr = Resources.CheckUpdateWindow_Download;

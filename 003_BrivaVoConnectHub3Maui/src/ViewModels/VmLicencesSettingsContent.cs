@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub3.Maui.Utility;
 
 namespace BrivaVo.ConnectHub3.Maui.ViewModels
@@ -29,27 +28,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         private double _spaceSS = 10.0;
 
         [RelayCommand]
-        private async Task OpenLicences()
-        {
-            await OpenPage(ProductPages.Licenses);
-        }
+        private Task OpenLicences() => ProductPages.Open(ProductPages.Licenses);
 
         [RelayCommand]
-        private async Task OpenPolicy()
-        {
-            await OpenPage(ProductPages.Policy);
-        }
-
-        private static async Task OpenPage(string address)
-        {
-            try
-            {
-                await Browser.Default.OpenAsync(address);
-            }
-            catch (Exception ex)
-            {
-                Log.logger.Error($"Failed to open {address}: {ex.Message}");
-            }
-        }
+        private Task OpenPolicy() => ProductPages.Open(ProductPages.Policy);
     }
 }

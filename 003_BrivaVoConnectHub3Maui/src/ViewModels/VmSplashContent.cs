@@ -69,8 +69,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
 
         public VmSplashContent()
         {
-            var version = typeof(VmSplashContent).Assembly.GetName().Version ?? new Version(0, 0, 0);
-            Version = $"Ver. {version.Major}.{version.Minor}.{version.Build}";
+            Version = $"Ver. {AppVersion.Major}.{AppVersion.Minor}.{AppVersion.Build}";
         }
 
         public void Initialize()

@@ -59,8 +59,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
 
         public VmWelcomePage()
         {
-            var version = typeof(VmWelcomePage).Assembly.GetName().Version ?? new Version(0, 0, 0);
-            Version = $"Ver. {version.Major}.{version.Minor}.{version.Build}";
+            Version = $"Ver. {AppVersion.Major}.{AppVersion.Minor}.{AppVersion.Build}";
         }
 
         [RelayCommand]

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Utility;
 
@@ -53,16 +52,6 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         }
 
         [RelayCommand]
-        private async Task ShowWhatsNew()
-        {
-            try
-            {
-                await Browser.Default.OpenAsync(ProductPages.WhatsNew);
-            }
-            catch (Exception ex)
-            {
-                Log.logger.Error($"Failed to open What's New: {ex.Message}");
-            }
-        }
+        private Task ShowWhatsNew() => ProductPages.Open(ProductPages.WhatsNew);
     }
 }
