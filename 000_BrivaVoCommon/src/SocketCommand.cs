@@ -34,21 +34,20 @@ namespace BrivaVo.Common
     }
 
     /// <summary>
-    /// The connection state of a printer. The parts of the hub name the same states differently,
-    /// so those names share one value.
+    /// The connection state of a printer.
     /// </summary>
     public enum PrinterConnectStatusEnum
     {
         /// <summary>Not connected yet.</summary>
         NONE = 0,
-        Disconnect = NONE,
+        Disconnect,
         Online,
         /// <summary>Reachable, but its last command failed.</summary>
         Unstable,
         /// <summary>Lost: its address went to another printer, or it went away.</summary>
         CLOSE,
-        ErrorDisconnect = CLOSE,
-        Offline = CLOSE,
+        ErrorDisconnect,
+        Offline,
     }
 
     /// <summary>

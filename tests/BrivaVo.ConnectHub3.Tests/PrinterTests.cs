@@ -1,10 +1,10 @@
 using System.Net;
 using System.Reflection;
 using BrivaVo.Common;
-using BrivaVo.ConnectHub3.Core.Commander;
 using BrivaVo.ConnectHub3.Core.Scheduler;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Models.Initializer;
+using BrivaVo.ConnectHub3.WPF.Models.Initializer;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -64,9 +64,20 @@ namespace BrivaVo.ConnectHub3.Tests
                 (ok, details) => refused.TrySetResult(ok ? null : details));
             Assert.Equal(-2, (await refused.Task.WaitAsync(TimeSpan.FromSeconds(10)))["reason"].Value<int>());
 
-            var restarted = new PrinterCommander(new PrinterCommanderInitializer());
-            Assert.True(await restarted.Initialize());
-            Assert.Equal(IPAddress.Parse("127.0.0.2"), restarted.PrinterList["SIM-0001"].GetPort());
+            // A new start: the list in memory is gone, the stored one stays. The scheduler a start
+            // makes restores the printer and sets it up as at registration.
+            Assert.True(commander.PrinterList.Remove("SIM-0001"));
+            Assert.True(await new EventScheduler(new EventSchedulerInitializer()).SplashProcess(true));
+            var restored = commander.PrinterList["SIM-0001"];
+            Assert.Equal(IPAddress.Parse("127.0.0.2"), restored.GetPort());
+            Assert.Equal("SV-100", await _app.WaitFor(() => restored.Parameter.GetParameter("model")?.ToString(), m => m != null));
+            // A printer marked lost is Online again once it answers.
+            restored.ConnectionStatus = PrinterConnectStatusEnum.CLOSE;
+            answered = new TaskCompletionSource<bool>();
+            Assert.True(restored.Request(Request(RequestJsonModel.REQUEST_KEYS.PUT_UI_COMMAND, new JObject { ["type"] = "UI_COMMAND", ["argument"] = new JObject { ["key"] = "sleep", ["value"] = new JObject { ["minutes"] = minutes } } }),
+                (ok, details) => answered.TrySetResult(ok)));
+            Assert.True(await answered.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(PrinterConnectStatusEnum.Online, restored.ConnectionStatus);
         }
 
         [Fact]

@@ -19,7 +19,8 @@ namespace BrivaVo.ConnectHub3.Core.Commander
         public ObservableDictionary<string, PrinterModel> PrinterList { get; } = new ObservableDictionary<string, PrinterModel>();
 
         /// <summary>
-        /// What is stored of each printer: enough to create its model again.
+        /// What is stored of each printer: enough to create its model again, and how the hub deals
+        /// with it.
         /// </summary>
         private readonly Dictionary<string, RegisteredPrinter> _registered = new Dictionary<string, RegisteredPrinter>();
 
@@ -63,6 +64,8 @@ namespace BrivaVo.ConnectHub3.Core.Commander
                     continue;
                 }
                 PrinterList[printer.Machineid] = model;
+                // Set after it is listed, so that the scheduler sets it up as at registration.
+                model.ConnectionSettings = printer.ConnectionSettings;
             }
             return true;
         }
@@ -79,7 +82,7 @@ namespace BrivaVo.ConnectHub3.Core.Commander
                 return false;
             }
             PrinterList[machineid] = model;
-            _registered[machineid] = new RegisteredPrinter { Machineid = machineid, Version = version, Port = port?.ToString() ?? string.Empty, DllName = dllname };
+            _registered[machineid] = new RegisteredPrinter { Machineid = machineid, Version = version, Port = port?.ToString() ?? string.Empty, DllName = dllname, ConnectionSettings = model.ConnectionSettings };
             await Save();
             if (!await MachineInfo.UploadMachineInfo(model, _initializer.GetD2CInvokeFunction()))
             {
@@ -160,12 +163,14 @@ namespace BrivaVo.ConnectHub3.Core.Commander
                 {
                     if (Activator.CreateInstance(type, args) is PrinterModel model)
                     {
-                        // A printer that moves to another port is stored with it.
+                        // A printer that moves to another port, or changes its connection
+                        // setting, is stored with it.
                         model.PropertyChanged += async (s, e) =>
                         {
-                            if (e.PropertyName == "Port" && _registered.TryGetValue(machineid, out var stored))
+                            if ((e.PropertyName == "Port" || e.PropertyName == "ConnectionSettings") && _registered.TryGetValue(machineid, out var stored))
                             {
                                 stored.Port = model.GetPort()?.ToString() ?? string.Empty;
+                                stored.ConnectionSettings = model.ConnectionSettings;
                                 await Save();
                             }
                         };
@@ -208,6 +213,8 @@ namespace BrivaVo.ConnectHub3.Core.Commander
             public string Port { get; set; } = string.Empty;
             [JsonProperty("dllname")]
             public string DllName { get; set; } = string.Empty;
+            [JsonProperty("connectionsettings")]
+            public PrinterConnectSettingsEnum ConnectionSettings { get; set; } = PrinterConnectSettingsEnum.INCHARGE;
         }
     }
 }

@@ -147,14 +147,14 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             {
                 PrinterConnectStatusEnum.Online => new StatusIcon { IconString = "\uE73E", IconColor = Colors.LimeGreen },
                 PrinterConnectStatusEnum.Unstable => new StatusIcon { IconString = "\uE7BA", IconColor = Colors.Orange },
-                PrinterConnectStatusEnum.CLOSE => new StatusIcon { IconString = "\uE711", IconColor = Colors.Red },
+                PrinterConnectStatusEnum.CLOSE or PrinterConnectStatusEnum.ErrorDisconnect or PrinterConnectStatusEnum.Offline => new StatusIcon { IconString = "\uE711", IconColor = Colors.Red },
                 _ => new StatusIcon { IconString = "\uE9CE", IconColor = Colors.Gray },
             };
             var statusText = status switch
             {
                 PrinterConnectStatusEnum.Online => Resources.SettingsView_Online,
                 PrinterConnectStatusEnum.Unstable => Resources.SettingsView_Unstable,
-                PrinterConnectStatusEnum.CLOSE => Resources.SettingsView_Offline,
+                PrinterConnectStatusEnum.CLOSE or PrinterConnectStatusEnum.ErrorDisconnect or PrinterConnectStatusEnum.Offline => Resources.SettingsView_Offline,
                 _ => Resources.SettingsView_NotConnected,
             };
             var state = Parameter("state");
