@@ -1,6 +1,8 @@
+using BrivaVo.Common;
 using BrivaVo.ConnectHub3.Core.Scheduler;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrivaVo.ConnectHub3.Tests
@@ -52,6 +54,30 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Equal("SIM-0002", await _app.WaitFor(() => vm.CarouselTitle, t => t == "SIM-0002"));
             Assert.True(vm.IsCarouselView);
             await _app.Window.Dispatcher.DispatchAsync(() => vm.UpdatePrinterList(string.Empty));
+        }
+
+        [Fact]
+        public async Task ListRowFollowsItsPrintersNicknameAndState()
+        {
+            var vm = await MainPage();
+            var model = DIContainer.PrinterCommanderInstance().PrinterList["SIM-0001"];
+            // The texts of SIM-0001's row on the main page.
+            List<string> Row() => Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<Label>().Where(l => l.BindingContext is MainPage.PrinterListItem { Machineid: "SIM-0001" }).Select(l => l.Text).ToList();
+            RequestJsonModel Operation(string operation) => new RequestJsonModel { Key = RequestJsonModel.REQUEST_KEYS.PUT_UI_COMMAND, Value = new JObject { ["type"] = "UI_COMMAND", ["argument"] = new JObject { ["operation"] = operation } } };
+            await _app.WaitFor(Row, row => row.Count > 0);
+            string nickname = "Front desk " + Random.Shared.Next(1000);
+            try
+            {
+                // As the cloud's PutNickname names it, and as PostOperation pauses it.
+                Assert.Contains(nickname, await _app.Window.Dispatcher.DispatchAsync(() => { model.Nickname = nickname; return Row(); }));
+                Assert.True(model.Request(JObject.FromObject(Operation("pause"))));
+                Assert.Contains("paused", await _app.WaitFor(Row, row => row.Contains("paused")));
+            }
+            finally
+            {
+                model.Nickname = null;
+                model.Request(JObject.FromObject(Operation("cancel")));
+            }
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.ComponentModel;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -19,25 +20,49 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
     public static partial class MainPage
     {
         /// <summary>
-        /// One registered printer in the list.
+        /// One registered printer in the list: its name and state follow the printer's model, its
+        /// image is the icon of the printer's plug-in control.
         /// </summary>
         public partial class PrinterListItem : ViewModel
         {
-            public PrinterListItem(PrinterModel model, bool isPinned)
+            private readonly PrinterModel _model;
+
+            public PrinterListItem(PrinterModel model, bool isPinned, Task<CommonUtilityControl> control)
             {
+                _model = model;
                 Machineid = model.MachineID;
-                Name = string.IsNullOrEmpty(model.Nickname) ? model.MachineID : model.Nickname;
-                Status = model.Parameter.GetParameter("state")?.ToString() ?? model.ConnectionStatus.ToString();
                 IsPinned = isPinned;
+                _model.PropertyChanged += ModelPropertyChanged;
+                _ = ShowIcon(control);
             }
 
             public string Machineid { get; }
-            public string Name { get; }
-            public string Status { get; }
+            public string Name => string.IsNullOrEmpty(_model.Nickname) ? _model.MachineID : _model.Nickname;
+            public string Status => _model.Parameter.GetParameter("state")?.ToString() ?? _model.ConnectionStatus.ToString();
             public bool IsPinned { get; }
 
             [ObservableProperty]
             private object _machineImageColor = Colors.Transparent;
+
+            [ObservableProperty]
+            private ImageSource _icon;
+
+            /// <summary>
+            /// The row stops following its printer once the list has dropped it.
+            /// </summary>
+            public void Release() => _model.PropertyChanged -= ModelPropertyChanged;
+
+            private void ModelPropertyChanged(object sender, PropertyChangedEventArgs e)
+            {
+                OnPropertyChanged(nameof(Name));
+                OnPropertyChanged(nameof(Status));
+            }
+
+            private async Task ShowIcon(Task<CommonUtilityControl> control)
+            {
+                var icon = (await control)?.GetIconImage() ?? Array.Empty<byte>();
+                Icon = ImageSource.FromStream(() => new MemoryStream(icon));
+            }
         }
     }
 
@@ -107,7 +132,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         {
             var scheduler = DIContainer.EventSchedulerInstance();
             pinnedKeys = scheduler.PinnedPrinters.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
-            DIContainer.PrinterCommanderInstance().PrinterList.CollectionChanged += (s, e) => _ = UpdatePrinterList(null);
+            DIContainer.PrinterCommanderInstance().PrinterList.CollectionChanged += PrinterListChanged;
             scheduler.PropertyChanged += SchedulerPropertyChanged;
             _ = UpdatePrinterList(null);
             _ = ShowAccount();
@@ -123,6 +148,14 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                     await DIContainer.DLLManagerInstance().CreateDefaultModuleControl(dll, new object[] { DIContainer.SQLiteAccessorInstance() });
                 }
             });
+        }
+
+        /// <summary>
+        /// A printer added or removed changes the lists.
+        /// </summary>
+        private void PrinterListChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            Application.Current.Dispatcher.Dispatch(() => UpdatePrinterList(null));
         }
 
         private void SchedulerPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -189,8 +222,8 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         }
 
         /// <summary>
-        /// Rebuilds both lists from the registered printers. search null keeps the current text;
-        /// savePinned stores pinnedKeys.
+        /// Rebuilds both lists from the registered printers, on the UI thread. search null keeps the
+        /// current text; savePinned stores pinnedKeys.
         /// </summary>
         public Task UpdatePrinterList(string search, bool savePinned = false)
         {
@@ -204,8 +237,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                     || p.MachineID.Contains(_searchText, StringComparison.OrdinalIgnoreCase)
                     || (p.Nickname?.Contains(_searchText, StringComparison.OrdinalIgnoreCase) ?? false))
                 .ToList();
-            PrinterListForShowingPinned = printers.Where(p => pinnedKeys.Contains(p.MachineID)).Select(p => new PrinterListItem(p, true)).ToList();
-            PrinterListForShowing = printers.Where(p => !pinnedKeys.Contains(p.MachineID)).Select(p => new PrinterListItem(p, false)).ToList();
+            PrinterListForShowingPinned.Concat(PrinterListForShowing).ToList().ForEach(item => item.Release());
+            PrinterListForShowingPinned = printers.Where(p => pinnedKeys.Contains(p.MachineID)).Select(p => new PrinterListItem(p, true, GetControl(p))).ToList();
+            PrinterListForShowing = printers.Where(p => !pinnedKeys.Contains(p.MachineID)).Select(p => new PrinterListItem(p, false, GetControl(p))).ToList();
             _carouselOrder = PrinterListForShowingPinned.Concat(PrinterListForShowing).Select(p => p.Machineid).ToList();
             return Task.CompletedTask;
         }
@@ -220,7 +254,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         private void SelectPrinter(string machineid) => ShowCarouselFromList?.Invoke(machineid);
 
         /// <summary>
-        /// Shows the printer's plug-in control, created the first time it is shown.
+        /// Shows the printer's plug-in control.
         /// </summary>
         public async void ShowSelectedPrinter(string machineid)
         {
@@ -228,21 +262,34 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             {
                 return;
             }
-            if (!_controls.TryGetValue(machineid, out var control))
+            var control = await GetControl(model);
+            if (control == null)
             {
-                var dll = Path.GetFileName(model.GetType().Assembly.Location);
-                control = await DIContainer.DLLManagerInstance().CreateSubModuleControl(dll, new object[] { DIContainer.SQLiteAccessorInstance(), model }) as CommonUtilityControl;
-                if (control == null)
-                {
-                    return;
-                }
-                _controls[machineid] = control;
-                await control.Initialize();
+                return;
             }
             _carouselIndex = Math.Max(0, _carouselOrder.IndexOf(machineid));
             CarouselContent = control;
             CarouselTitle = control.GetMenuString();
             IsCarouselView = true;
+        }
+
+        /// <summary>
+        /// The printer's plug-in control, created on the UI thread the first time it is asked for.
+        /// </summary>
+        private async Task<CommonUtilityControl> GetControl(PrinterModel model)
+        {
+            if (!_controls.TryGetValue(model.MachineID, out var control))
+            {
+                var dll = Path.GetFileName(model.GetType().Assembly.Location);
+                control = await DIContainer.DLLManagerInstance().CreateSubModuleControl(dll, new object[] { DIContainer.SQLiteAccessorInstance(), model }) as CommonUtilityControl;
+                if (control == null)
+                {
+                    return null;
+                }
+                _controls[model.MachineID] = control;
+                await control.Initialize();
+            }
+            return control;
         }
 
         /// <summary>
