@@ -151,10 +151,13 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         }
 
         /// <summary>
-        /// A printer added or removed changes the lists.
+        /// A printer added or removed changes the lists. One added again (deleted and registered
+        /// again, or registered over with its plug-in replaced) has a new model, so the control made
+        /// for the old one is made anew.
         /// </summary>
         private void PrinterListChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            e.NewItems?.OfType<ObservableKeyValuePair<string, PrinterModel>>().Where(pair => _controls.ContainsKey(pair.Key)).ToList().ForEach(pair => ReloadCarouselView?.Invoke(pair.Key));
             Application.Current.Dispatcher.Dispatch(() => UpdatePrinterList(null));
         }
 
