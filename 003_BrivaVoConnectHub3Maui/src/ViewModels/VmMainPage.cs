@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Utility;
 using BrivaVo.ConnectHub3.Maui.Views;
+using Newtonsoft.Json.Linq;
 using static BrivaVo.ConnectHub3.Maui.ViewModels.MainPage;
 
 namespace BrivaVo.ConnectHub3.Maui.ViewModels
@@ -127,6 +128,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         private readonly Dictionary<string, CommonUtilityControl> _controls = new();
         private List<string> _carouselOrder = new();
         private int _carouselIndex;
+        private Popup _autoSearchPopup;
 
         public void Initialize()
         {
@@ -134,6 +136,11 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             pinnedKeys = scheduler.PinnedPrinters.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
             DIContainer.PrinterCommanderInstance().PrinterList.CollectionChanged += PrinterListChanged;
             scheduler.PropertyChanged += SchedulerPropertyChanged;
+            // The page outlives a sign-out: it shows whoever signs in next.
+            var account = DIContainer.AccountManagerInstance();
+            account.AddSignInChangedNotification(isSignIn => { if (isSignIn) _ = ShowAccount(); });
+            account.AddSignOutNotification(SignedOut);
+            account.AddSubscriptionPlanChangedNotification(NotifySubscription);
             _ = UpdatePrinterList(null);
             _ = ShowAccount();
             CheckUpdate();
@@ -159,6 +166,18 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         {
             e.NewItems?.OfType<ObservableKeyValuePair<string, PrinterModel>>().Where(pair => _controls.ContainsKey(pair.Key)).ToList().ForEach(pair => ReloadCarouselView?.Invoke(pair.Key));
             Application.Current.Dispatcher.Dispatch(() => UpdatePrinterList(null));
+        }
+
+        /// <summary>
+        /// The plan (the free one on sign-out) goes to the plug-ins' controls, as PutSubscription
+        /// gives it to them.
+        /// </summary>
+        private void NotifySubscription(JObject plan)
+        {
+            foreach (var module in DIContainer.DLLManagerInstance().moduleList.ToList().OfType<CommonUtilityControl>())
+            {
+                module.NotifySubscription(plan);
+            }
         }
 
         private void SchedulerPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -214,7 +233,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             var devices = VmAutoSearchDevicePopup.NewlyFoundDevices(await DIContainer.DLLManagerInstance().EVLEBEXSearchBymDNS());
             if (devices.Count > 0)
             {
-                await Application.Current.Dispatcher.DispatchAsync(() => ShowPopup?.Invoke(new AutoSearchDevicePopup(devices)));
+                await Application.Current.Dispatcher.DispatchAsync(() => ShowPopup?.Invoke(_autoSearchPopup = new AutoSearchDevicePopup(devices)));
             }
         }
 
@@ -380,8 +399,20 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         [RelayCommand]
         private async Task SignOut()
         {
-            await DIContainer.IoTHubDevicesInstance().FinalizeIoTHub();
             await DIContainer.AccountManagerInstance().SignOut();
+        }
+
+        /// <summary>
+        /// Signed out, here or because the sign-in ran out: the popup this page opened goes, the hub
+        /// leaves the IoT Hub, and the welcome page asks for a sign-in.
+        /// </summary>
+        private async void SignedOut(bool isSignIn)
+        {
+            if (_autoSearchPopup != null)
+            {
+                ClosePopup?.Invoke(_autoSearchPopup);
+            }
+            await DIContainer.IoTHubDevicesInstance().FinalizeIoTHub();
             SwitchPage?.Invoke("//WelcomePage");
         }
 
