@@ -32,6 +32,8 @@ namespace BrivaVo.ConnectHub3.Maui.Views
             // Runs after BindingContext is assigned, so values set during Initialize reach the
             // bindings.
             ViewModel.Initialize();
+            // The sizes follow the display's density once the popup is on screen.
+            Loaded += (s, e) => ViewModel.UpdateContentsSize(DeviceDisplay.MainDisplayInfo.Density);
         }
 
         void OnOkButtonPointerEnterd(object sender, PointerEventArgs e)

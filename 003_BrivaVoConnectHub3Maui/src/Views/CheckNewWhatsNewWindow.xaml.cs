@@ -17,6 +17,8 @@ public partial class CheckNewWhatsNewWindow : Popup
         // The XAML binds sizes, button colours and commands to this view model, so it must be
         // built before it becomes the binding context.
         BindingContext = viewmodel;
+        // The sizes follow the display's density once the popup is on screen.
+        Loaded += (s, e) => viewmodel.UpdateContentsSize(DeviceDisplay.MainDisplayInfo.Density);
     }
 
     /// <summary>

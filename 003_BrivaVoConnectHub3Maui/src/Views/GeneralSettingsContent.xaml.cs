@@ -35,6 +35,9 @@ namespace BrivaVo.ConnectHub3.Maui.Views
 
             // バインド
             BindingContext = _context;
+
+            // 表示時に画面の密度に合わせてサイズを更新
+            Loaded += (s, e) => _context.UpdateContentsSize(DeviceDisplay.MainDisplayInfo.Density);
         }
 
         /// <summary>

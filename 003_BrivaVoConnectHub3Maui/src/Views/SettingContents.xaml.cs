@@ -45,6 +45,8 @@ public partial class SettingContents : ContentView
         // Set after the view model is built, because the XAML bindings for sizes and colours all
         // resolve against it.
         BindingContext = ViewModel;
+        // 表示時に画面の密度に合わせてサイズを更新
+        Loaded += (s, e) => ViewModel.UpdateContentsSize(DeviceDisplay.MainDisplayInfo.Density);
     }
 
     /// <summary>
