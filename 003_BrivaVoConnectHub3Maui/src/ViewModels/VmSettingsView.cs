@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Net;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -34,6 +35,11 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         /// </summary>
         private object _checkedPort;
 
+        /// <summary>
+        /// The driver list the view started; the USB check waits for it.
+        /// </summary>
+        private readonly Task _gettingUSBDrivers = Task.CompletedTask;
+
         [ObservableProperty]
         private IPAddress _iPAddress = new IPAddress(new byte[] { 0, 0, 0, 0 });
 
@@ -42,6 +48,12 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
 
         [ObservableProperty]
         private bool _isShowUSBDirver;
+
+        [ObservableProperty]
+        private ObservableCollection<VmRegisterPrinterView.DriverName> _uSBDriverList = new();
+
+        [ObservableProperty]
+        private int _selectedDriverIndex = -1;
 
         [ObservableProperty]
         private StatusIcon _connectStatusIcon = new StatusIcon();
@@ -122,6 +134,10 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             if (port is IPAddress address)
             {
                 IPAddress = address;
+            }
+            else
+            {
+                _gettingUSBDrivers = GetUSBDriverList();
             }
             ShowPrinter();
             _printerModel.PropertyChanged += OnPrinterModelPropertyChanged;
@@ -215,29 +231,39 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         }
 
         /// <summary>
-        /// Looks for this printer behind each USB printer driver installed.
+        /// The USB printer drivers installed, for the picker; the first is chosen.
+        /// </summary>
+        private async Task GetUSBDriverList()
+        {
+            var drivers = new List<string>();
+            try
+            {
+                drivers = await Task.Run(() => DIContainer.DLLManagerInstance().USBDriverList());
+            }
+            catch (Exception ex)
+            {
+                Log.logger.Info($"USB driver list failed: {ex.Message}");
+            }
+            USBDriverList = new ObservableCollection<VmRegisterPrinterView.DriverName>(drivers.Select(driver => new VmRegisterPrinterView.DriverName(driver)));
+            SelectedDriverIndex = USBDriverList.Count > 0 ? 0 : -1;
+        }
+
+        /// <summary>
+        /// Looks for this printer behind the USB printer driver chosen in the picker.
         /// </summary>
         [RelayCommand]
         private async Task CheckPrinterConnectionByUSB()
         {
             SetOKButtonEnabled(false);
             _checkedPort = null;
-            var dllManager = DIContainer.DLLManagerInstance();
-            try
+            await _gettingUSBDrivers;
+            if (0 <= SelectedDriverIndex && SelectedDriverIndex < USBDriverList.Count)
             {
-                foreach (var driver in await Task.Run(() => dllManager.USBDriverList()))
+                var found = await DIContainer.DLLManagerInstance().USBSearchPrinterByDriverName(USBDriverList[SelectedDriverIndex].Name);
+                if (found.result && found.machineid == _printerModel.MachineID)
                 {
-                    var found = await dllManager.USBSearchPrinterByDriverName(driver);
-                    if (found.result && found.machineid == _printerModel.MachineID)
-                    {
-                        _checkedPort = found.symbolicname;
-                        break;
-                    }
+                    _checkedPort = found.symbolicname;
                 }
-            }
-            catch (Exception ex)
-            {
-                Log.logger.Info($"USB search failed: {ex.Message}");
             }
             if (_checkedPort != null)
             {

@@ -45,6 +45,13 @@ public partial class SettingsView : ContentView
 
         VmSettingsView = new VmSettingsView(printerModel, close, ShowMessageDialogAsync, ShowConfirmDialogAsync);
         BindingContext = VmSettingsView;
+
+        // USBドライバー選択（プリンター登録画面と同じピッカー）
+        var usbDriverPicker = new USBDriverPicker();
+        usbDriverPicker.SetBinding(USBDriverPicker.USBDriverListProperty, new Binding(nameof(VmSettingsView.USBDriverList)));
+        // The picker's platform side writes the choice back.
+        usbDriverPicker.SetBinding(USBDriverPicker.SelectedDriverIndexProperty, new Binding(nameof(VmSettingsView.SelectedDriverIndex), BindingMode.TwoWay));
+        usbDriverPickerPlaceholder.Add(usbDriverPicker);
     }
 
     /// <summary>
