@@ -90,14 +90,11 @@ namespace BrivaVo.ConnectHub3.Tests
             vm.IsShowWhatsNewToggle = wanted;
             await vm.SaveSettings();
 
-            // The scheduler saves without waiting: read the table until the row changed.
+            // Stored once the save has ended.
             var storage = DIContainer.SQLiteAccessorInstance();
             var key = new ResourceList();
             key.Data.Add(new ResourceList.Resource { Title = "Type", DataType = "TEXT", Data = "ShowWhatsNew" });
-            for (int i = 0; i < 50 && (await storage.ReadData("HubSettingsTable", key)).Single().Data.Find(x => x.Title == "Value").Data as string != wanted.ToString(); i++)
-            {
-                await Task.Delay(100);
-            }
+            Assert.Equal(wanted.ToString(), (await storage.ReadData("HubSettingsTable", key)).Single().Data.Find(x => x.Title == "Value").Data as string);
 
             // A new start: a scheduler over the app's storage (offline, on its own account).
             var host = new TestHost();

@@ -43,12 +43,13 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         }
 
         /// <summary>
-        /// The scheduler writes the setting to the local storage without waiting for it.
+        /// The scheduler's setter does not wait for its write, so the setting is written here too
+        /// and the task ends once it is stored.
         /// </summary>
         public Task SaveSettings()
         {
             DIContainer.EventSchedulerInstance().IsCheckWhatsNew = IsShowWhatsNewToggle;
-            return Task.CompletedTask;
+            return DIContainer.EventSchedulerInstance().UpdateHubSettings("ShowWhatsNew", IsShowWhatsNewToggle.ToString());
         }
 
         [RelayCommand]
