@@ -197,7 +197,8 @@ public partial class VmAutoSearchDevicePopup : ViewModel
 						}
 					}
 				}
-				else if (OperatingSystem.IsWindows() && !string.IsNullOrEmpty(checkedPrinter.Port))
+				// USB is offered wherever the register view shows it: everywhere but Mac Catalyst.
+				else if (!OperatingSystem.IsMacCatalyst() && !string.IsNullOrEmpty(checkedPrinter.Port))
 				{
 					foreach (var item in DIContainer.PrinterCommanderInstance().PrinterList)
 					{
@@ -226,7 +227,7 @@ public partial class VmAutoSearchDevicePopup : ViewModel
 						alertText.Add(checkedPrinter.Machineid + ": " + BrivaVo.ConnectHub3.Maui.Properties.Resources.FailedPrinterRegistrationMsg);
 					}
 				}
-                else if (OperatingSystem.IsWindows())
+                else if (!OperatingSystem.IsMacCatalyst())
                 {
                     alertText.Add(checkedPrinter.Machineid + ": " + BrivaVo.ConnectHub3.Maui.Properties.Resources.FailedPrinterRegistrationMsg);
                 }
@@ -247,10 +248,10 @@ public partial class VmAutoSearchDevicePopup : ViewModel
 		}
 
 		// The popup closes whether or not registration succeeded, so the register button is not
-		// shown again.
+		// shown again. The register view registers through this with no popup.
 		IsVisibleRegisterButton = false;
 		IsVisibleProcessingIcon = false;
-		_ = await _popup.CloseAsync();
+		_ = await (_popup?.CloseAsync() ?? Task.FromResult(false));
 	}
 
 	[RelayCommand]

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Net;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BrivaVo.Common;
 using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Properties;
@@ -192,8 +191,8 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         }
 
         /// <summary>
-        /// Registers the ticked candidates (by USB: the printer behind the chosen driver), then
-        /// closes; what failed is told in one message.
+        /// Registers the ticked candidates (by USB: the printer behind the chosen driver) as the
+        /// auto-found popup does, then closes.
         /// </summary>
         [RelayCommand]
         private async Task RegisterPrinter()
@@ -202,88 +201,16 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             {
                 return;
             }
-            var checkedPrinterList = CandidatePrinterList.Where(printer => printer.IsCheck).ToList();
-            if (checkedPrinterList.Count == 0)
+            if (!CandidatePrinterList.Any(printer => printer.IsCheck))
             {
                 _displayAlert?.Invoke("", Resources.PrinterUnselectMsg, "OK");
                 return;
             }
-
             SetProcessing(true);
             IsEnableBackButton = false;
-            foreach (CandidatePrinter printer in CandidatePrinterList)
-            {
-                printer.IsEnable = false;
-            }
-            var alertText = new List<string>();
-            try
-            {
-                foreach (CandidatePrinter printer in checkedPrinterList)
-                {
-                    var failure = await RegisterCandidate(printer);
-                    if (failure != null)
-                    {
-                        alertText.Add(printer.Machineid + ": " + failure);
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                alertText = new List<string> { Resources.MemoryLeakMsg };
-                Log.logger.Info("RegisterPrinterError: " + e.Message);
-            }
+            await new VmAutoSearchDevicePopup(null, CandidatePrinterList.ToList()) { _displayAlert = _displayAlert }.RegisterPrinterAsync();
             SetProcessing(false);
-            if (0 < alertText.Count)
-            {
-                _displayAlert?.Invoke("", string.Join("\r\n", alertText), "OK");
-            }
             _close?.Invoke();
-        }
-
-        /// <summary>
-        /// As VmAutoSearchDevicePopup.RegisterPrinterAsync: another printer on the same port loses
-        /// it, a printer already registered only moves to the port. Gives the message for the
-        /// user, null when there is none.
-        /// </summary>
-        private static async Task<string> RegisterCandidate(CandidatePrinter printer)
-        {
-            if (string.IsNullOrEmpty(printer.Machineid) || string.IsNullOrEmpty(printer.Version) || string.IsNullOrEmpty(printer.Port))
-            {
-                return Resources.FailedPrinterRegistrationMsg;
-            }
-            var commander = DIContainer.PrinterCommanderInstance();
-            // A network printer's port is its address, a USB printer's its symbol.
-            object port = IPAddress.TryParse(printer.Port, out IPAddress address) ? address : printer.Port;
-            object noPort = port is IPAddress ? new IPAddress(new byte[4]) : string.Empty;
-            foreach (var item in commander.PrinterList)
-            {
-                if (Equals(item.Value.GetPort(), port) && !Equals(item.Key, printer.Machineid))
-                {
-                    item.Value.SetPort(noPort);
-                    if (item.Value.ConnectionStatus != PrinterConnectStatusEnum.Disconnect)
-                    {
-                        item.Value.ConnectionStatus = PrinterConnectStatusEnum.ErrorDisconnect;
-                    }
-                }
-            }
-
-            if (commander.PrinterList.TryGetValue(printer.Machineid, out PrinterModel registered))
-            {
-                if (registered.SetPort(port) && registered.ConnectionStatus != PrinterConnectStatusEnum.Disconnect)
-                {
-                    _ = await commander.RequestChangePrinterConnectSetting(registered, PrinterConnectSettingsEnum.AutoReconnect, true);
-                }
-                return null;
-            }
-            if (!await commander.RegisterPrinter(printer.Machineid, printer.Version, port, printer.Dllname))
-            {
-                return Resources.FailedPrinterRegistrationMsg;
-            }
-            PrinterModel model = commander.PrinterList[printer.Machineid];
-            // An unsupported printer still counts as registered; the message only tells the user.
-            var message = model.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported ? Resources.UnsupportedMsg : null;
-            _ = await commander.RequestChangePrinterConnectSetting(model, PrinterConnectSettingsEnum.AutoReconnect, true);
-            return message;
         }
 
         /// <summary>
