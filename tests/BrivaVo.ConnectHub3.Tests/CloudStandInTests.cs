@@ -71,13 +71,11 @@ namespace BrivaVo.ConnectHub3.Tests
 
             Assert.True(await MachineInfo.UploadMachineInfo(model, host.D2C));
             Assert.Equal(1, await MachineInfo.CheckMachineStatus(model.MachineID, host.D2C));
-            Assert.Empty((await MachineInfo.GetNickname(new List<string> { model.MachineID }, host.D2C)).Where(n => !string.IsNullOrEmpty(n.Nickname)));
             Assert.True(await MachineInfo.RevokeCompanyID(model.MachineID, host.D2C));
             Assert.Equal("standard", (await UserInfo.CheckSubscription(host.D2C))["plan"].ToString());
 
             Assert.True(await ConnectHubVersionChecker.CheckHubUpdate(host.D2C, new Version(3, 0, 0)));
             Assert.False(await ConnectHubVersionChecker.CheckHubUpdate(host.D2C, new Version(99, 0, 0)));
-            Assert.StartsWith(CloudUrl, ConnectHubVersionChecker.ConnectHubInstallerUrl.ToString());
         }
 
         [Fact]

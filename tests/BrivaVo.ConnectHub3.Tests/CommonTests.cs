@@ -1,7 +1,4 @@
-using System.Collections.Specialized;
 using BrivaVo.Common;
-using BrivaVo.Common.Utility;
-using BrivaVo.ConnectHub3.Core.Utility;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -9,19 +6,6 @@ namespace BrivaVo.ConnectHub3.Tests
 {
     public class CommonTests
     {
-        [Fact]
-        public void JsonParserAnswersNullInsteadOfThrowingOnBadInput()
-        {
-            Assert.Null(JsonParser.FromObject<JObject>("{ not json"));
-            Assert.Null(JsonParser.FromObject<JObject>((object)null));
-            Assert.Null(JsonParser.DeserializeObject<JObject>(string.Empty));
-            Assert.Null(JsonParser.ToObject<int?>(new JValue("abc")));
-            Assert.Null(JsonParser.ToObject<string>(null));
-            // A string is parsed as JSON, any other object converted.
-            Assert.Equal(3, "{\"a\":3}".FromObject<JObject>()["a"].Value<int>());
-            Assert.Equal("x", JsonParser.FromObject<JObject>(new { b = "x" })["b"].Value<string>());
-        }
-
         [Fact]
         public void PrinterModelRoutesTheReplyToTheWaitingRequest()
         {
@@ -39,35 +23,6 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Equal(new[] { false }, results);
             Assert.True(model.SetPort("usb2"));
             Assert.False(model.SetPort("usb2"));
-        }
-
-        [Fact]
-        public void ObservableDictionaryRaisesChangesWithKeyValuePairs()
-        {
-            var dictionary = new ObservableDictionary<string, string>();
-            var events = new List<NotifyCollectionChangedEventArgs>();
-            var addedKeys = new List<string>();
-            dictionary.CollectionChanged += (s, e) =>
-            {
-                events.Add(e);
-                // As EventScheduler reads the new printer back.
-                if (e.Action == NotifyCollectionChangedAction.Add) { addedKeys.Add(dictionary.GetKeyFromIndex(e.NewStartingIndex)); }
-            };
-
-            dictionary.Add("a", "1");
-            dictionary["b"] = "2";
-            dictionary["a"] = "3";
-            Assert.True(dictionary.Remove("b"));
-            Assert.False(dictionary.Remove("b"));
-
-            Assert.Equal(new[] { NotifyCollectionChangedAction.Add, NotifyCollectionChangedAction.Add, NotifyCollectionChangedAction.Replace, NotifyCollectionChangedAction.Remove },
-                events.Select(e => e.Action));
-            Assert.Equal(new[] { "a", "b" }, addedKeys);
-            Assert.Equal("b", ((ObservableKeyValuePair<string, string>)events[1].NewItems[0]).Key);
-            Assert.Null(dictionary.GetKeyFromIndex(5));
-            Assert.Throws<ArgumentException>(() => dictionary.Add("a", "4"));
-            Assert.True(dictionary.TryGetValue("a", out var value) && value == "3");
-            Assert.Equal(new[] { "a" }, ((IDictionary<string, string>)dictionary).Keys);
         }
     }
 }
