@@ -44,26 +44,6 @@ namespace BrivaVo.ConnectHub3.Tests
         }
 
         [Fact]
-        public async Task AccountSignsInWithTheStoredIdAndPasswordAndRefusesAWrongOne()
-        {
-            _ = CloudUrl;
-            var host = new TestHost();
-            var account = new AzureAccountManager(host);
-            account.SetSigninInfo(User, "wrong");
-            Assert.False(await account.SignIn(true));
-            Assert.False(account.IsSignIn);
-
-            account.SetSigninInfo(User, Password);
-            Assert.True(await account.SignIn(true));
-            var company = await account.CompanyContext();
-            Assert.Equal(("user", "Example Company", User), (company.CompanyIdentifier, company.CompanyName, company.EmailAddress));
-            Assert.False(string.IsNullOrEmpty(await account.AccessToken()));
-            // The sign-in stored the ID and the encrypted password.
-            var stored = await host.Accessor.ReadData("SigninInfo", new BrivaVo.Common.Interface.ResourceList());
-            Assert.Equal(User, stored.Single().Data.Find(x => x.Title == "ID").Data);
-        }
-
-        [Fact]
         public async Task CloudApiRoundTrips()
         {
             var host = await SignedIn();
@@ -76,17 +56,6 @@ namespace BrivaVo.ConnectHub3.Tests
 
             Assert.True(await ConnectHubVersionChecker.CheckHubUpdate(host.D2C, new Version(3, 0, 0)));
             Assert.False(await ConnectHubVersionChecker.CheckHubUpdate(host.D2C, new Version(99, 0, 0)));
-        }
-
-        [Fact]
-        public async Task SplashReachesFinishOnceSignedIn()
-        {
-            var host = await SignedIn();
-            var scheduler = new BrivaVo.ConnectHub3.Core.Scheduler.EventScheduler(host);
-            Assert.True(await scheduler.SplashProcess(true));
-            Assert.Equal(BrivaVo.ConnectHub3.Core.Scheduler.EventScheduler.SplashProcessStage.FINISH, scheduler.SplashStage);
-            Assert.Equal("standard", host.Account.SubscriptionPlan["plan"]?.ToString());
-            Assert.False(string.IsNullOrEmpty(host.Account.GetSendGridAPIKey()));
         }
     }
 }

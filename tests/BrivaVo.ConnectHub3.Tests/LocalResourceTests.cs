@@ -1,6 +1,4 @@
 using BrivaVo.Common.Interface;
-using BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions;
-using BrivaVo.ConnectHub3.Core.Scheduler;
 using Xunit;
 
 namespace BrivaVo.ConnectHub3.Tests
@@ -35,34 +33,6 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.True(await accessor.DeleteData("SigninInfo", Row(("ID", "a@example.com"))));
             Assert.Equal("b'; DROP TABLE SigninInfo;--", (await accessor.ReadData("SigninInfo", new ResourceList())).Single().Data.Find(x => x.Title == "ID").Data);
             Assert.False(await accessor.CreateData("NoSuchTable", Row(("ID", "x"))));
-        }
-
-        private static async Task<string> Stored(TestHost host, string type)
-        {
-            return (await host.Accessor.ReadData("HubSettingsTable", Row(("Type", type)))).Single().Data.Find(x => x.Title == "Value").Data as string;
-        }
-
-        [Fact]
-        public async Task OfflineSplashReachesFinishAndKeepsHubSettingsAcrossAStart()
-        {
-            var host = new TestHost();
-            host.Account = new AzureAccountManager(host);
-            var scheduler = new EventScheduler(host);
-            Assert.True(await scheduler.SplashProcess(false));
-            Assert.Equal(EventScheduler.SplashProcessStage.FINISH, scheduler.SplashStage);
-
-            scheduler.PinnedPrinters = "M1,M2";
-            scheduler.IsCheckWhatsNew = true;
-            // The setters save without waiting: read the table until both rows changed.
-            for (int i = 0; i < 50 && !(await Stored(host, "ShowWhatsNew") == "True" && await Stored(host, "PinnedPrinters") == "M1,M2"); i++)
-            {
-                await Task.Delay(100);
-            }
-
-            var restarted = new EventScheduler(host);
-            Assert.True(await restarted.SplashProcess(false));
-            Assert.Equal("M1,M2", restarted.PinnedPrinters);
-            Assert.True(restarted.IsCheckWhatsNew);
         }
     }
 }

@@ -45,6 +45,9 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.True(await commander.RegisterPrinter("SIM-0001", found["version"].ToString(), IPAddress.Parse("127.0.0.2"), found["dllname"].ToString()));
             var model = commander.PrinterList["SIM-0001"];
             Assert.Equal("SV", model.PrinterType);
+            // A plug-in that can't be had registers nothing; a request the plug-in doesn't take is refused.
+            Assert.False(await commander.RegisterPrinter("M2", "1.0.0", IPAddress.Parse("127.0.0.32"), "Missing.dll"));
+            Assert.False(model.Request(new JObject()));
 
             // Connecting makes the scheduler send Initialize and Sync: the printer's parameters arrive.
             Assert.True(await commander.RequestChangePrinterConnectSetting(model, PrinterConnectSettingsEnum.AutoReconnect, true));

@@ -39,6 +39,12 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Equal(EventScheduler.SplashProcessStage.FINISH, stage);
             Assert.Empty(_app.Window.Navigation.ModalStack);
             Assert.True(DIContainer.AccountManagerInstance().IsSignIn);
+            Assert.False(string.IsNullOrEmpty(DIContainer.AccountManagerInstance().GetSendGridAPIKey()));
+            var company = await DIContainer.AccountManagerInstance().CompanyContext();
+            Assert.Equal(("user", "Example Company", CloudStandInTests.User), (company.CompanyIdentifier, company.CompanyName, company.EmailAddress));
+            // The sign-in stored the ID and the encrypted password.
+            var stored = await DIContainer.SQLiteAccessorInstance().ReadData("SigninInfo", new BrivaVo.Common.Interface.ResourceList());
+            Assert.Equal(CloudStandInTests.User, stored.Single().Data.Find(x => x.Title == "ID").Data);
             Assert.True(File.Exists(Path.Combine(_app.AppData, "BrivaVo Connect", "dlls", "DefaultTest.dll")));
             Assert.Equal("standard", DIContainer.AccountManagerInstance().SubscriptionPlan["plan"]?.ToString());
         }
