@@ -1,19 +1,14 @@
 using System.Net;
-using System.Net.Http.Json;
-using BrivaVo.ConnectHub3.Core.Cloud;
 using BrivaVo.ConnectHub3.Core.Cloud.API;
-using BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions;
-using BrivaVo.ConnectHub3.Core.Cloud.IoTHub;
 using BrivaVo.ConnectHub3.Core.Utility;
-using Microsoft.Extensions.DependencyInjection;
+using BrivaVo.ConnectHub3.Maui.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrivaVo.ConnectHub3.Tests
 {
     /// <summary>
-    /// Against the cloud stand-in that stubs/standin.sh starts (README). In the app's collection,
-    /// as its IoT Hub device (DirectMethodTests) has the same device ID as the one tested here.
+    /// The app's cloud calls against the cloud stand-in that stubs/standin.sh starts (README).
     /// </summary>
     [Collection("App")]
     public class CloudStandInTests
@@ -24,38 +19,35 @@ namespace BrivaVo.ConnectHub3.Tests
         public static string CloudUrl => Environment.GetEnvironmentVariable(CloudAddress.SETTING)
             ?? throw new InvalidOperationException("Run the tests through stubs/standin.sh, as the README says.");
 
-        public static IHttpClientFactory Clients()
+        /// <summary>
+        /// The app's account signed in; gives the app's D2C call.
+        /// </summary>
+        public static async Task<Func<JObject, Task<JObject>>> SignedIn()
         {
-            var services = new ServiceCollection();
-            services.AddHttpClient("D2C", c => c.BaseAddress = new Uri(CloudAddress.Resolve("https://api.cloud.example/d2c-hub/prod/")));
-            services.AddHttpClient("CheckConnection", c => c.BaseAddress = new Uri(CloudAddress.Resolve("https://clients3.google.com/generate_204")));
-            return services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-        }
-
-        private static async Task<TestHost> SignedIn()
-        {
-            _ = CloudUrl;
-            var host = new TestHost();
-            host.Account = new AzureAccountManager(host);
-            host.Account.SetSigninInfo(User, Password);
-            Assert.True(await host.Account.SignIn(true));
-            host.D2C = new CloudUploader(host.Account, Clients()).D2CInvoke;
-            return host;
+            var account = DIContainer.AccountManagerInstance();
+            if (!account.IsSignIn)
+            {
+                account.SetSigninInfo(User, Password);
+                Assert.True(await account.SignIn(true));
+            }
+            return DIContainer.CloudUploaderInstance().D2CInvoke;
         }
 
         [Fact]
         public async Task CloudApiRoundTrips()
         {
-            var host = await SignedIn();
-            var model = new TestPrinterModel("CLOUD-" + Guid.NewGuid().ToString("N")[..8], "1.0", IPAddress.Loopback, _ => true, null, null);
+            var d2c = await SignedIn();
+            // A printer the app registers is uploaded to the cloud, and revoked there once deleted.
+            var commander = DIContainer.PrinterCommanderInstance();
+            var id = "CLOUD-" + Guid.NewGuid().ToString("N")[..8];
+            Assert.True(await commander.RegisterPrinter(id, "1.0", IPAddress.Loopback, "StandInPrinter.dll"));
+            Assert.Equal(1, await MachineInfo.CheckMachineStatus(id, d2c));
+            Assert.True(await commander.DeletePrinter(id));
+            Assert.Equal(0, await MachineInfo.CheckMachineStatus(id, d2c));
+            Assert.Equal("standard", (await UserInfo.CheckSubscription(d2c))["plan"].ToString());
 
-            Assert.True(await MachineInfo.UploadMachineInfo(model, host.D2C));
-            Assert.Equal(1, await MachineInfo.CheckMachineStatus(model.MachineID, host.D2C));
-            Assert.True(await MachineInfo.RevokeCompanyID(model.MachineID, host.D2C));
-            Assert.Equal("standard", (await UserInfo.CheckSubscription(host.D2C))["plan"].ToString());
-
-            Assert.True(await ConnectHubVersionChecker.CheckHubUpdate(host.D2C, new Version(3, 0, 0)));
-            Assert.False(await ConnectHubVersionChecker.CheckHubUpdate(host.D2C, new Version(99, 0, 0)));
+            Assert.True(await ConnectHubVersionChecker.CheckHubUpdate(d2c, new Version(3, 0, 0)));
+            Assert.False(await ConnectHubVersionChecker.CheckHubUpdate(d2c, new Version(99, 0, 0)));
         }
     }
 }

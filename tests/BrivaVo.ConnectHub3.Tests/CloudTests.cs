@@ -2,14 +2,14 @@ using System.Text;
 using BrivaVo.ConnectHub3.Core.Cloud.API;
 using BrivaVo.ConnectHub3.Core.Cloud.IoTHub;
 using BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions;
-using BrivaVo.ConnectHub3.Core.Dlls;
-using BrivaVo.Common;
+using BrivaVo.ConnectHub3.Maui.Models;
 using Microsoft.Azure.Devices.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrivaVo.ConnectHub3.Tests
 {
+    [Collection("App")]
     public class CloudTests
     {
         private static Func<JObject, Task<JObject>> Answer(List<JObject> asked, bool result, object content)
@@ -31,7 +31,7 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Equal(new HashSet<string> { "Printer.dll", "Tool.app.zip" }, asked[0]["param"]["filenames"].Value<string>().Split(',').ToHashSet());
             Assert.Equal(new[] { "Printer.dll", "Tool.app" }, versions.Select(v => v.FileName));
 
-            var folder = new TestHost().DllFolderPath();
+            var folder = Directory.CreateTempSubdirectory("connecthub-tests").FullName;
             Assert.True(await DllFunctions.DownloadSeriesDlls(new HashSet<string> { "Printer.dll" }, "1-0-0", folder,
                 Answer(asked, true, new JArray { new JObject { ["filename"] = "Printer.dll", ["binary"] = Convert.ToBase64String(new byte[] { 7, 8, 9 }) } })));
             Assert.Equal(new byte[] { 7, 8, 9 }, File.ReadAllBytes(Path.Combine(folder, "Printer.dll")));
@@ -40,17 +40,6 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Empty(await DllFunctions.GetSeriesDllVersions(new HashSet<string> { "Printer.dll" }, "s", Answer(asked, false, "[]")));
             Assert.Empty(await DllFunctions.GetSeriesDllVersions(new HashSet<string> { "Printer.dll" }, "s", Answer(asked, true, "<html>")));
             Assert.False(await DllFunctions.DownloadSeriesDlls(new HashSet<string> { "Printer.dll" }, "s", folder, Answer(asked, false, "[]")));
-        }
-
-        private sealed class NoPrinters : IIoTHubDevicesInitializer
-        {
-            public void SetPrinterListChangedNotificationHandler(System.Collections.Specialized.NotifyCollectionChangedEventHandler handler) { }
-            public Func<JObject, Action<bool, JObject>, bool> GetPrinterModelRequestFunction(string machineid) => null;
-            public PrinterParameter GetPrinterParameter(string machineid) => null;
-            public PrinterModel GetPrinterModel(string machineid) => null;
-            public DLLManager GetDLLManagerInstance() => null;
-            public BrivaVo.ConnectHub3.Core.Cloud.IAccountManager GetAccountManagerInstance() => null;
-            public Func<JObject, Task<JObject>> GetD2CInvokeFunction() => null;
         }
 
         private static async Task<JObject> Run(IIoTHubDevicesFunction function, string body)
@@ -63,7 +52,8 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task DirectMethodsAnswerTheirCodesForAMissingPrinterAndBadInput()
         {
-            var init = new NoPrinters();
+            // The app's own, with no printer X9.
+            var init = (IIoTHubDevicesInitializer)DIContainer.Services.GetService(typeof(IIoTHubDevicesInitializer));
             const string unknown = "{\"machineid\":\"X9\",\"setting\":\"a\",\"status\":\"a\",\"settings\":{\"a\":1},\"operation\":\"{}\",\"command_name\":\"c\",\"term\":1,\"enable\":true,\"connectionsettings\":\"REGISTERED\",\"nickname\":\"n\"}";
 
             Assert.Equal(-2, (await Run(new GetSettings(init), unknown))["result"].Value<int>());

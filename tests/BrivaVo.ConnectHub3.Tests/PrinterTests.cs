@@ -1,5 +1,4 @@
 using System.Net;
-using System.Reflection;
 using BrivaVo.Common;
 using BrivaVo.ConnectHub3.Core.Scheduler;
 using BrivaVo.ConnectHub3.Maui.Models;
@@ -86,21 +85,33 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task PeriodicSearchTakesTheAddressFromAPrinterThatLostIt()
         {
-            // The search plug-in as the cloud hands it out.
-            var search = Assembly.LoadFrom(Path.Combine(Environment.GetEnvironmentVariable("CONNECTHUB_STANDIN_DATA"), "cloud", "dlls", "default", "defaultdll2", "EVLEBEXPrinterSearch.dll"));
-            var host = new TestHost { SearchPlugin = search };
-            host.Account = new BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.AzureAccountManager(host);
-            Assert.True(await host.Commander.RegisterPrinter("GHOST", "1.0", IPAddress.Parse("127.0.0.2"), "TestPrinter.dll"));
-            Assert.True(await host.Commander.RegisterPrinter("IDLE", "1.0", IPAddress.Parse("127.0.0.3"), "TestPrinter.dll"));
-            host.Commander.PrinterList["GHOST"].ConnectionStatus = PrinterConnectStatusEnum.Online;
+            // The printers the search finds at 127.0.0.2 and .3 are not in the list; two others hold those addresses.
+            await SignedIn();
+            var commander = DIContainer.PrinterCommanderInstance();
+            foreach (var machineid in new[] { "SIM-0001", "SIM-0002" })
+            {
+                await commander.DeletePrinter(machineid);
+                DIContainer.EventSchedulerInstance().DeletePrinter(machineid);
+            }
+            Assert.True(await commander.RegisterPrinter("GHOST", "1.0", IPAddress.Parse("127.0.0.2"), "StandInPrinter.dll"));
+            Assert.True(await commander.RegisterPrinter("IDLE", "1.0", IPAddress.Parse("127.0.0.3"), "StandInPrinter.dll"));
+            commander.PrinterList["GHOST"].ConnectionStatus = PrinterConnectStatusEnum.Online;
 
-            // Offline start: at its end the periodic search runs at once.
-            Assert.True(await new EventScheduler(host).SplashProcess(false));
-            var zero = new IPAddress(new byte[4]);
-            await _app.WaitFor(() => host.Commander.PrinterList["IDLE"].GetPort(), port => Equals(port, zero));
+            try
+            {
+                // Offline start: at its end the periodic search runs at once.
+                Assert.True(await new EventScheduler(new EventSchedulerInitializer()).SplashProcess(false));
+                var zero = new IPAddress(new byte[4]);
+                await _app.WaitFor(() => commander.PrinterList["IDLE"].GetPort(), port => Equals(port, zero));
 
-            Assert.Equal((zero, PrinterConnectStatusEnum.CLOSE), (host.Commander.PrinterList["GHOST"].GetPort(), host.Commander.PrinterList["GHOST"].ConnectionStatus));
-            Assert.Equal((zero, PrinterConnectStatusEnum.NONE), (host.Commander.PrinterList["IDLE"].GetPort(), host.Commander.PrinterList["IDLE"].ConnectionStatus));
+                Assert.Equal((zero, PrinterConnectStatusEnum.CLOSE), (commander.PrinterList["GHOST"].GetPort(), commander.PrinterList["GHOST"].ConnectionStatus));
+                Assert.Equal((zero, PrinterConnectStatusEnum.NONE), (commander.PrinterList["IDLE"].GetPort(), commander.PrinterList["IDLE"].ConnectionStatus));
+            }
+            finally
+            {
+                await commander.DeletePrinter("GHOST");
+                await commander.DeletePrinter("IDLE");
+            }
         }
     }
 }

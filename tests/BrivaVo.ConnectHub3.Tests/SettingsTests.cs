@@ -1,9 +1,7 @@
 using System.Net;
 using System.Security.Cryptography;
 using BrivaVo.Common.Interface;
-using BrivaVo.ConnectHub3.Core.Cloud;
 using BrivaVo.ConnectHub3.Core.Cloud.API;
-using BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions;
 using BrivaVo.ConnectHub3.Core.Scheduler;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Properties;
@@ -27,7 +25,10 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task EachSettingsScreenIsCreatedInTheRunningAppWithAllItsBindingsFound()
         {
-            var model = new TestPrinterModel("SET-VIEW", "1.0", IPAddress.Parse("127.0.0.2"), _ => true, null, null);
+            await CloudStandInTests.SignedIn();
+            var commander = DIContainer.PrinterCommanderInstance();
+            Assert.True(await commander.RegisterPrinter("SET-VIEW", "1.0", IPAddress.Parse("127.0.0.41"), "StandInPrinter.dll"));
+            var model = commander.PrinterList["SET-VIEW"];
             model.Parameter.SetParameters(new JObject { ["model"] = "SV-100", ["serial"] = "SN0001", ["firmware"] = "1.0.0", ["state"] = "idle" });
             // A binding whose path the view model lacks is reported only with MAUI's diagnostics on.
             var failures = new List<string>();
@@ -48,6 +49,7 @@ namespace BrivaVo.ConnectHub3.Tests
             {
                 BindingDiagnostics.BindingFailed -= failed;
                 AppContext.SetSwitch("Microsoft.Maui.RuntimeFeature.EnableDiagnostics", false);
+                await commander.DeletePrinter("SET-VIEW");
             }
             Assert.Empty(failures);
         }
@@ -99,11 +101,8 @@ namespace BrivaVo.ConnectHub3.Tests
                 await Task.Delay(100);
             }
 
-            // A new start: a scheduler over the app's storage (offline, on its own account).
-            var host = new TestHost();
-            host.Account = new AzureAccountManager(host);
-            host.Accessor = storage;
-            var restarted = new EventScheduler(host);
+            // A new start, offline.
+            var restarted = new EventScheduler(new BrivaVo.ConnectHub3.WPF.Models.Initializer.EventSchedulerInitializer());
             Assert.True(await restarted.SplashProcess(false));
             Assert.Equal(wanted, restarted.IsCheckWhatsNew);
             var shown = new VmWhatsNewSettingsContent();
@@ -133,11 +132,7 @@ namespace BrivaVo.ConnectHub3.Tests
             File.WriteAllBytes(installer, content);
             try
             {
-                var host = new TestHost();
-                host.Account = new AzureAccountManager(host);
-                host.Account.SetSigninInfo(CloudStandInTests.User, CloudStandInTests.Password);
-                Assert.True(await host.Account.SignIn(true));
-                Assert.True(await ConnectHubVersionChecker.CheckHubUpdate(new CloudUploader(host.Account, CloudStandInTests.Clients()).D2CInvoke, new Version(3, 0, 0)));
+                Assert.True(await ConnectHubVersionChecker.CheckHubUpdate(await CloudStandInTests.SignedIn(), new Version(3, 0, 0)));
 
                 bool closed = false;
                 var vm = new VmCheckUpdateWindow(() => closed = true);
@@ -170,13 +165,10 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task DeleteAsksFirstThenRemovesThePrinterFromTheHub()
         {
-            // The app's commander loads plug-ins from the app's dlls folder: this test assembly is one.
-            var dlls = Path.Combine(_app.AppData, "BrivaVo Connect", "dlls");
-            Directory.CreateDirectory(dlls);
-            File.Copy(typeof(TestPrinterModel).Assembly.Location, Path.Combine(dlls, "SettingsTestPrinter.dll"), true);
+            await CloudStandInTests.SignedIn();
             var commander = DIContainer.PrinterCommanderInstance();
             var id = "SET-" + Guid.NewGuid().ToString("N")[..8];
-            Assert.True(await commander.RegisterPrinter(id, "1.0", IPAddress.Parse("127.0.0.42"), "SettingsTestPrinter.dll"));
+            Assert.True(await commander.RegisterPrinter(id, "1.0", IPAddress.Parse("127.0.0.42"), "StandInPrinter.dll"));
 
             var asked = new List<string>();
             bool answer = false, closed = false;
