@@ -18,9 +18,6 @@ namespace BrivaVo.ConnectHub3.Tests
             _ = CloudStandInTests.CloudUrl;
             Directory.CreateDirectory(AppData);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", AppData);
-            // The cloud serves this test assembly as a default plug-in.
-            var defaults = Path.Combine(Environment.GetEnvironmentVariable("CONNECTHUB_STANDIN_DATA"), "cloud", "dlls", "default", "defaultdll2");
-            File.Copy(typeof(AppFixture).Assembly.Location, Path.Combine(defaults, "DefaultTest.dll"), true);
             Host.Logged += Log.Enqueue;
             Window = Host.Start();
         }

@@ -45,7 +45,8 @@ namespace BrivaVo.ConnectHub3.Tests
             // The sign-in stored the ID and the encrypted password.
             var stored = await DIContainer.SQLiteAccessorInstance().ReadData("SigninInfo", new BrivaVo.Common.Interface.ResourceList());
             Assert.Equal(CloudStandInTests.User, stored.Single().Data.Find(x => x.Title == "ID").Data);
-            Assert.True(File.Exists(Path.Combine(_app.AppData, "BrivaVo Connect", "dlls", "DefaultTest.dll")));
+            // The default plug-ins the cloud hands out (stubs/standin.sh) are in the app's folder.
+            Assert.All(new[] { "EVLEBEXPrinterSearch.dll", "USBPrinterSearch.dll", "PanelApkSender.dll" }, dll => Assert.True(File.Exists(Path.Combine(_app.AppData, "BrivaVo Connect", "dlls", dll))));
             Assert.Equal("standard", DIContainer.AccountManagerInstance().SubscriptionPlan["plan"]?.ToString());
         }
 
