@@ -39,7 +39,14 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Equal(EventScheduler.SplashProcessStage.FINISH, stage);
             Assert.Empty(_app.Window.Navigation.ModalStack);
             Assert.True(DIContainer.AccountManagerInstance().IsSignIn);
-            Assert.True(File.Exists(Path.Combine(_app.AppData, "BrivaVo Connect", "dlls", "DefaultTest.dll")));
+            Assert.False(string.IsNullOrEmpty(DIContainer.AccountManagerInstance().GetSendGridAPIKey()));
+            var company = await DIContainer.AccountManagerInstance().CompanyContext();
+            Assert.Equal(("user", "Example Company", CloudStandInTests.User), (company.CompanyIdentifier, company.CompanyName, company.EmailAddress));
+            // The sign-in stored the ID and the encrypted password.
+            var stored = await DIContainer.SQLiteAccessorInstance().ReadData("SigninInfo", new BrivaVo.Common.Interface.ResourceList());
+            Assert.Equal(CloudStandInTests.User, stored.Single().Data.Find(x => x.Title == "ID").Data);
+            // The default plug-ins the cloud hands out (stubs/standin.sh) are in the app's folder.
+            Assert.All(new[] { "EVLEBEXPrinterSearch.dll", "USBPrinterSearch.dll", "PanelApkSender.dll" }, dll => Assert.True(File.Exists(Path.Combine(_app.AppData, "BrivaVo Connect", "dlls", dll))));
             Assert.Equal("standard", DIContainer.AccountManagerInstance().SubscriptionPlan["plan"]?.ToString());
         }
 
