@@ -104,6 +104,11 @@ static void Seed(Store store)
     {
         Directory.CreateDirectory(store.PathOf(folder));
     }
+    // A small placeholder file for each installer hub.json announces, so that each can be downloaded.
+    foreach (string installer in store.Read("hub.json", hub => hub.SelectTokens("latest.installers.*").Select(name => (string?)name).OfType<string>().ToList()))
+    {
+        if (!File.Exists(store.PathOf("downloads", installer))) File.WriteAllText(store.PathOf("downloads", installer), $"Connect Hub installer {installer} (stand-in placeholder)\n");
+    }
 }
 
 static class Certificate
