@@ -1,8 +1,9 @@
 // Stand-in for the cloud (not reachable here): the device-to-cloud (D2C) REST API under
 // /d2c-hub/prod/ and /d2c-dll/prod/, its callers' answers read from the hub's Cloud/API code.
-// Every call needs a bearer token from the B2C stand-in. Machines and their nicknames are kept in
-// machines.json, sign-in and registration logs in registration_logs.json, plug-in DLLs in
-// dlls/default/<container>/ and dlls/series/<series>/, installers in downloads/.
+// Every call needs a bearer token from the B2C stand-in. A user's subscription is the unpaid plan
+// unless PUT /billing/users/{email}/plan, a test's own call, gave the user one. Machines and their
+// nicknames are kept in machines.json, sign-in and registration logs in registration_logs.json,
+// plug-in DLLs in dlls/default/<container>/ and dlls/series/<series>/, installers in downloads/.
 
 using System.Diagnostics;
 using Newtonsoft.Json.Linq;
@@ -24,6 +25,19 @@ public static class D2C
             });
             MapRoutes(api, store);
         }
+        // Billing: a user has a paid plan only when a test's own call gave it one (a plan object),
+        // and loses it with {}.
+        app.MapPut("/billing/users/{email}/plan", async (string email, HttpRequest request) =>
+        {
+            JObject plan = await Reply.Body(request);
+            return store.Update("users.json", users =>
+            {
+                if (users.Children<JObject>().FirstOrDefault(u => string.Equals((string?)u["email"], email, StringComparison.OrdinalIgnoreCase)) is not JObject user) return Reply.Error(404, "No such user.");
+                if (plan.HasValues) user["plan"] = plan;
+                else user.Remove("plan");
+                return Reply.Json(Plan(user));
+            });
+        });
         app.MapGet("/downloads/{file}", (string file) =>
             SafeName(file) && File.Exists(store.PathOf("downloads", file))
                 ? Results.File(store.PathOf("downloads", file), "application/octet-stream", file)
@@ -32,12 +46,23 @@ public static class D2C
 
     private static JObject User(HttpContext context) => (JObject)context.Items["user"]!;
 
+    // A user's plan: the unpaid one unless billing gave the user a paid plan.
+    private static JToken Plan(JObject user) => user["plan"] ?? new JObject
+    {
+        ["plan"] = "default",
+        ["n_max_shared_user"] = 0,
+        ["n_max_vw6_backup_setting"] = 0,
+        ["n_max_vw6_backup_job"] = 0,
+        ["b_display_report"] = false,
+        ["b_media_inventory_management"] = false,
+    };
+
     private static string Company(HttpContext context) => B2C.ObjectId((string)User(context)["email"]!);
 
     private static void MapRoutes(RouteGroupBuilder api, Store store)
     {
-        api.MapGet("me/subscription-plan", (HttpContext c) => Reply.Json(User(c)["plan"] ?? new JObject()));
-        api.MapGet("me/subscription/product", (HttpContext c) => Reply.Json(User(c)["plan"] ?? new JObject()));
+        api.MapGet("me/subscription-plan", (HttpContext c) => Reply.Json(Plan(User(c))));
+        api.MapGet("me/subscription/product", (HttpContext c) => Reply.Json(Plan(User(c))));
 
         api.MapPut("connecthub/registration_logs", async (HttpContext c) =>
         {

@@ -71,15 +71,6 @@ static void Seed(Store store)
             ["email"] = "user@example.com",
             ["password"] = "Passw0rd!",
             ["name"] = "Example Company",
-            ["plan"] = new JObject
-            {
-                ["plan"] = "standard",
-                ["n_max_shared_user"] = 5,
-                ["n_max_vw6_backup_setting"] = 10,
-                ["n_max_vw6_backup_job"] = 10,
-                ["b_display_report"] = true,
-                ["b_media_inventory_management"] = true,
-            },
         },
     });
     store.Seed("hub.json", new JObject

@@ -32,6 +32,26 @@ namespace BrivaVo.ConnectHub3.Tests
             return services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
         }
 
+        /// <summary>
+        /// A paid plan the stand-in's billing gives the user (who has none) until disposed.
+        /// </summary>
+        public sealed class PaidPlan : IAsyncDisposable
+        {
+            public static async Task<PaidPlan> Give()
+            {
+                await Put(new JObject { ["plan"] = "standard" });
+                return new PaidPlan();
+            }
+
+            public async ValueTask DisposeAsync() => await Put(new JObject());
+
+            private static async Task Put(JObject plan)
+            {
+                using var cloud = new HttpClient { BaseAddress = new Uri(CloudUrl) };
+                (await cloud.PutAsync($"/billing/users/{User}/plan", new StringContent(plan.ToString(), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+            }
+        }
+
         private static async Task<TestHost> SignedIn()
         {
             _ = CloudUrl;
@@ -66,6 +86,7 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task CloudApiRoundTrips()
         {
+            await using var plan = await PaidPlan.Give();
             var host = await SignedIn();
             var model = new TestPrinterModel("CLOUD-" + Guid.NewGuid().ToString("N")[..8], "1.0", IPAddress.Loopback, _ => true, null, null);
 
@@ -83,6 +104,7 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task SplashReachesFinishOnceSignedIn()
         {
+            await using var plan = await PaidPlan.Give();
             var host = await SignedIn();
             var scheduler = new BrivaVo.ConnectHub3.Core.Scheduler.EventScheduler(host);
             Assert.True(await scheduler.SplashProcess(true));

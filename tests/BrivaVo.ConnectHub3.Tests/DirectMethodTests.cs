@@ -220,6 +220,7 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Equal((Id, (string)control.GetMenuString()), (own["machineid"].Value<string>(), own["menu"].Value<string>()));
 
             // The hub fetches the plan, tells every plug-in module and keeps it.
+            await using var plan = await CloudStandInTests.PaidPlan.Give();
             var account = DIContainer.AccountManagerInstance();
             account.SubscriptionPlan = new JObject { ["plan"] = "none" };
             Assert.True((await _hub.Call("PutSubscription", new { }))["result"].Value<int>() >= 1);

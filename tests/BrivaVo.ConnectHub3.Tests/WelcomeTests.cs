@@ -18,6 +18,7 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task SignInThroughThePopupGoesOnToTheEndOfTheStart()
         {
+            await using var plan = await CloudStandInTests.PaidPlan.Give();
             var welcome = await _app.Show<VmWelcomePage>("//WelcomePage");
             await _app.Window.Dispatcher.DispatchAsync(() => welcome.SignInClickedCommand.Execute(null));
             var popup = await _app.WaitFor(() => (_app.CurrentPage as ContentPage)?.Content as SigninFlowPopup, p => p != null);
