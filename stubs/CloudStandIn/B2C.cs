@@ -1,6 +1,7 @@
 // Stand-in for the cloud (not reachable here): the Azure AD B2C token endpoint that MSAL.NET's
 // username/password (ROPC) flow and its silent refresh post to, and the bearer tokens it issues,
-// which the D2C API checks. Users come from users.json; issued tokens are kept in tokens.json.
+// which the D2C and notification APIs check. Users come from users.json; issued tokens are kept in
+// tokens.json.
 
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -41,12 +41,13 @@ var tokens = new B2C(store, certificate);
 app.MapGet("/generate_204", () => Results.StatusCode(204));
 app.MapPost("/api/{**endpoint}", async (string endpoint, HttpRequest request) =>
 {
+    if (tokens.UserOf(request) is not JObject user) return Reply.Error(401, "A valid bearer token is required.");
     store.Append("notifications.json", new JObject
     {
         ["at"] = Reply.Now(),
         ["host"] = request.Host.Value,
         ["endpoint"] = endpoint,
-        ["user"] = tokens.UserOf(request)?["email"],
+        ["user"] = user["email"],
         ["body"] = await Reply.Body(request),
     });
     return Results.Ok();
