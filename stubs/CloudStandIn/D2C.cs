@@ -1,5 +1,5 @@
 // Stand-in for the cloud (not reachable here): the device-to-cloud (D2C) REST API under
-// /d2c-hub/prod/ and /d2c-dll/prod/, its callers' answers read from the hub's Cloud/API code.
+// /d2c-hub/prod/, its callers' answers read from the hub's Cloud/API code.
 // Every call needs a bearer token from the B2C stand-in. A user's subscription is the unpaid plan
 // unless PUT /billing/users/{email}/plan, a test's own call, gave the user one. Machines and their
 // nicknames are kept in machines.json, sign-in and registration logs in registration_logs.json,
@@ -14,17 +14,14 @@ public static class D2C
 {
     public static void Map(WebApplication app, Store store, B2C tokens)
     {
-        foreach (string prefix in new[] { "/d2c-hub/prod", "/d2c-dll/prod" })
+        RouteGroupBuilder api = app.MapGroup("/d2c-hub/prod");
+        api.AddEndpointFilter(async (context, next) =>
         {
-            RouteGroupBuilder api = app.MapGroup(prefix);
-            api.AddEndpointFilter(async (context, next) =>
-            {
-                if (tokens.UserOf(context.HttpContext.Request) is not JObject user) return Reply.Error(401, "A valid bearer token is required.");
-                context.HttpContext.Items["user"] = user;
-                return await next(context);
-            });
-            MapRoutes(api, store);
-        }
+            if (tokens.UserOf(context.HttpContext.Request) is not JObject user) return Reply.Error(401, "A valid bearer token is required.");
+            context.HttpContext.Items["user"] = user;
+            return await next(context);
+        });
+        MapRoutes(api, store);
         // Billing: a user has a paid plan only when a test's own call gave it one (a plan object),
         // and loses it with {}.
         app.MapPut("/billing/users/{email}/plan", async (string email, HttpRequest request) =>
@@ -135,18 +132,6 @@ public static class D2C
             return Reply.Json(store.Read("machines.json", machines => new JArray(ids
                 .Where(id => (string?)machines[id]?["company"] == Company(c))
                 .Select(id => new JObject { ["machineid"] = id, ["nickname"] = machines[id]!["nickname"] ?? string.Empty }))));
-        });
-
-        api.MapPut("printers/machine/nickname", async (HttpContext c) =>
-        {
-            JObject body = await Reply.Body(c.Request);
-            string id = (string?)body["machineid"] ?? string.Empty;
-            return store.Update("machines.json", machines =>
-            {
-                if ((string?)machines[id]?["company"] != Company(c)) return Reply.Error(404, "No such machine in this company.");
-                machines[id]!["nickname"] = (string?)body["nickname"] ?? string.Empty;
-                return Reply.Json(new JObject { ["machineid"] = id, ["nickname"] = machines[id]!["nickname"] });
-            });
         });
 
         api.MapGet("dlls/default/{container}/file/list", (string container) =>

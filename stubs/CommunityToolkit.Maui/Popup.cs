@@ -40,14 +40,13 @@ public class Popup : ContentView
 		set => SetValue(CanBeDismissedByTappingOutsideOfPopupProperty, value);
 	}
 
-	/// <summary>Closes the popup without waiting; see <see cref="CloseAsync"/>.</summary>
-	public void Close(object? result = null) => _ = CloseAsync(result);
+	/// <summary>Closes the popup without waiting, with a null result; see <see cref="CloseAsync"/>.</summary>
+	public void Close() => _ = CloseAsync();
 
 	/// <summary>Pops the popup's modal page and completes ShowPopupAsync with <paramref name="result"/>.
 	/// Returns false (and does nothing) when the popup is not shown, e.g. closed twice or never shown.</summary>
-	public async Task<bool> CloseAsync(object? result = null, CancellationToken token = default)
+	public async Task<bool> CloseAsync(object? result = null)
 	{
-		token.ThrowIfCancellationRequested();
 		var pending = Interlocked.Exchange(ref _pending, null);
 		if (pending is null)
 			return false;
@@ -71,26 +70,18 @@ public class Popup : ContentView
 		return true;
 	}
 
-	internal async Task<object?> ShowOn(Page page, CancellationToken token)
+	internal async Task<object?> ShowOn(Page page)
 	{
 		var pending = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
 		if (Interlocked.CompareExchange(ref _pending, pending, null) is { } already)
-			return await already.Task.WaitAsync(token); // already on screen
+			return await already.Task; // already on screen
 		_dispatcher = page.Dispatcher;
 		await OnUi(_dispatcher, () =>
 		{
 			_host = new HostPage(this);
 			return page.Navigation.PushModalAsync(_host, false);
 		});
-		try
-		{
-			return await pending.Task.WaitAsync(token);
-		}
-		catch (OperationCanceledException) when (token.IsCancellationRequested)
-		{
-			await CloseAsync();
-			throw;
-		}
+		return await pending.Task;
 	}
 
 	void ApplySize(Size size)
@@ -128,12 +119,11 @@ public static class PopupExtensions
 	/// <summary>Shows the popup and returns at once.</summary>
 	public static void ShowPopup(this Page page, Popup popup) => _ = page.ShowPopupAsync(popup);
 
-	/// <summary>Shows the popup and completes with the result passed to Close/CloseAsync.
-	/// Cancelling <paramref name="token"/> closes the popup and cancels the task.</summary>
-	public static Task<object?> ShowPopupAsync(this Page page, Popup popup, CancellationToken token = default)
+	/// <summary>Shows the popup and completes with the result passed to CloseAsync (null for Close).</summary>
+	public static Task<object?> ShowPopupAsync(this Page page, Popup popup)
 	{
 		ArgumentNullException.ThrowIfNull(page);
 		ArgumentNullException.ThrowIfNull(popup);
-		return popup.ShowOn(page, token);
+		return popup.ShowOn(page);
 	}
 }

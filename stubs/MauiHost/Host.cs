@@ -18,11 +18,6 @@ public static class Host
 {
   public static event Action<string> Logged;
 
-  /// <summary>
-  /// Answers an alert the way a user would: null leaves it open until a console line answers it.
-  /// </summary>
-  public static Func<AlertArguments, bool?> AnswerAlert = alert => null;
-
   private static readonly ConcurrentQueue<AlertArguments> OpenAlerts = new();
 
   public static Window Window { get; private set; }
@@ -223,17 +218,7 @@ public static class Host
         case AlertArguments alert:
           Log($"[alert] {alert.Title}: {alert.Message} [{string.Join(" / ", new[] { alert.Accept, alert.Cancel }.Where(b => b != null))}]");
           Log(alert.Accept == null ? "  (1 closes it)" : $"  (1 = {alert.Accept}, 2 = {alert.Cancel})");
-          _ = Task.Run(() =>
-          {
-            if (AnswerAlert(alert) is bool answer)
-            {
-              alert.SetResult(answer);
-            }
-            else
-            {
-              OpenAlerts.Enqueue(alert);
-            }
-          });
+          OpenAlerts.Enqueue(alert);
           break;
         case ActionSheetArguments sheet:
           Log($"[action sheet] {sheet.Title}: {string.Join(" / ", sheet.Buttons)}");

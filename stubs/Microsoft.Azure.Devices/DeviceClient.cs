@@ -9,11 +9,9 @@ using Newtonsoft.Json.Linq;
 
 namespace Microsoft.Azure.Devices.Client
 {
-    /// <summary>Transports of the real SDK; the stand-in always uses HTTPS and ignores this.</summary>
+    /// <summary>The transport the hub asks for; the stand-in always uses HTTPS and ignores it.</summary>
     public enum TransportType
     {
-        Amqp,
-        Http1,
         Mqtt,
     }
 
@@ -39,13 +37,11 @@ namespace Microsoft.Azure.Devices.Client
     /// <summary>A direct method call sent by the hub to this device.</summary>
     public class MethodRequest
     {
+        /// <summary>Takes the method's name as the SDK's constructor does; nothing reads it back.</summary>
         public MethodRequest(string name, byte[]? data = null)
         {
-            Name = name;
             Data = data ?? Array.Empty<byte>();
         }
-
-        public string Name { get; }
 
         public byte[] Data { get; }
 
@@ -111,21 +107,14 @@ namespace Microsoft.Azure.Devices.Client
             response.EnsureSuccessStatusCode();
         }
 
-        /// <summary>Registers (or, with a null handler, removes) the handler for a method name.</summary>
+        /// <summary>Registers the handler for a method name.</summary>
         public Task SetMethodHandlerAsync(string methodName, MethodCallback methodHandler, object? userContext)
         {
             ArgumentNullException.ThrowIfNull(methodName);
             lock (_gate)
             {
                 ObjectDisposedException.ThrowIf(_disposed, this);
-                if (methodHandler == null)
-                {
-                    _handlers.TryRemove(methodName, out _);
-                }
-                else
-                {
-                    _handlers[methodName] = (methodHandler, userContext);
-                }
+                _handlers[methodName] = (methodHandler, userContext);
                 _pollLoop ??= Task.Run(() => PollAsync(_stop.Token));
             }
             return Task.CompletedTask;

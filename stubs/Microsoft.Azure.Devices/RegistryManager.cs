@@ -91,12 +91,12 @@ namespace Microsoft.Azure.Devices
 
         public string Id { get; }
 
-        public AuthenticationMechanism Authentication { get; set; } = new();
+        public AuthenticationMechanism Authentication { get; } = new();
     }
 
     public class AuthenticationMechanism
     {
-        public SymmetricKey SymmetricKey { get; set; } = new();
+        public SymmetricKey SymmetricKey { get; } = new();
     }
 
     public class SymmetricKey
@@ -113,9 +113,6 @@ namespace Microsoft.Azure.Devices.Common.Exceptions
         public DeviceAlreadyExistsException(string deviceId)
             : base($"A device with id '{deviceId}' already exists.")
         {
-            DeviceId = deviceId;
         }
-
-        public string DeviceId { get; }
     }
 }

@@ -11,16 +11,10 @@ namespace Microsoft.Azure.Devices.Shared
         private readonly JObject _properties = new();
 
         /// <summary>
-        /// Set stores the value as JSON (a JToken is copied as it is, null becomes JSON null).
-        /// Get gives the plain value for a JSON primitive, the JToken otherwise, null when absent.
+        /// Stores the value as JSON (a JToken is copied as it is, null becomes JSON null).
         /// </summary>
         public object? this[string propertyName]
         {
-            get
-            {
-                JToken? token = _properties[propertyName];
-                return token is JValue value ? value.Value : token;
-            }
             set
             {
                 _properties[propertyName] = value switch
@@ -32,11 +26,7 @@ namespace Microsoft.Azure.Devices.Shared
             }
         }
 
-        public bool Contains(string propertyName) => _properties.ContainsKey(propertyName);
-
-        public int Count => _properties.Count;
-
-        public string ToJson(Formatting formatting = Formatting.None) => _properties.ToString(formatting);
+        public string ToJson() => _properties.ToString(Formatting.None);
 
         public override string ToString() => ToJson();
     }
