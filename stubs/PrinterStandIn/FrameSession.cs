@@ -1,6 +1,7 @@
 // Stand-in for the printers (devices that can't be had here): one connection to a network printer's
 // TCP port 9500, the frame protocol of RemoteCommandSender and EndianCheckSender.
 
+using System.Buffers.Binary;
 using System.Net.Sockets;
 
 namespace PrinterStandIn;
@@ -87,10 +88,10 @@ public sealed class FrameSession(Store store, Printer p)
         return Build(ACK, cmd, type, data);
     }
 
-    // 8 status bytes: 0 state (0 idle, 1 printing, 2 paused), 1 error, 4 and 7 the data of the last
-    // type-0x00 command: the first poll says busy (0x40); then, as the two byte orders read flags and
-    // size from bytes 4 and 7 the other way round, both hold the size when it is a byte without the
-    // flag bits 0x60 (read with 0x0003), else both hold 0x20 (read as a stream).
+    // 8 status bytes: 0 state (0 idle, 1 printing, 2 paused), 1 error, 4-7 the data of the last
+    // type-0x00 command as one 32-bit word, written big-endian as this printer writes it: its high
+    // byte (4) the size, its low byte (7) the flags. The first poll says busy (0x40); then data of
+    // up to 0xFF bytes gives its size (read with 0x0003), longer data the flag 0x20 (a stream).
     private byte[] Status()
     {
         byte[] status = new byte[8];
@@ -99,7 +100,8 @@ public sealed class FrameSession(Store store, Printer p)
         if (pending != null)
         {
             int n = pendingData.Length;
-            status[4] = status[7] = polls++ == 0 ? (byte)0x40 : n <= 0xFF && (n & 0x60) == 0 ? (byte)n : (byte)0x20;
+            (int size, int flags) = polls++ == 0 ? (0, 0x40) : n <= 0xFF ? (n, 0) : (0, 0x20);
+            BinaryPrimitives.WriteUInt32BigEndian(status.AsSpan(4), (uint)(size << 24 | flags));
         }
         return status;
     }

@@ -19,9 +19,9 @@
 //     type 0x00 without = REQ (ACK with the register's bytes, empty if never set).
 //     type 0x01 = GET: 0x0002 endian check -> 00 00 12 34 (big endian); 0x0001 -> 8 status bytes;
 //     0x0003 -> the data of the last type-0x00 command; others -> the register's bytes (zeros of
-//     the asked size if never set). Status after a type-0x00 command: the first poll says busy
-//     (0x40), then bytes 4 and 7 both hold the size (read with 0x0003) when the size fits a byte
-//     without bits 0x60, else both hold 0x20 (stream); so both byte orders read it the same way.
+//     the asked size if never set). Status after a type-0x00 command: bytes 4-7 one big-endian
+//     word, size in its high byte (4), flags in its low byte (7); the first poll says busy (0x40),
+//     then the size when it fits a byte (read with 0x0003), else the flag 0x20 (stream).
 //     Stream: each request frame 03 00 01 01 FA gets a block 03 len(2) 00 payload(len-1) sum;
 //     a block of length 1 ends the stream. Any other type, a bad frame or checksum: NAK.
 //   TCP 9510 JSON UI commands, both ways a 4-byte BE length + UTF-8 JSON:
