@@ -12,16 +12,6 @@ for project in CloudStandIn PrinterStandIn Plugins/EVLEBEXPrinterSearch Plugins/
   dotnet build "$root/stubs/$project/$(basename $project).csproj" -nologo -v q -clp:ErrorsOnly
 done
 
-# The cloud hands the plug-ins out: the search and panel plug-ins as default DLLs, the printer's
-# as its series (named after BrivaVo.Common's version, "-maccatalyst" off Windows).
-mkdir -p "$data/cloud/dlls/default/defaultdll2" "$data/cloud/dlls/series/1-0-0" "$data/cloud/dlls/series/1-0-0-maccatalyst"
-for plugin in EVLEBEXPrinterSearch USBPrinterSearch PanelApkSender; do
-  cp "$root/stubs/Plugins/$plugin/bin/Debug/net10.0/$plugin.dll" "$data/cloud/dlls/default/defaultdll2/"
-done
-for series in 1-0-0 1-0-0-maccatalyst; do
-  cp "$root/stubs/Plugins/StandInPrinter/bin/Debug/net10.0/StandInPrinter.dll" "$data/cloud/dlls/series/$series/"
-done
-
 pids=()
 trap 'kill ${pids[@]} 2>/dev/null || true' EXIT
 start() { # name, dll, args...
@@ -38,6 +28,14 @@ start() { # name, dll, args...
   exit 1
 }
 start CloudStandIn CloudStandIn.dll "$data/cloud" "$port"
+# The cloud hands the plug-ins out: the search and panel plug-ins as default DLLs, the printer's
+# in the series folders the cloud made (named after BrivaVo.Common's version as the hub names them).
+for plugin in EVLEBEXPrinterSearch USBPrinterSearch PanelApkSender; do
+  cp "$root/stubs/Plugins/$plugin/bin/Debug/net10.0/$plugin.dll" "$data/cloud/dlls/default/defaultdll2/"
+done
+for series in "$data"/cloud/dlls/series/*/; do
+  cp "$root/stubs/Plugins/StandInPrinter/bin/Debug/net10.0/StandInPrinter.dll" "$series"
+done
 start PrinterStandIn PrinterStandIn.dll "$data/printers"
 
 export CONNECTHUB_CLOUD_URL="https://localhost:$port"

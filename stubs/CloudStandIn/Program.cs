@@ -92,7 +92,10 @@ static void Seed(Store store)
         ["registry"] = new JObject { ["keyName"] = "registryReadWrite", ["key"] = "<SharedAccessKey>" },
         ["devices"] = new JObject(),
     });
-    foreach (string folder in new[] { "dlls/default/defaultdll2", "dlls/series/1-0-0", "dlls/series/1-0-0-maccatalyst", "downloads", "fileshare" })
+    // The series folders as DLLManagerInitializer names them: BrivaVo.Common's version, "-maccatalyst" off Windows.
+    Version common = typeof(BrivaVo.Common.PrinterModel).Assembly.GetName().Version!;
+    string series = $"dlls/series/{common.Major}-{common.Minor}-{common.Build}";
+    foreach (string folder in new[] { "dlls/default/defaultdll2", series, series + "-maccatalyst", "downloads", "fileshare" })
     {
         Directory.CreateDirectory(store.PathOf(folder));
     }
