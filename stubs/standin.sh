@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the stand-ins in stubs/ (see README.md) on this machine, points the app at them through
-# CONNECTHUB_CLOUD_URL and trusts their certificate through SSL_CERT_FILE, runs the given command,
-# then stops them. With no command, they run until Ctrl-C.
+# CONNECTHUB_CLOUD_URL and trusts their certificate through SSL_CERT_FILE, runs the given command
+# (with the desktop's browser stand-in, stubs/Browser/xdg-open, first on its PATH), then stops
+# them. With no command, they run until Ctrl-C.
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 data="${CONNECTHUB_STANDIN_DATA:-$root/.standin}"
@@ -47,5 +48,5 @@ if [ $# -eq 0 ]; then
   echo "  export CONNECTHUB_CLOUD_URL=$CONNECTHUB_CLOUD_URL SSL_CERT_FILE=$SSL_CERT_FILE CONNECTHUB_USB_DEVICES=$CONNECTHUB_USB_DEVICES"
   wait
 else
-  "$@"
+  PATH="$root/stubs/Browser:$PATH" "$@"
 fi
