@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the stand-ins in stubs/ (see README.md) on this machine, points the app at them through
-# CONNECTHUB_CLOUD_URL and trusts their certificate through SSL_CERT_FILE, runs the given command,
-# then stops them. With no command, they run until Ctrl-C.
+# CONNECTHUB_CLOUD_URL and trusts their certificate through SSL_CERT_FILE, runs the given command
+# (with the desktop's browser stand-in, stubs/Browser/xdg-open, first on its PATH), then stops
+# them. With no command, they run until Ctrl-C.
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 data="${CONNECTHUB_STANDIN_DATA:-$root/.standin}"
@@ -10,16 +11,6 @@ mkdir -p "$data"
 
 for project in CloudStandIn PrinterStandIn Plugins/EVLEBEXPrinterSearch Plugins/USBPrinterSearch Plugins/PanelApkSender Plugins/StandInPrinter; do
   dotnet build "$root/stubs/$project/$(basename $project).csproj" -nologo -v q -clp:ErrorsOnly
-done
-
-# The cloud hands the plug-ins out: the search and panel plug-ins as default DLLs, the printer's
-# as its series (named after BrivaVo.Common's version, "-maccatalyst" off Windows).
-mkdir -p "$data/cloud/dlls/default/defaultdll2" "$data/cloud/dlls/series/1-0-0" "$data/cloud/dlls/series/1-0-0-maccatalyst"
-for plugin in EVLEBEXPrinterSearch USBPrinterSearch PanelApkSender; do
-  cp "$root/stubs/Plugins/$plugin/bin/Debug/net10.0/$plugin.dll" "$data/cloud/dlls/default/defaultdll2/"
-done
-for series in 1-0-0 1-0-0-maccatalyst; do
-  cp "$root/stubs/Plugins/StandInPrinter/bin/Debug/net10.0/StandInPrinter.dll" "$data/cloud/dlls/series/$series/"
 done
 
 pids=()
@@ -38,6 +29,14 @@ start() { # name, dll, args...
   exit 1
 }
 start CloudStandIn CloudStandIn.dll "$data/cloud" "$port"
+# The cloud hands the plug-ins out: the search and panel plug-ins as default DLLs, the printer's
+# in the series folders the cloud made (named after BrivaVo.Common's version as the hub names them).
+for plugin in EVLEBEXPrinterSearch USBPrinterSearch PanelApkSender; do
+  cp "$root/stubs/Plugins/$plugin/bin/Debug/net10.0/$plugin.dll" "$data/cloud/dlls/default/defaultdll2/"
+done
+for series in "$data"/cloud/dlls/series/*/; do
+  cp "$root/stubs/Plugins/StandInPrinter/bin/Debug/net10.0/StandInPrinter.dll" "$series"
+done
 start PrinterStandIn PrinterStandIn.dll "$data/printers"
 
 export CONNECTHUB_CLOUD_URL="https://localhost:$port"
@@ -49,5 +48,5 @@ if [ $# -eq 0 ]; then
   echo "  export CONNECTHUB_CLOUD_URL=$CONNECTHUB_CLOUD_URL SSL_CERT_FILE=$SSL_CERT_FILE CONNECTHUB_USB_DEVICES=$CONNECTHUB_USB_DEVICES"
   wait
 else
-  "$@"
+  PATH="$root/stubs/Browser:$PATH" "$@"
 fi

@@ -41,12 +41,13 @@ var tokens = new B2C(store, certificate);
 app.MapGet("/generate_204", () => Results.StatusCode(204));
 app.MapPost("/api/{**endpoint}", async (string endpoint, HttpRequest request) =>
 {
+    if (tokens.UserOf(request) is not JObject user) return Reply.Error(401, "A valid bearer token is required.");
     store.Append("notifications.json", new JObject
     {
         ["at"] = Reply.Now(),
         ["host"] = request.Host.Value,
         ["endpoint"] = endpoint,
-        ["user"] = tokens.UserOf(request)?["email"],
+        ["user"] = user["email"],
         ["body"] = await Reply.Body(request),
     });
     return Results.Ok();
@@ -71,15 +72,6 @@ static void Seed(Store store)
             ["email"] = "user@example.com",
             ["password"] = "Passw0rd!",
             ["name"] = "Example Company",
-            ["plan"] = new JObject
-            {
-                ["plan"] = "standard",
-                ["n_max_shared_user"] = 5,
-                ["n_max_vw6_backup_setting"] = 10,
-                ["n_max_vw6_backup_job"] = 10,
-                ["b_display_report"] = true,
-                ["b_media_inventory_management"] = true,
-            },
         },
     });
     store.Seed("hub.json", new JObject
@@ -100,9 +92,17 @@ static void Seed(Store store)
         ["registry"] = new JObject { ["keyName"] = "registryReadWrite", ["key"] = "<SharedAccessKey>" },
         ["devices"] = new JObject(),
     });
-    foreach (string folder in new[] { "dlls/default/defaultdll2", "dlls/series/1-0-0", "dlls/series/1-0-0-maccatalyst", "downloads", "fileshare" })
+    // The series folders as DLLManagerInitializer names them: BrivaVo.Common's version, "-maccatalyst" off Windows.
+    Version common = typeof(BrivaVo.Common.PrinterModel).Assembly.GetName().Version!;
+    string series = $"dlls/series/{common.Major}-{common.Minor}-{common.Build}";
+    foreach (string folder in new[] { "dlls/default/defaultdll2", series, series + "-maccatalyst", "downloads", "fileshare" })
     {
         Directory.CreateDirectory(store.PathOf(folder));
+    }
+    // A small placeholder file for each installer hub.json announces, so that each can be downloaded.
+    foreach (string installer in store.Read("hub.json", hub => hub.SelectTokens("latest.installers.*").Select(name => (string?)name).OfType<string>().ToList()))
+    {
+        if (!File.Exists(store.PathOf("downloads", installer))) File.WriteAllText(store.PathOf("downloads", installer), $"Connect Hub installer {installer} (stand-in placeholder)\n");
     }
 }
 

@@ -33,9 +33,30 @@ namespace BrivaVo.ConnectHub3.Tests
             return DIContainer.CloudUploaderInstance().D2CInvoke;
         }
 
+        /// <summary>
+        /// A paid plan the stand-in's billing gives the user (who has none) until disposed.
+        /// </summary>
+        public sealed class PaidPlan : IAsyncDisposable
+        {
+            public static async Task<PaidPlan> Give()
+            {
+                await Put(new JObject { ["plan"] = "standard" });
+                return new PaidPlan();
+            }
+
+            public async ValueTask DisposeAsync() => await Put(new JObject());
+
+            private static async Task Put(JObject plan)
+            {
+                using var cloud = new HttpClient { BaseAddress = new Uri(CloudUrl) };
+                (await cloud.PutAsync($"/billing/users/{User}/plan", new StringContent(plan.ToString(), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+            }
+        }
+
         [Fact]
         public async Task CloudApiRoundTrips()
         {
+            await using var plan = await PaidPlan.Give();
             var d2c = await SignedIn();
             // A printer the app registers is uploaded to the cloud, and revoked there once deleted.
             var commander = DIContainer.PrinterCommanderInstance();

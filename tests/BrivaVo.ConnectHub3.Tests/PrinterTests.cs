@@ -59,7 +59,8 @@ namespace BrivaVo.ConnectHub3.Tests
                 (ok, details) => answered.TrySetResult(ok)));
             Assert.True(await answered.Task.WaitAsync(TimeSpan.FromSeconds(10)));
             Assert.Equal(minutes, model.Parameter.GetParameter("sleep")["minutes"].Value<int>());
-            Assert.Equal(PrinterConnectStatusEnum.Online, model.ConnectionStatus);
+            // The queue sets the state once the reply has been handed on.
+            Assert.Equal(PrinterConnectStatusEnum.Online, await _app.WaitFor(() => model.ConnectionStatus, s => s == PrinterConnectStatusEnum.Online));
             // A refused setting reports the printer's reason.
             var refused = new TaskCompletionSource<JObject>();
             model.Request(Request(RequestJsonModel.REQUEST_KEYS.PUT_UI_COMMAND, new JObject { ["type"] = "UI_COMMAND", ["argument"] = new JObject { ["key"] = "model", ["value"] = "X" } }),
@@ -79,7 +80,7 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.True(restored.Request(Request(RequestJsonModel.REQUEST_KEYS.PUT_UI_COMMAND, new JObject { ["type"] = "UI_COMMAND", ["argument"] = new JObject { ["key"] = "sleep", ["value"] = new JObject { ["minutes"] = minutes } } }),
                 (ok, details) => answered.TrySetResult(ok)));
             Assert.True(await answered.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-            Assert.Equal(PrinterConnectStatusEnum.Online, restored.ConnectionStatus);
+            Assert.Equal(PrinterConnectStatusEnum.Online, await _app.WaitFor(() => restored.ConnectionStatus, s => s == PrinterConnectStatusEnum.Online));
         }
 
         [Fact]

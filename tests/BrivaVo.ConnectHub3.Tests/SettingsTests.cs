@@ -120,11 +120,13 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task UpdateDownloadsTheInstallerFromTheCloudWithProgress()
         {
-            // The stand-in serves the installer its hub.json names for this platform.
+            // The stand-in serves the installer its hub.json names for this platform: a bigger one
+            // for this test, so that the download takes steps.
             var cloud = Path.Combine(Environment.GetEnvironmentVariable("CONNECTHUB_STANDIN_DATA"), "cloud");
             var latest = JObject.Parse(File.ReadAllText(Path.Combine(cloud, "hub.json")))["latest"];
             var name = (string)latest["installers"][OperatingSystem.IsWindows() ? "windows" : "maccatalyst"];
             var installer = Path.Combine(cloud, "downloads", name);
+            var served = File.ReadAllBytes(installer);
             var content = RandomNumberGenerator.GetBytes(3 * 1024 * 1024);
             File.WriteAllBytes(installer, content);
             try
@@ -155,7 +157,7 @@ namespace BrivaVo.ConnectHub3.Tests
             }
             finally
             {
-                File.Delete(installer);
+                File.WriteAllBytes(installer, served);
             }
         }
 
