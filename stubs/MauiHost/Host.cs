@@ -153,6 +153,10 @@ public static class Host
 
       Window = (Window)((IApplication)app).CreateWindow(null);
       Window.Handler = new HostHandler(context);
+      // The window's page is shown, as a platform shows it: alerts raised on it (the views'
+      // Application.MainPage) wait for that, and its showing renews the window's alert
+      // subscription, so it comes first.
+      Window.Page.Handler = new HostHandler(context);
       SubscribeAlerts(Window);
       ((IWindow)Window).Created();
       ((IWindow)Window).Activated();
