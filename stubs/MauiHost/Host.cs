@@ -2,12 +2,15 @@
 // part and no more. It builds the app, gives MAUI a UI thread and the Essentials services the app
 // calls, creates the app's window, shows each page the shell navigates to, and logs each page,
 // alert and popup that would be on screen. Lines typed on the console stand for the user's hand:
-// "1"/"2" answer an open alert, "type <entry name> <text>", "tap <button text>", "check <n>" (the
-// n-th check box), "show". It runs
-// until the app quits.
+// "1"/"2" answer an open alert, "type <entry name or placeholder> <text>" (an IP address form
+// takes a.b.c.d), "tap <text> [n]" (the n-th button, radio button, tappable text or image with
+// that text), "check <n>" (the n-th check box or switch), "pick <item>" (in a picker or the USB
+// driver picker), "show". It runs until the app quits.
 using System.Collections.Concurrent;
+using System.Net;
 using System.Reflection;
 using BrivaVo.ConnectHub3.Maui;
+using BrivaVo.ConnectHub3.Maui.Views.Dictionary;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Handlers;
@@ -59,49 +62,132 @@ public static class Host
     Window.Dispatcher.Dispatch(() =>
     {
       var page = Window.Navigation.ModalStack.LastOrDefault() ?? (Window.Page as Shell)?.CurrentPage;
-      var shown = page?.GetVisualTreeDescendants().OfType<VisualElement>().Where(IsShown).ToList() ?? new();
+      var shown = Shown(page);
       switch (words[0])
       {
         case "show":
           Log(Describe(page));
           break;
-        case "type" when words.Length == 3:
-          if (shown.Select(e => e.FindByName(words[1])).OfType<InputView>().FirstOrDefault() is InputView entry)
+        case "type" when words.Length >= 2:
+          // By its name, or by the placeholder a user sees in it; no text empties it.
+          var typed = words.ElementAtOrDefault(2) ?? string.Empty;
+          var field = shown.Select(e => e.FindByName(words[1])).FirstOrDefault(e => e is InputView or IIPAddressInputForm && shown.Contains(e));
+          if (field == null && shown.OfType<InputView>().FirstOrDefault(e => !string.IsNullOrEmpty(e.Placeholder) && $"{line} ".StartsWith($"type {e.Placeholder} ")) is InputView byPlaceholder)
           {
-            entry.Text = words[2];
+            field = byPlaceholder;
+            typed = $"{line} ".Substring($"type {byPlaceholder.Placeholder} ".Length).TrimEnd();
           }
-          else
+          var segments = typed.Split('.');
+          switch (field)
           {
-            Log($"[host] no entry named {words[1]}");
+            case InputView entry:
+              entry.Text = typed;
+              break;
+            // As its handler does: four fields of up to three digits, written back when they make an address.
+            case IIPAddressInputForm form when !form.IsReadOnly && segments.Length == 4 && segments.All(f => f.Length is > 0 and <= 3 && f.All(char.IsAsciiDigit))
+              && IPAddress.TryParse(string.Join(".", segments.Select(int.Parse)), out var address):
+              form.IPAddress = address;
+              break;
+            default:
+              Log($"[host] no entry {words[1]} that takes {typed}");
+              break;
           }
           break;
         case "tap" when words.Length >= 2:
+          // "tap <text> <n>" taps the n-th of several with that text.
           var text = line.Substring(4).Trim();
-          if (shown.OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsEnabled) is Button button)
+          var space = text.LastIndexOf(' ');
+          var taps = shown.Where(e => e.IsEnabled && Tappable(e) == text).ToList();
+          if (taps.Count == 0 && space > 0 && int.TryParse(text.Substring(space + 1), out var nth) && nth > 0)
           {
-            // As a click does: its command runs and Clicked is raised.
-            ((IButtonController)button).SendClicked();
+            taps = shown.Where(e => e.IsEnabled && Tappable(e) == text.Substring(0, space)).Skip(nth - 1).ToList();
           }
-          else
+          switch (taps.FirstOrDefault())
           {
-            Log($"[host] no button {text}");
+            case IButton button:
+              // As a click does: its command runs and Clicked is raised.
+              button.Clicked();
+              break;
+            case RadioButton radio:
+              radio.IsChecked = true;
+              break;
+            case Label label:
+              foreach (var tap in label.GestureRecognizers.OfType<TapGestureRecognizer>())
+              {
+                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tap, new object[] { label, null });
+              }
+              break;
+            default:
+              Log($"[host] nothing to tap named {text}");
+              break;
           }
           break;
         case "check" when words.Length == 2 && int.TryParse(words[1], out var n):
-          if (shown.OfType<CheckBox>().Where(c => c.IsEnabled).ElementAtOrDefault(n - 1) is CheckBox box)
+          switch (shown.Where(e => e.IsEnabled && e is CheckBox or Switch).ElementAtOrDefault(n - 1))
           {
-            box.IsChecked = !box.IsChecked;
+            case CheckBox box:
+              box.IsChecked = !box.IsChecked;
+              break;
+            case Switch toggle:
+              toggle.IsToggled = !toggle.IsToggled;
+              break;
+            default:
+              Log($"[host] no check box or switch {n}");
+              break;
+          }
+          break;
+        case "pick" when words.Length >= 2:
+          var item = line.Substring(5).Trim();
+          if (shown.OfType<Picker>().FirstOrDefault(p => p.IsEnabled && p.Items.Contains(item)) is Picker picker)
+          {
+            picker.SelectedIndex = picker.Items.IndexOf(item);
+          }
+          // As its handler does: the chosen driver's index is written back.
+          else if (shown.OfType<IUSBDriverPicker>().FirstOrDefault(p => p.IsEnabled && p.USBDriverList.Any(d => d.Name == item)) is IUSBDriverPicker drivers)
+          {
+            drivers.SelectedDriverIndex = drivers.USBDriverList.ToList().FindIndex(d => d.Name == item);
           }
           else
           {
-            Log($"[host] no check box {n}");
+            Log($"[host] no picker with {item}");
           }
           break;
         default:
-          Log("[host] 1 | 2 | show | type <entry name> <text> | tap <button text> | check <n>");
+          Log("[host] 1 | 2 | show | type <entry name or placeholder> <text> | tap <text> [n] | check <n> | pick <item>");
           break;
       }
     });
+  }
+
+  /// <summary>
+  /// What a click lands on: a button's or a radio button's text (an icon font's glyph by its
+  /// code, e.g. E721), a tappable label's, an image button's image.
+  /// </summary>
+  private static string Tappable(Element element) => element switch
+  {
+    Button { Text: [var glyph] } when char.IsBetween(glyph, '\uE000', '\uF8FF') => $"{(int)glyph:X4}",
+    Button button => button.Text,
+    ImageButton image => (image.Source as FileImageSource)?.File ?? "image",
+    RadioButton radio => (radio.Content as Label)?.Text ?? radio.Content?.ToString(),
+    Label label when label.GestureRecognizers.OfType<TapGestureRecognizer>().Any() => label.Text,
+    _ => null,
+  };
+
+  /// <summary>
+  /// The visible elements of a page; a list view's rows are made, as a platform makes them to
+  /// show them.
+  /// </summary>
+  private static List<VisualElement> Shown(Page page)
+  {
+    foreach (var list in page?.GetVisualTreeDescendants().OfType<ListView>() ?? Enumerable.Empty<ListView>())
+    {
+      var rows = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+      for (var i = 0; i < rows.Count; i++)
+      {
+        _ = rows[i];
+      }
+    }
+    return page?.GetVisualTreeDescendants().OfType<VisualElement>().Where(IsShown).ToList() ?? new();
   }
 
   private static bool IsShown(Element element)
@@ -117,20 +203,29 @@ public static class Host
   }
 
   /// <summary>
-  /// What a person would see: the texts, [buttons] and &lt;entries&gt; that are visible.
+  /// What a person would see: the texts, [buttons] (and tappable texts and images), (x) radio
+  /// buttons, &lt;entries&gt;, [x] check boxes, (on) switches and {pickers, *chosen*} that are
+  /// visible.
   /// </summary>
   private static string Describe(Page page)
   {
-    var parts = page?.GetVisualTreeDescendants().OfType<VisualElement>().Where(IsShown).Select(e => e switch
+    var parts = Shown(page).Select(e => e switch
     {
+      RadioButton radio => $"({(radio.IsChecked ? "x" : " ")}) {Tappable(radio)}",
+      Label or Button or ImageButton when Tappable(e) is string text => $"[{text}]",
       Label label => label.Text,
-      Button button => $"[{button.Text}]",
-      InputView input => $"<{input.Text}>",
+      InputView input => string.IsNullOrEmpty(input.Placeholder) ? $"<{input.Text}>" : $"<{input.Placeholder}: {input.Text}>",
+      IIPAddressInputForm form => $"<{form.IPAddress}>",
       CheckBox box => box.IsChecked ? "[x]" : "[ ]",
+      Switch toggle => toggle.IsToggled ? "(on)" : "(off)",
+      Picker picker => $"{{{string.Join(" / ", picker.Items.Select((t, i) => i == picker.SelectedIndex ? $"*{t}*" : t))}}}",
+      IUSBDriverPicker drivers => $"{{{string.Join(" / ", drivers.USBDriverList.Select((d, i) => i == drivers.SelectedDriverIndex ? $"*{d}*" : d.Name))}}}",
       _ => null,
-    }).Where(t => !string.IsNullOrEmpty(t)) ?? Enumerable.Empty<string>();
+    }).Where(t => !string.IsNullOrEmpty(t));
     var name = (page as ContentPage)?.Content is CommunityToolkit.Maui.Views.Popup popup ? popup.GetType().Name : page?.GetType().Name;
-    return $"{name}: {string.Join(" | ", parts)}";
+    // The theme the user chose shows in every colour.
+    var theme = Application.Current?.UserAppTheme is AppTheme.Dark or AppTheme.Light ? $" ({Application.Current.UserAppTheme})" : string.Empty;
+    return $"{name}{theme}: {string.Join(" | ", parts)}";
   }
 
   /// <summary>
