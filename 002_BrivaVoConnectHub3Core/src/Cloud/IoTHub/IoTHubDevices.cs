@@ -60,6 +60,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
         /// IoTHubに接続するためのデバイスクライアント
         /// </summary>
         private DeviceClient deviceClient;
+        // The start, the sign-in handler and the plug-ins' controls ask for the client at once:
+        // one of them creates it, the others wait for it.
+        private readonly SemaphoreSlim _deviceClientLock = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// IotHub登録に用いる機能群
@@ -283,6 +286,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
         /// </summary>
         private async Task<DeviceClient> GetDeviceClient()
         {
+            await _deviceClientLock.WaitAsync();
             try
             {
                 if (_registryManager == null)
@@ -311,6 +315,10 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
             {
                 Console.WriteLine(ex.Message);
                 return null;
+            }
+            finally
+            {
+                _deviceClientLock.Release();
             }
         }
 
