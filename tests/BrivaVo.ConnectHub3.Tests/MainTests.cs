@@ -2,6 +2,7 @@ using BrivaVo.Common;
 using BrivaVo.ConnectHub3.Core.Scheduler;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
+using CommunityToolkit.Maui.Views;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -106,7 +107,20 @@ namespace BrivaVo.ConnectHub3.Tests
         public async Task SignOutGoesBackToTheWelcomePage()
         {
             var vm = await MainPage();
+            // The auto-found popup, still waiting behind another one, goes with the sign-out.
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var ahead = new Popup();
+            var found = new Popup();
+            typeof(VmMainPage).GetField("_autoSearchPopup", flags).SetValue(vm, found);
+            var show = (Action<Popup>)typeof(VmMainPage).GetField("ShowPopup", flags).GetValue(vm);
+            await _app.Window.Dispatcher.DispatchAsync(() => { show(ahead); show(found); });
+            Popup OnScreen() => (_app.Window.Navigation.ModalStack.LastOrDefault() as ContentPage)?.Content as Popup;
+            Assert.Equal(ahead, await _app.WaitFor(() => { var p = OnScreen(); if (p != null && p != ahead) { p.Close(); } return p; }, p => p == ahead));
+
             await _app.Window.Dispatcher.DispatchAsync(() => vm.SignOutCommand.Execute(null));
+            Assert.NotNull(await _app.WaitFor(() => (_app.Window.Page as Shell)?.CurrentPage?.BindingContext as VmWelcomePage, w => w != null));
+            await _app.Window.Dispatcher.DispatchAsync(() => ahead.Close());
+            Assert.NotEqual(found, await _app.WaitFor(OnScreen, p => p == found, 2));
             Assert.NotNull(await _app.WaitFor(() => _app.CurrentPage?.BindingContext as VmWelcomePage, w => w != null));
             Assert.False(DIContainer.AccountManagerInstance().IsSignIn);
         }

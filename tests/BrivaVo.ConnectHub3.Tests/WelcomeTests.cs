@@ -49,6 +49,15 @@ namespace BrivaVo.ConnectHub3.Tests
             // The default plug-ins the cloud hands out (stubs/standin.sh) are in the app's folder.
             Assert.All(new[] { "EVLEBEXPrinterSearch.dll", "USBPrinterSearch.dll", "PanelApkSender.dll" }, dll => Assert.True(File.Exists(Path.Combine(_app.AppData, "BrivaVo Connect", "dlls", dll))));
             Assert.Equal("standard", DIContainer.AccountManagerInstance().SubscriptionPlan["plan"]?.ToString());
+
+            // A series plug-in asked for with every default one is looked up and fetched from its
+            // series as well.
+            var dlls = (BrivaVo.ConnectHub3.Core.Dlls.IDLLManagerInitializer)DIContainer.Services.GetService(typeof(BrivaVo.ConnectHub3.Core.Dlls.IDLLManagerInitializer));
+            var names = (await dlls.GetDefaultDllVersions()).Keys.Append("StandInPrinter.dll").ToHashSet();
+            Assert.Contains("StandInPrinter.dll", (await dlls.GetLatestVersions(names)).Keys);
+            File.Delete(Path.Combine(_app.AppData, "BrivaVo Connect", "dlls", "StandInPrinter.dll"));
+            Assert.True(await dlls.DownloadDLLs(names));
+            Assert.True(File.Exists(Path.Combine(_app.AppData, "BrivaVo Connect", "dlls", "StandInPrinter.dll")));
         }
 
         [Fact]

@@ -74,7 +74,7 @@ public class TrayService : NSObject, ITrayService
         // Template images let macOS tint the icon to match light or dark menu bars.
         void_objc_msgSend_bool(IntPtr, Selector.GetHandle("setTemplate:"), true);
 
-        statusBarMenu = Runtime.GetNSObject(IntPtr_objc_msgSend(Class.GetHandle("NSMenu"), Selector.GetHandle("alloc")));
+        statusBarMenu = Runtime.GetNSObject(IntPtr_objc_msgSend(IntPtr_objc_msgSend(Class.GetHandle("NSMenu"), Selector.GetHandle("alloc")), Selector.GetHandle("init")));
 
         NSObject m_mainMenu = Runtime.GetNSObject(IntPtr_objc_msgSend(Class.GetHandle("NSMenuItem"), Selector.GetHandle("alloc")));
         if (m_mainMenu is not null)

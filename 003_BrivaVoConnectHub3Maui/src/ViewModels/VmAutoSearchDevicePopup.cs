@@ -319,6 +319,7 @@ public partial class VmAutoSearchDevicePopup : ViewModel
 			_version = version;
 			_dllname = dllname;
 			_port = port;
+			_isEnable = isEnable;
 		}
 
 		public string Machineid

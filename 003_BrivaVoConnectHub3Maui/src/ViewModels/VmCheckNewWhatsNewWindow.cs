@@ -116,7 +116,7 @@ public partial class VmCheckNewWhatsNewWindow : ViewModel
         await Task.Delay(100);
 
         // ネットワーク接続確認
-        var client = new HttpClient() 
+        using var client = new HttpClient() 
         { 
             BaseAddress = new Uri(CloudAddress.Resolve("https://clients3.google.com/generate_204")) 
         };

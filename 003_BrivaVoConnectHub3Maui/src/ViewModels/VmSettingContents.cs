@@ -237,6 +237,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         {
             SettingView = _generalSettingsContent;
             ChangeSettingsContentsButtonColor("GeneralButtonBackgroundColor");
+            SetShowContents("IsShownGeneralContents");
             await Finalize();
             _close.Invoke();
         }
@@ -279,8 +280,8 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             Space4L = 100 / density;
             Space3L = 60 / density;
             SpaceLL = 50 / density;
-            SpaceL = 30 / density;
-            SpaceM = 20 / density;
+            SpaceL = 40 / density;
+            SpaceM = 30 / density;
             ButtonHeight = 50 / density;
             ButtonWidth = 150 / density;
         }

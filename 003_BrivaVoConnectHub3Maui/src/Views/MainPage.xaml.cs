@@ -54,8 +54,12 @@ namespace BrivaVo.ConnectHub3.Maui.Views
 			{
                 Dispatcher.DispatchAsync(async () =>
                 {
-					// Closes the given popup directly instead of going through the queue. Closing
-					// the one on screen ends its ShowPopupAsync and lets the loop move on.
+					// A popup still waiting in the queue is taken out of it, so it is never shown.
+					if (popup != nowPopup)
+					{
+						popupQueue = new ConcurrentQueue<Popup>(popupQueue.Where(queued => queued != popup));
+					}
+					// Closing the one on screen ends its ShowPopupAsync and lets the loop move on.
 					await popup.CloseAsync(); 
                 });
             };
@@ -149,7 +153,7 @@ namespace BrivaVo.ConnectHub3.Maui.Views
 			{
 				Dispatcher.DispatchAsync(async () => 
 				{
-					HttpClient httpClient = new HttpClient { BaseAddress = new Uri(CloudAddress.Resolve("https://clients3.google.com/generate_204")) };
+					using HttpClient httpClient = new HttpClient { BaseAddress = new Uri(CloudAddress.Resolve("https://clients3.google.com/generate_204")) };
 					// The browser is opened only when the network check succeeds; otherwise the
 					// request is silently dropped.
 					if ( await Network.IsConnectedNetwork(httpClient) )

@@ -64,12 +64,11 @@ public class DLLManagerInitializer : IDLLManagerInitializer
     var defaults = await this.GetDefaultDllVersions();
     bool b_default = false;
     bool b_series = false;
-    // Any default entry that is requested turns on the default download, and any default entry
-    // that is not requested turns on the series download. An empty default list downloads nothing
-    // and returns true.
-    foreach(var def in defaults)
+    // Any requested name in the default list turns on the default download, and any requested name
+    // that is not in it turns on the series download.
+    foreach(var name in dllNames)
     {
-      if(dllNames.Contains(def.Key))
+      if(defaults.ContainsKey(name))
       {
         b_default = true;
       }
@@ -108,9 +107,9 @@ public class DLLManagerInitializer : IDLLManagerInitializer
     var defaults = await this.GetDefaultDllVersions();
     bool b_default = false;
     bool b_series = false;
-    foreach(var def in defaults)
+    foreach(var name in dllNames)
     {
-      if(dllNames.Contains(def.Key))
+      if(defaults.ContainsKey(name))
       {
         b_default = true;
       }
@@ -146,21 +145,22 @@ public class DLLManagerInitializer : IDLLManagerInitializer
   }
 
   /// <summary>
-  /// Cached after the first call; pass force to refetch. A duplicate file name in the list throws
-  /// from Add.
+  /// Cached after the first call that reads a list; pass force to refetch. A duplicate file name in
+  /// the list throws from Add.
   /// </summary>
   public async Task<Dictionary<string, Version>> GetDefaultDllVersions(bool force = false)
   {
-    if(force || defaultDllDictionary == null)
+    if(force || defaultDllDictionary == null || defaultDllDictionary.Count == 0)
     {
-      // The cache is replaced before the fetch, so a failed fetch leaves it empty but non-null and
-      // later calls return it without refetching.
-      defaultDllDictionary = new Dictionary<string, Version>();
+      // The cache is replaced only after the whole list is read, and an empty list is fetched
+      // again on the next call, so a failed fetch is not kept.
+      var dictionary = new Dictionary<string, Version>();
       var list = await DllFunctions.GetDefaultDllList(this._container, d2cInvoke);
       foreach(var dll in list)
       {
-        defaultDllDictionary.Add(dll.FileName, Version.Parse(dll.Version));
+        dictionary.Add(dll.FileName, Version.Parse(dll.Version));
       }
+      defaultDllDictionary = dictionary;
     }
     return defaultDllDictionary;
   }

@@ -82,10 +82,11 @@ public class IPAddressInputFormHandlerMaccatalyst : ViewHandler<IIPAddressInputF
 
         handler.Input = true;
 
-        ((UITextField)handler.PlatformView.Subviews[0]).Text = view.IPAddress.GetAddressBytes()[0].ToString();
-        ((UITextField)handler.PlatformView.Subviews[2]).Text = view.IPAddress.GetAddressBytes()[1].ToString();
-        ((UITextField)handler.PlatformView.Subviews[4]).Text = view.IPAddress.GetAddressBytes()[2].ToString();
-        ((UITextField)handler.PlatformView.Subviews[6]).Text = view.IPAddress.GetAddressBytes()[3].ToString();
+        // Text set from code raises no EditingChanged, so the segments are stored here too.
+        handler.FirstSegument = ((UITextField)handler.PlatformView.Subviews[0]).Text = view.IPAddress.GetAddressBytes()[0].ToString();
+        handler.SecondSegument = ((UITextField)handler.PlatformView.Subviews[2]).Text = view.IPAddress.GetAddressBytes()[1].ToString();
+        handler.ThirdSegument = ((UITextField)handler.PlatformView.Subviews[4]).Text = view.IPAddress.GetAddressBytes()[2].ToString();
+        handler.FourthSegument = ((UITextField)handler.PlatformView.Subviews[6]).Text = view.IPAddress.GetAddressBytes()[3].ToString();
 
         handler.Input = false;
     }
