@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 namespace Microsoft.Azure.Devices
 {
     /// <summary>Registers, reads and removes device identities on the hub.</summary>
-    public class RegistryManager
+    public class RegistryManager : IDisposable
     {
         private readonly Uri _baseAddress;
         private readonly string _authorization;
@@ -69,6 +69,11 @@ namespace Microsoft.Azure.Devices
             using var request = HubEndpoint.Request(HttpMethod.Delete, _baseAddress, "devices/" + HubEndpoint.Escape(deviceId), _authorization);
             using var response = await HubEndpoint.Http.SendAsync(request).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
+        }
+
+        /// <summary>Nothing of its own to release: requests go through the shared HttpClient.</summary>
+        public void Dispose()
+        {
         }
 
         private static async Task<Device> ReadDeviceAsync(HttpResponseMessage response)

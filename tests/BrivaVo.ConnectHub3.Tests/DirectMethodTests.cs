@@ -140,11 +140,11 @@ namespace BrivaVo.ConnectHub3.Tests
             var statuses = await _hub.Call("GetStatuses", new { machineid = Id, status = "model,ipconfig/address" });
             Assert.Equal((0, "SV-100", "127.0.0.2"), (statuses["result"].Value<int>(), statuses["values"]["model"].Value<string>(), statuses["values"]["ipconfig/address"].Value<string>()));
 
-            // The printer's own reason for a refused setting.
-            Assert.Equal(-2, (await _hub.Call("PatchSettings", new { machineid = Id, settings = new { model = "X" } }))["result"].Value<int>());
+            // The printer's own reason for a refused setting, kept when a later one would be taken.
+            Assert.Equal(-2, (await _hub.Call("PatchSettings", new { machineid = Id, settings = new { model = "X", sleep = new { minutes } } }))["result"].Value<int>());
 
-            // A value past 120 kB is cut in every answer that carries it.
-            string big = string.Concat(Enumerable.Repeat("abcdefghij", 13000));
+            // A value past 120 kB loses only its end in every answer that carries it.
+            string big = string.Concat(Enumerable.Repeat("あいうえおかきくけこ", 13000));
             try
             {
                 var answers = new[]
@@ -156,7 +156,7 @@ namespace BrivaVo.ConnectHub3.Tests
                 foreach (var answer in answers)
                 {
                     Assert.Equal(0, answer["result"].Value<int>());
-                    Assert.InRange(Encoding.UTF8.GetByteCount(answer.ToString(Newtonsoft.Json.Formatting.None)), 1, 120000);
+                    Assert.InRange(Encoding.UTF8.GetByteCount(answer.ToString(Newtonsoft.Json.Formatting.None)), 119000, 120000);
                     Assert.StartsWith(answer["values"]["language"].Value<string>(), big);
                 }
             }
@@ -180,6 +180,12 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Equal((0, true, "SET:0101"), (set["result"].Value<int>(), set["values"]["command_result"].Value<bool>(), set["values"]["command_name"].Value<string>()));
             var req = await _hub.Call("PostRemoteCommand", new { machineid = Id, command_name = "REQ:0101", argument = "" });
             Assert.Equal((0, true, "0101", bytes), (req["result"].Value<int>(), req["values"]["command_result"].Value<bool>(), req["values"]["cmd"].Value<string>(), req["values"]["argument"].Value<string>()));
+            // An answer past 120 kB loses only the end of its longest value.
+            string many = new string('A', 122000);
+            Assert.Equal(0, (await _hub.Call("PostRemoteCommand", new { machineid = Id, command_name = "SET:0101", argument = many }))["result"].Value<int>());
+            var cut = await _hub.Call("PostRemoteCommand", new { machineid = Id, command_name = "REQ:0101", argument = "" });
+            Assert.InRange(Encoding.UTF8.GetByteCount(cut.ToString(Newtonsoft.Json.Formatting.None)), 119000, 120000);
+            Assert.StartsWith(cut["values"]["argument"].Value<string>(), many);
 
             int term = Random.Shared.Next(1, 100);
             var svmode = await _hub.Call("SVModeProtect", new { machineid = Id, term, enable = true });

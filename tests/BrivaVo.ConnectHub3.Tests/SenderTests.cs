@@ -14,7 +14,13 @@ namespace BrivaVo.ConnectHub3.Tests
         public async Task RemoteCommandSenderSendsAFrameAndReportsTheAckArgument()
         {
             var address = IPAddress.Parse("127.0.0.21");
-            using var printer = new FramePrinter(address, (cmd, argument) => FramePrinter.Ack(cmd, new byte[] { 0xAB, 0xCD }));
+            string mode = "ack";
+            using var printer = new FramePrinter(address, (cmd, argument) =>
+            {
+                var frame = FramePrinter.Ack(cmd, new byte[] { 0xAB, 0xCD });
+                if (mode == "nak" && cmd == 0x0001) { frame[3] = 0x01; frame[^1]--; }
+                return mode == "silent" ? null : frame;
+            });
             var replies = new List<SocketCommand>();
             var sender = new RemoteCommandSender((id, c) => replies.Add(c), id => address);
 
@@ -26,6 +32,21 @@ namespace BrivaVo.ConnectHub3.Tests
             var data = (JObject)replies.Single().data;
             Assert.True(data["result"].Value<bool>());
             Assert.Equal(new byte[] { 0xAB, 0xCD }, data["argument"].ToObject<byte[]>());
+
+            // A GET whose read (0x0001) is answered with a NAK fails, whether read directly or as
+            // the status of a two-phase GET.
+            mode = "nak";
+            foreach (int cmd in new[] { 0x0001, 0x0101 })
+            {
+                replies.Clear();
+                await sender.Send("M1", new SocketCommand { protcol = "remote", data = new JObject { ["cmd"] = cmd, ["type"] = "GET" } });
+                Assert.False(((JObject)replies.Single().data)["result"].Value<bool>());
+            }
+            // A printer that stops answering: offline, and the connection is closed.
+            mode = "silent";
+            Assert.Equal(SendResult.OFFLINE, await sender.Send("M1", command));
+            for (int i = 0; i < 20 && printer.Open > 0; i++) { await Task.Delay(100); }
+            Assert.Equal(0, printer.Open);
 
             // No printer at the address: offline, and the request is echoed with result false.
             replies.Clear();
@@ -55,6 +76,8 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Equal((ushort)0x0002, printer.Received[0].cmd);
             Assert.Equal((byte)0x01, printer.Received[0].type);
             Assert.True(((JObject)replies[0].data)["isLittle"].Value<bool>());
+            for (int i = 0; i < 20 && printer.Open > 0; i++) { await Task.Delay(100); }
+            Assert.Equal(0, printer.Open);
 
             corrupt = true;
             Assert.Equal(SendResult.NO_RESPONSE, await sender.Send("M1", command));

@@ -15,6 +15,8 @@ namespace BrivaVo.ConnectHub3.Tests
     {
         private readonly TcpListener _listener;
         public readonly List<(ushort cmd, byte type, byte[] argument)> Received = new();
+        // The connections a sender has not closed yet.
+        public int Open;
 
         public FramePrinter(IPAddress address, Func<ushort, byte[], byte[]> reply)
         {
@@ -26,8 +28,10 @@ namespace BrivaVo.ConnectHub3.Tests
                 {
                     TcpClient client;
                     try { client = await _listener.AcceptTcpClientAsync(); } catch { return; }
+                    Interlocked.Increment(ref Open);
                     _ = Task.Run(async () =>
                     {
+                        using var _ = new Closing(() => Interlocked.Decrement(ref Open));
                         using (client)
                         {
                             var stream = client.GetStream();
@@ -71,5 +75,10 @@ namespace BrivaVo.ConnectHub3.Tests
         }
 
         public void Dispose() => _listener.Stop();
+
+        private sealed class Closing(Action closed) : IDisposable
+        {
+            public void Dispose() => closed();
+        }
     }
 }

@@ -37,9 +37,6 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 // A missing port becomes 0, and a missing data field becomes an empty buffer,
                 // which sends no chunks but still reports 100 and success.
                 int port = data["port"]?.ToObject<int>() ?? 0;
-                // Invalid base64 throws FormatException outside the try block, so no result is
-                // reported for that command.
-                byte[] dataBuffer = Convert.FromBase64String(data["data"]?.ToObject<string>() ?? string.Empty);
                 string processid = data["id"]?.ToObject<string>() ?? string.Empty;
 
                 TcpClient? tcp = null;
@@ -48,20 +45,22 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 int progress = 0;
                 try
                 {
+                    // Invalid base64 throws FormatException here, which is reported as a failed
+                    // transfer.
+                    byte[] dataBuffer = Convert.FromBase64String(data["data"]?.ToObject<string>() ?? string.Empty);
                     tcp = new TcpClient();
                     IPAddress? ip = this.GetIPAddress(machineid);
                     // Connection Timeout : 10 sec.(cannot set OS MAX)
                     IAsyncResult ar = tcp.BeginConnect(ip!, port, null, null);
                     bool result = ar.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10));
-                    // EndConnect throws on a refused connection before the timeout check runs. If
-                    // the wait timed out, EndConnect blocks until the connect itself completes or
-                    // fails.
-                    tcp.EndConnect(ar);
 
+                    // A connect still pending after the wait fails here, and closing the client
+                    // ends it. EndConnect throws on a refused connection.
                     if (result == false)
                     {
                         throw new Exception("Failed to connect.");
                     }
+                    tcp.EndConnect(ar);
 
                     // Send progress 0
                     this.ProgressProcessSocket(machineid, processid, progress);
@@ -96,7 +95,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                         await ns.FlushAsync();
 
                         // Send progress (Sent)/(all)
-                        progress = 100 * i / ((dataBuffer.Length - 1) / BUFFER_SIZE + 1) /* (send length)/(data length) */;
+                        progress = 100 * (i + 1) / ((dataBuffer.Length - 1) / BUFFER_SIZE + 1) /* (send length)/(data length) */;
                         this.ProgressProcessSocket(machineid, processid, progress);
                     }
 

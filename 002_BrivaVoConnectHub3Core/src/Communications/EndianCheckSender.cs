@@ -55,12 +55,13 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 IAsyncResult ar = tcp.BeginConnect(ip, 9500, null, null);
                 bool result = ar.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
 
-                tcp.EndConnect(ar);
-
+                // A connect still pending after the wait fails here, and closing the client ends
+                // it.
                 if (result == false)
                 {
                     throw new Exception("Failed to connect.");
                 }
+                tcp.EndConnect(ar);
 
                 ns = tcp.GetStream();
                 // Set Send/Recv Timeout : 1 sec
@@ -196,20 +197,6 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             }
             catch (SocketException)
             {
-                // Close streams.
-                if (tcp != null)
-                {
-                    tcp.Close();
-                }
-                if (ns != null)
-                {
-                    ns.Close();
-                }
-                if (ms != null)
-                {
-                    ms.Close();
-                }
-
                 SocketCommand sendAck = new SocketCommand
                 {
                     protcol = "endiancheck",
@@ -235,6 +222,22 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 };
                 this.ProcessSocket(machineid, sendAck);
                 return SendResult.OFFLINE;
+            }
+            finally
+            {
+                // Close streams.
+                if (tcp != null)
+                {
+                    tcp.Close();
+                }
+                if (ns != null)
+                {
+                    ns.Close();
+                }
+                if (ms != null)
+                {
+                    ms.Close();
+                }
             }
         }
 

@@ -105,12 +105,10 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                         else
                         {
                             var result = tcp.BeginConnect(ipAddress, 9500, null, null);
-                            // Waits at most 5 s to connect. EndConnect runs before the timeout
-                            // check, so a refused connection raises SocketException there, while a
-                            // connection still pending can block in EndConnect instead of reaching
-                            // the "Failed to connect" throw.
+                            // Waits at most 5 s to connect. A connection still pending then gives
+                            // "Failed to connect", and closing the client ends it; a refused
+                            // connection raises SocketException in EndConnect.
                             bool isSuccess = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
-                            tcp.EndConnect(result);
 
                             if (!isSuccess)
                             {
@@ -118,6 +116,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                             }
                             else
                             {
+                                tcp.EndConnect(result);
                                 ns = tcp.GetStream();
                                 // With the 1 s read and write timeouts, an unresponsive device
                                 // makes a Read throw IOException. That falls to the general catch
@@ -351,8 +350,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
 
                                                     // If status polling ran out, got a NAK or got a
                                                     // short status, statusok stays false and Result
-                                                    // keeps its default of true, so the response reports
-                                                    // success with an empty Argument.
+                                                    // keeps its default of false.
                                                     if (statusok == true)
                                                     {
                                                         if (stream == true)
@@ -485,8 +483,8 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                             break;
                                         }
                                 }
-                                // Closed here only on the normal path. The ArgumentNullException
-                                // catch and the general catch return without closing tcp or ns.
+                                // Closed here on the normal path, and by the finally below on every
+                                // other.
                                 tcp.Close();
                                 ns.Close();
                                 ms?.Close();
@@ -517,21 +515,6 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                     }
                     catch (SocketException)
                     {
-                        if(tcp != null)
-                        {
-                            tcp.Close();
-                        }
-
-                        if(ns != null)
-                        {
-                            ns.Close();
-                        }
-
-                        if(ms != null)
-                        {
-                            ms.Close();
-                        }
-
                         RemoteCommandResponse response = new RemoteCommandResponse() { Result = false, Cmd = request.Cmd, Type = request.Type };
                         SocketCommand socketCommand = new SocketCommand()
                         {
@@ -555,6 +538,23 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                         ProcessSocket(machineid, socketCommand);
 
                         return SendResult.OFFLINE;
+                    }
+                    finally
+                    {
+                        if(tcp != null)
+                        {
+                            tcp.Close();
+                        }
+
+                        if(ns != null)
+                        {
+                            ns.Close();
+                        }
+
+                        if(ms != null)
+                        {
+                            ms.Close();
+                        }
                     }
                 }
             }
@@ -706,7 +706,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
         }
 
         /// <summary>
-        /// Result defaults to true, so any path that never sets it reports success.
+        /// Result defaults to false, so only a path that got its answer reports success.
         /// </summary>
         class RemoteCommandResponse
         {
@@ -714,7 +714,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             public ushort Cmd { get; set; }
 
             [JsonProperty("result")]
-            public bool Result { get; set; } = true;
+            public bool Result { get; set; } = false;
 
             [JsonProperty("type")]
             public string Type { get; set; } = string.Empty;

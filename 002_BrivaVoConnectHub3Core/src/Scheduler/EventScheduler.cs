@@ -242,9 +242,8 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                     case SplashProcessStage.NO_SIGNIN:
                         this.SplashStage = SplashProcessStage.ACCOUNT_CHECK;
                         break;
-                    // NO_CERTIFICATE has no way back, so after a certificate failure every later
-                    // call loops here without end.
                     case SplashProcessStage.NO_CERTIFICATE:
+                        this.SplashStage = SplashProcessStage.CHECK_CERTIFICATE;
                         break;
                     case SplashProcessStage.FAILED_SYNC_DEFAULT_DLL:
                         this.SplashStage = SplashProcessStage.SYNC_DEFAULT_DLL;
@@ -774,10 +773,9 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                             var syncObj = JsonParser.FromObject<JObject>(new RequestJsonModel { Key = RequestJsonModel.REQUEST_KEYS.HUB, Value = new JObject { ["type"] = "Sync" } });
                             if (syncObj is not null)
                             {
-                                // The first check upper-cases the type and the second does not, so
-                                // only the exact text "RDGBULK" is left out. Printers of these two
-                                // types are synced without being tracked or timed.
-                                if (!model.PrinterType.ToUpper().Equals("RDGPRINT") && !model.PrinterType.Equals("RDGBULK"))
+                                // Printers of these two types, in any casing, are synced without
+                                // being tracked or timed.
+                                if (!model.PrinterType.ToUpper().Equals("RDGPRINT") && !model.PrinterType.ToUpper().Equals("RDGBULK"))
                                 {
                                     // Each tracked sync resets the shared countdown to 300
                                     // seconds, so the wait in ConnectionCheck counts from the last

@@ -105,8 +105,8 @@ namespace BrivaVo.ConnectHub3.Core.Utility {
         /// </summary>
         public void Add(T item) {
             ReadAndWriteAction(() => _list.Add(item), () => {
-                // Count通知
-                m_registernum = _list.Count;
+                // 末尾に挿入されたIndex通知
+                m_registernum = _list.Count - 1;
                 this.RaisePropertyChanged(() => this.Register);
             });
         }

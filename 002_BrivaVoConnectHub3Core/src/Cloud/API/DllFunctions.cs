@@ -65,10 +65,10 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
         private static HashSet<string> ConvertToFormatedList(HashSet<string> filenames)
         {
             // dll or exe or appの正規表現.
-            string dllRegex = @"[a-zA-Z0-9-.]+.dll$";
-            string exeRegex = @"[a-zA-Z0-9-.]+.exe$";
-            string appRegex = @"[a-zA-Z0-9-.]+.app$";
-            string dyLibRegex = @"[a-zA-Z0-9-.]+.dylib$";
+            string dllRegex = @"[a-zA-Z0-9-.]+\.dll$";
+            string exeRegex = @"[a-zA-Z0-9-.]+\.exe$";
+            string appRegex = @"[a-zA-Z0-9-.]+\.app$";
+            string dyLibRegex = @"[a-zA-Z0-9-.]+\.dylib$";
 
             // 登録されているファイル名を取得する.
             HashSet<string> filenamesFormated = new();

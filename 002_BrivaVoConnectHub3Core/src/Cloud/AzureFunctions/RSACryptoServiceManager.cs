@@ -189,7 +189,8 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
                 byte[]? decData = null;
                 try
                 {
-                    // On Mac Catalyst the key pair is stored as plain UTF-8 JSON.
+                    // On Mac Catalyst the key pair is stored as UTF-8 JSON that only its owner may
+                    // read.
                     decData = File.Exists(CacheFilePath) ? File.ReadAllBytes(CacheFilePath) : null;
                 }
                 catch
@@ -217,6 +218,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
                 }
 
                 File.WriteAllBytes(CacheFilePath, b);
+                File.SetUnixFileMode(CacheFilePath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             }
         }
     }

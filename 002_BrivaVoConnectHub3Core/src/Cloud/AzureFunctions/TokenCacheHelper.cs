@@ -48,7 +48,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
             if (args.HasStateChanged)
             {
                 // Encrypted with DPAPI for the current user; the Mac Catalyst handler writes raw
-                // bytes.
+                // bytes that only their owner may read.
                 lock (FileLock)
                 {
                     // reflect changesgs in the persistent store
@@ -87,6 +87,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
                 {
                     // reflect changesgs in the persistent store
                     File.WriteAllBytes(CacheFilePath, args.TokenCache.SerializeMsalV3());
+                    File.SetUnixFileMode(CacheFilePath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
                 }
             }
         }

@@ -166,10 +166,10 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
                     //Printerの増減があったとき、ReportedPropertiesが内容を更新
                     _initializer.SetPrinterListChangedNotificationHandler(PrinterListChangedNotificationHandler);
 
-                    //ReportedPropertiesを初回更新
+                    //ReportedPropertiesを初回更新(失敗したときは定期監視で再試行する)
                     if (!await UpdateDeviceTwinAsync())
                     {
-                        return;
+                        IsNeedUpdateDeviceTwin = true;
                     }
 
                     //DirectMethod登録
@@ -184,8 +184,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
                         PeriodicUpdateTask.Start();
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Log.logger.Error($"Failed to initialize IoT Hub : {ex.Message}");
                 }
             });
         }
@@ -197,8 +198,15 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
         {
             if (_registryManager != null && !string.IsNullOrEmpty(PCDeviceID))
             {
-                //IotHub登録解除
-                await _registryManager.RemoveDeviceAsync(PCDeviceID);
+                //IotHub登録解除(失敗しても以下の開放は行う)
+                try
+                {
+                    await _registryManager.RemoveDeviceAsync(PCDeviceID);
+                }
+                catch (Exception ex)
+                {
+                    Log.logger.Warn($"Failed to remove the IoT Hub device : {ex.Message}");
+                }
             }
             if (deviceClient != null)
             {
@@ -210,6 +218,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
             PCDeviceID = string.Empty;
             IsNeedUpdateDeviceTwin = false;
             Machines.Clear();
+            _registryManager?.Dispose();
             _registryManager = null;
             _accountManager.RemoveSignInChangedNotification(SignInChangedNotificationHandler);
         }
@@ -340,10 +349,15 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
                 //ReportedPropertiesを更新
                 if (IsNeedUpdateDeviceTwin)
                 {
+                    //更新中の変更は次の周期で反映する
+                    IsNeedUpdateDeviceTwin = false;
                     if (await UpdateDeviceTwinAsync())
                     {
                         preTime = DateTimeOffset.Now;
-                        IsNeedUpdateDeviceTwin = false;
+                    }
+                    else
+                    {
+                        IsNeedUpdateDeviceTwin = true;
                     }
                 }
                 await Task.Delay(60 * 1000);

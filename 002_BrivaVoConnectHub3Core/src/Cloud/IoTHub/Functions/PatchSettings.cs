@@ -99,7 +99,6 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     // command was accepted, while the callback later reports the printer's result.
                     success = comm(JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(req)) ?? new JObject(), (actionResult, details) =>
                     {
-                        isReturn = true;
                         success = actionResult;
                         if (!actionResult)
                         {
@@ -118,6 +117,8 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                         {
                             resultCode = (int)PATCH_SETTINGS_ERROR_RESULT.NO_ERROR;
                         }
+                        // Set last, so the wait below sees the result written.
+                        isReturn = true;
                     });
 
                     // A rejected send stops the loop, so later settings in the dictionary are
@@ -139,11 +140,16 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                         {
                             success = false;
                             resultCode = (int)PATCH_SETTINGS_ERROR_RESULT.TIMEOUT;
-                            // This only leaves the wait loop; the foreach still goes on to the
-                            // next setting, and a later callback can overwrite TIMEOUT.
                             break;
                         }
                     } while (!isReturn);
+
+                    // A setting the printer refused or did not answer in time stops the loop as a
+                    // rejected send does, so a later setting cannot overwrite its result.
+                    if (resultCode != (int)PATCH_SETTINGS_ERROR_RESULT.NO_ERROR)
+                    {
+                        break;
+                    }
                 }
             }
             catch
@@ -212,18 +218,18 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                 var byteCountValue = Encoding.UTF8.GetByteCount(values[deleteKey]?.ToString() ?? string.Empty);
                 // If dropping the whole value still leaves the response too large, the entry is
                 // removed; otherwise the value is cut just enough. Example: 120500 bytes in total
-                // with a 2000-byte value gives 118500 after removal, so the value is cut to 500
-                // characters instead.
+                // with a 2000-byte value gives 118500 after removal, so the value loses its last
+                // 500 bytes instead.
                 if (limit < (byteCount - byteCountValue))
                 {
                     values.Remove(deleteKey);
                 }
                 else
                 {
-                    // Substring counts characters while the overflow is in bytes, so multibyte
-                    // text may need more passes of the loop; the cut value also serializes as a
-                    // string.
-                    values[deleteKey] = values[deleteKey]?.ToString()?.Substring(0, byteCount - limit);
+                    // The overflow is cut off the end in bytes; a multibyte character split by
+                    // the cut is dropped. The cut value serializes as a string.
+                    var bytes = Encoding.UTF8.GetBytes(values[deleteKey]?.ToString() ?? string.Empty);
+                    values[deleteKey] = Encoding.UTF8.GetString(bytes, 0, bytes.Length - (byteCount - limit)).TrimEnd('\uFFFD');
                 }
             }
             return C2dResponse(JsonConvert.SerializeObject(response));

@@ -83,7 +83,6 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
             if (!comm(JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(req)) ?? new JObject(),
                 (actionResult, details) =>
                 {
-                    isReturn = true;
                     success = actionResult;
                     if (!actionResult)
                     {
@@ -102,6 +101,8 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     {
                         result = (int)POST_OPERATION_ERROR_RESULT.NO_ERROR;
                     }
+                    // Set last, so the wait below sees the result written.
+                    isReturn = true;
                 }))
             {
                 return C2dResponse(JsonConvert.SerializeObject(new PostOperationResponse { Result = (int)POST_OPERATION_ERROR_RESULT.NOT_SUPPORT_OPERATION }));

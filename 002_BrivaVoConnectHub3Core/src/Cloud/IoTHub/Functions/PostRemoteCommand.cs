@@ -90,11 +90,12 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
 
                 if (!comm(JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(req)) ?? new JObject(), (actionResult, args) =>
                 {
-                    isReturn = true;
                     success = actionResult;
                     // The printer's output arguments become the values object of the response.
                     outArgument = args;
                     result = REMOTE_COMMAND_ERROR_RESULT.NO_ERROR;
+                    // Set last, so the wait below sees the result written.
+                    isReturn = true;
                 }))
                 {
                     return GetResponse(REMOTE_COMMAND_ERROR_RESULT.NOT_SUPPORT_OPERATION, success  ,requset.CommandName, outArgument);
@@ -154,14 +155,16 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
 
                 var byteCountValue = Encoding.UTF8.GetByteCount(deleteKey.Value<object>()?.ToString() ?? string.Empty);
                 // Removes the value if removal alone still exceeds the 120000-byte limit;
-                // otherwise cuts it to byteCount - limit characters of its string form.
+                // otherwise cuts the byteCount - limit bytes over it off the end of its string
+                // form, dropping a multibyte character split by the cut.
                 if (limit < (byteCount - byteCountValue))
                 {
                     outArgument.Remove(deleteKey.Path);
                 }
                 else
                 {
-                    outArgument[deleteKey.Path] = deleteKey.Value<JToken>()?.ToString().Substring(0, byteCount - limit);
+                    var bytes = Encoding.UTF8.GetBytes(deleteKey.Value<JToken>()?.ToString() ?? string.Empty);
+                    outArgument[deleteKey.Path] = Encoding.UTF8.GetString(bytes, 0, bytes.Length - (byteCount - limit)).TrimEnd('\uFFFD');
                 }
             }
             return C2dResponse(JsonConvert.SerializeObject(response));

@@ -58,11 +58,12 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                 // Sent as a private UI command, unlike the other handlers.
                 if (!comm(JsonParser.FromObject<JObject>(req) ?? new JObject(), (actionResult, args) =>
                 {
-                    isReturn = true;
                     modelRequestResponse = args;
                     // The printer's arguments are returned as is, with the success flag added; if
                     // args already has a success key, Add throws inside the callback.
                     modelRequestResponse.Add("success", actionResult);
+                    // Set last, so the wait below sees the whole reply.
+                    isReturn = true;
                 }))
                 {
                     return C2dResponse(JsonConvert.SerializeObject(new SVModeProtectResponse { Success = false, Reason = -255 }));

@@ -94,8 +94,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions {
                         await fileClinet.CreateAsync(stream.Length);
                         await fileClinet.UploadAsync(stream);
                         // The staging folder is only cleared once the service confirms the file
-                        // exists.
+                        // exists, and after the zip is closed so that it can be deleted.
                         if (await fileClinet.ExistsAsync() == true) {
+                            stream.Close();
                             if (Directory.Exists(destDirPath)) {
                                 DeleteInDirectory(destDirPath);
                             }
