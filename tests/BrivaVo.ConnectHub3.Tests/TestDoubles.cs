@@ -31,23 +31,26 @@ namespace BrivaVo.ConnectHub3.Tests
                     Interlocked.Increment(ref Open);
                     _ = Task.Run(async () =>
                     {
-                        using var _ = new Closing(() => Interlocked.Decrement(ref Open));
-                        using (client)
+                        try
                         {
-                            var stream = client.GetStream();
-                            var header = new byte[3];
-                            while (await ReadExactly(stream, header))
+                            using (client)
                             {
-                                int length = (header[1] << 8) | header[2];
-                                var rest = new byte[length + 1];
-                                if (!await ReadExactly(stream, rest)) { return; }
-                                ushort cmd = (ushort)((rest[1] << 8) | rest[2]);
-                                var argument = rest[4..^1];
-                                lock (Received) { Received.Add((cmd, rest[3], argument)); }
-                                var answer = reply(cmd, argument);
-                                if (answer != null) { await stream.WriteAsync(answer); }
+                                var stream = client.GetStream();
+                                var header = new byte[3];
+                                while (await ReadExactly(stream, header))
+                                {
+                                    int length = (header[1] << 8) | header[2];
+                                    var rest = new byte[length + 1];
+                                    if (!await ReadExactly(stream, rest)) { return; }
+                                    ushort cmd = (ushort)((rest[1] << 8) | rest[2]);
+                                    var argument = rest[4..^1];
+                                    lock (Received) { Received.Add((cmd, rest[3], argument)); }
+                                    var answer = reply(cmd, argument);
+                                    if (answer != null) { await stream.WriteAsync(answer); }
+                                }
                             }
                         }
+                        finally { Interlocked.Decrement(ref Open); }
                     });
                 }
             });
@@ -75,10 +78,5 @@ namespace BrivaVo.ConnectHub3.Tests
         }
 
         public void Dispose() => _listener.Stop();
-
-        private sealed class Closing(Action closed) : IDisposable
-        {
-            public void Dispose() => closed();
-        }
     }
 }

@@ -148,9 +148,8 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                 }
                 else
                 {
-                    //超過したバイト数だけ末尾から削る(途中で切れたマルチバイト文字は落とす)
-                    var bytes = Encoding.UTF8.GetBytes(values[theLongestKey]?.ToString() ?? string.Empty);
-                    values[theLongestKey] = Encoding.UTF8.GetString(bytes, 0, bytes.Length - (responseLength - MessageLengthLimit)).TrimEnd('\uFFFD');
+                    //超過したバイト数だけ末尾から削る
+                    values[theLongestKey] = CutEnd((string)(values[theLongestKey]?.ToString() ?? string.Empty), responseLength - MessageLengthLimit);
                 }
             }
 

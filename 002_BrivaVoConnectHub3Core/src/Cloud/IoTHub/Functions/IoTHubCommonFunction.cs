@@ -31,5 +31,14 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
         {
             return new MethodResponse(Encoding.UTF8.GetBytes(response), 200);
         }
+
+        /// <summary>
+        /// 末尾から指定バイト数(UTF-8)を削った文字列。途中で切れたマルチバイト文字は落とす
+        /// </summary>
+        protected static string CutEnd(string text, int excessBytes)
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            return Encoding.UTF8.GetString(bytes, 0, bytes.Length - excessBytes).TrimEnd('\uFFFD');
+        }
     }
 }

@@ -226,10 +226,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                 }
                 else
                 {
-                    // The overflow is cut off the end in bytes; a multibyte character split by
-                    // the cut is dropped. The cut value serializes as a string.
-                    var bytes = Encoding.UTF8.GetBytes(values[deleteKey]?.ToString() ?? string.Empty);
-                    values[deleteKey] = Encoding.UTF8.GetString(bytes, 0, bytes.Length - (byteCount - limit)).TrimEnd('\uFFFD');
+                    // The overflow is cut off the end in bytes; the cut value serializes as a
+                    // string.
+                    values[deleteKey] = CutEnd(values[deleteKey]?.ToString() ?? string.Empty, byteCount - limit);
                 }
             }
             return C2dResponse(JsonConvert.SerializeObject(response));

@@ -156,15 +156,14 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                 var byteCountValue = Encoding.UTF8.GetByteCount(deleteKey.Value<object>()?.ToString() ?? string.Empty);
                 // Removes the value if removal alone still exceeds the 120000-byte limit;
                 // otherwise cuts the byteCount - limit bytes over it off the end of its string
-                // form, dropping a multibyte character split by the cut.
+                // form.
                 if (limit < (byteCount - byteCountValue))
                 {
                     outArgument.Remove(deleteKey.Path);
                 }
                 else
                 {
-                    var bytes = Encoding.UTF8.GetBytes(deleteKey.Value<JToken>()?.ToString() ?? string.Empty);
-                    outArgument[deleteKey.Path] = Encoding.UTF8.GetString(bytes, 0, bytes.Length - (byteCount - limit)).TrimEnd('\uFFFD');
+                    outArgument[deleteKey.Path] = CutEnd(deleteKey.Value<JToken>()?.ToString() ?? string.Empty, byteCount - limit);
                 }
             }
             return C2dResponse(JsonConvert.SerializeObject(response));
