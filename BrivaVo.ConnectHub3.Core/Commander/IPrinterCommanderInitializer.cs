@@ -12,10 +12,9 @@ namespace BrivaVo.ConnectHub3.Core.Commander
     {
         string DllFolderPath();
         /// <summary>
-        /// The enqueue function is chosen by printer type, while the model invokers are chosen by
-        /// machine ID.
+        /// The enqueue function and the model invokers are chosen by machine ID.
         /// </summary>
-        Func<SocketCommand, bool> GetEnqueueFunction(string printerType);
+        Func<SocketCommand, bool> GetEnqueueFunction(string machineid);
         Func<JObject, Task<JObject>> GetD2CInvokeFunction();
         DLLManager GetDllManagerInstance();
         Func<JObject, Task<bool>> GetNotificationInvokeFunction();

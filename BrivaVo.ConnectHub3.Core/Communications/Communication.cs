@@ -21,7 +21,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
         /// Created in the constructor with the forwarding methods below as callbacks, so incoming
         /// UDP commands and address lookups reach the initializer.
         /// </summary>
-        private UDPReceiver UdpReciever;
+        private UDPReceiver UdpReceiver;
         public SendingQueue SendingQueue;
         private readonly ICommunicationInitializer _initializer;
 
@@ -34,7 +34,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
         {
             _initializer = initializer;
 
-            UdpReciever = new UDPReceiver(ProcessSocketCommand, TranslateIPAddressToMachineid);
+            UdpReceiver = new UDPReceiver(ProcessSocketCommand, TranslateIPAddressToMachineid);
             // The queue receives the DLL manager as a getter, not an instance, so each call
             // fetches whatever manager the initializer holds at that moment.
             this.SendingQueue = new SendingQueue(ProcessSocketCommand, TranslateMachineidToIPAddress, TranslateMachineidToSymbol, SetSendResult, GetDLLManager);

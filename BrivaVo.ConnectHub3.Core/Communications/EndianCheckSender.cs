@@ -83,15 +83,11 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                     ms = ReadPacket(ns);
 
                     // Parse ACK packet
-                    byte[] recvPacket = new byte[(int)ms.Length];
+                    byte[] recvPacket = new byte[ms.Length];
                     Array.Copy(ms.GetBuffer(), recvPacket, recvPacket.Length);
-                    ushort argCmd;
-                    bool argAck;
-                    bool argSeqindicate;
-                    byte[] argArgument;
-                    if (ParsePacket(recvPacket, out argCmd, out argAck, out argSeqindicate, out argArgument) && argAck)
+                    if (ParsePacket(recvPacket, out ushort cmd, out bool ack, out bool seqindicate, out byte[] argument) && ack)
                     {
-                        if (argSeqindicate)
+                        if (seqindicate)
                         {
                             // Reception waiting 100ms
                             await Task.Delay(100);
@@ -100,11 +96,11 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                         {
                             // A reply whose argument is not exactly 4 bytes leaves receivePacket
                             // empty, and this is reported as no response.
-                            if (argArgument.Length == 4)
+                            if (argument.Length == 4)
                             {
                                 // Get data region
                                 receivePacket = new byte[4];
-                                Array.Copy(argArgument, 0, receivePacket, 0, receivePacket.Length);
+                                Array.Copy(argument, 0, receivePacket, 0, receivePacket.Length);
                             }
                             break;
                         }

@@ -53,7 +53,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             // The implementation is loaded by reflection from a DLL through DLLManager. If the
             // type is missing, this throws before any progress or result is reported, and
             // SendingQueue's send task then faults, so the timer is never restarted.
-            Type? sendClass = GetDLLManager.Invoke().GetDllAssembly("PanelApkSender.dll")?.GetType($"BrivaVo.PanelApkSender.PanelApkSender");
+            Type? sendClass = GetDLLManager.Invoke().GetDllAssembly("PanelApkSender.dll")?.GetType("BrivaVo.PanelApkSender.PanelApkSender");
             if (sendClass == null)
             {
                 throw new NotImplementedException();
@@ -62,7 +62,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             // This is a static call, since the target is null. The argument order must match the
             // DLL's Send signature: machine ID, IP address, data, then a callback that forwards
             // each progress JObject as a "panel" command.
-            object? _sendTask = sendClass?.InvokeMember
+            object? sendTask = sendClass?.InvokeMember
             (
                 "Send",
                 BindingFlags.InvokeMethod,
@@ -86,13 +86,13 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                     })
                 }
             );
-            if (_sendTask == null)
+            if (sendTask == null)
             {
                 throw new NotImplementedException();
             }
 
             // The DLL's Send must return Task<bool>. Any other return type makes this cast throw.
-            return await ((Task<bool>)_sendTask) ? SendResult.NO_ERROR : SendResult.NO_RESPONSE;
+            return await ((Task<bool>)sendTask) ? SendResult.NO_ERROR : SendResult.NO_RESPONSE;
         }
     }
 }

@@ -356,7 +356,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                                         if (stream == true)
                                                         {
                                                             bool loop = true;
-                                                            bool isstreamerror = false;
+                                                            bool isstreamend = false;
                                                             ms = new MemoryStream();
                                                             do
                                                             {
@@ -391,7 +391,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
 
                                                                     if (streamlength <= 2)
                                                                     {
-                                                                        isstreamerror = true;
+                                                                        isstreamend = true;
                                                                         loop = false;
                                                                         break;
                                                                     }
@@ -435,7 +435,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                                                 }
                                                             } while (loop == true);
 
-                                                            if (isstreamerror == true)
+                                                            if (isstreamend == true)
                                                             {
                                                                 response.Result = true;
                                                                 response.Argument = new byte[ms.Length];

@@ -246,11 +246,10 @@ namespace BrivaVo.ConnectHub3.Core.Communications
         /// </summary>
         public SocketCommand Dequeue()
         {
-            SocketCommand? temp;
-            this.commandList.TryDequeue(out temp);
+            this.commandList.TryDequeue(out SocketCommand? command);
             // An empty queue yields a default SocketCommand, which SendThread skips when its
             // protocol is empty.
-            return temp ?? new SocketCommand();
+            return command ?? new SocketCommand();
         }
 
         /// <summary>

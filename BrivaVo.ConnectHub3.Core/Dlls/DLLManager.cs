@@ -57,7 +57,7 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
 
         public async Task<bool> SyncDefaultDlls()
         {
-            // Passing true asks for the cached list. An empty list from the server is taken as
+            // Passing true fetches the list again. An empty list from the server is taken as
             // failure, so the caller cannot tell that apart from "nothing to sync".
             var serverDllList = await _initializer.GetDefaultDllVersions(true);
             if (serverDllList.Count == 0)
@@ -276,29 +276,29 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
                 foreach (Type type in dllAssembly.GetTypes())
                 {
                     // クラス属性である Attributes プロパティを取得
-                    TypeAttributes ta = type.Attributes;
+                    TypeAttributes attributes = type.Attributes;
 
                     // abstractでなく、sealedな型を取得
-                    if ((ta & TypeAttributes.Abstract) != 0 || (ta & TypeAttributes.Sealed) == 0)
+                    if ((attributes & TypeAttributes.Abstract) != 0 || (attributes & TypeAttributes.Sealed) == 0)
                         continue;
 
                     //基底クラスの型を抽出
-                    Type bt = type;
-                    while (bt != null)
+                    Type baseType = type;
+                    while (baseType != null)
                     {
-                        if (bt == _initializer.ControlBaseType())
+                        if (baseType == _initializer.ControlBaseType())
                             break;
-                        bt = bt.BaseType;
+                        baseType = baseType.BaseType;
                     }
 
                     //基底クラスが違うものは抽出しない
-                    if (bt != _initializer.ControlBaseType())
+                    if (baseType != _initializer.ControlBaseType())
                         continue;
 
                     //インスタンス化し、返却
                     try
                     {
-                        var module = Activator.CreateInstance(type, constructor) ?? null;
+                        var module = Activator.CreateInstance(type, constructor);
                         if (module is not null)
                         {
                             return Task.FromResult(module);
@@ -420,14 +420,14 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
                 var dllAssembly = _initializer.GetDllAssembly("EVLEBEXPrinterSearch.dll")
                     ?? throw new NotImplementedException("target: EVLEBEXPrinterSearch.dll");
 
-                var SearcherType = dllAssembly?.GetType("BrivaVo.EVLEBEXPrinterSearch.PrinterSearcher")
+                var searcherType = dllAssembly?.GetType("BrivaVo.EVLEBEXPrinterSearch.PrinterSearcher")
                     ?? throw new NotImplementedException("target: PrinterSearcher");
                 var printerInfoType = dllAssembly?.GetType("BrivaVo.EVLEBEXPrinterSearch.PrinterInfo")
                     ?? throw new NotImplementedException("target: PrinterInfo");
 
                 // The static SearchPrinter must return exactly Task<List<object>>. Any other task
                 // type counts as not implemented.
-                var invokeTargetObject = SearcherType.InvokeMember("SearchPrinter", BindingFlags.InvokeMethod, null, null, null);
+                var invokeTargetObject = searcherType.InvokeMember("SearchPrinter", BindingFlags.InvokeMethod, null, null, null);
                 var invokeResult = await (invokeTargetObject as Task<List<object>>
                     ?? throw new NotImplementedException("target: SearchPrinter"));
                 if (invokeResult is not IEnumerable<object> printerInfoList)
@@ -538,10 +538,10 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
         {
             // A missing DLL or type throws NotImplementedException to the caller. This differs
             // from the search methods, which catch their errors.
-            var method = this.GetDllAssembly("USBPrinterSearch.dll")?.GetType("BrivaVo.USBPrinterSearch.USBPrinterSearcher")?.InvokeMember("GetDriverList", BindingFlags.InvokeMethod, null, null, new object[] { })
+            var driverList = this.GetDllAssembly("USBPrinterSearch.dll")?.GetType("BrivaVo.USBPrinterSearch.USBPrinterSearcher")?.InvokeMember("GetDriverList", BindingFlags.InvokeMethod, null, null, new object[] { })
                 ?? throw new NotImplementedException();
             // A non-list return value gives an empty list instead of throwing.
-            if (method is not List<string> drivers)
+            if (driverList is not List<string> drivers)
                 return new List<string>();
 
             return drivers;

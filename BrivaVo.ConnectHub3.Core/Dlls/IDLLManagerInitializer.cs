@@ -11,8 +11,7 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
 		Task<bool> DownloadDLLs(HashSet<string> dllNames);
 		Task<Dictionary<string,Version>> GetLatestVersions(HashSet<string> dllNames);
 		/// <summary>
-		/// force presumably bypasses any cached default versions; the shown code does not confirm
-		/// this.
+		/// force fetches the list again instead of returning the cached one.
 		/// </summary>
 		Task<Dictionary<string, Version>> GetDefaultDllVersions(bool force = false);
 		Dictionary<string,Version> GetLocalDllVersions(HashSet<string> dllNames);

@@ -175,8 +175,7 @@ namespace BrivaVo.ConnectHub3.Core.Utility {
         public IEnumerator<T> GetEnumerator() {
             // The array is a snapshot taken under the read lock, so a caller can enumerate it
             // while other threads modify the list without deadlock or errors.
-            var enumerator = ReadAction(() => ((IEnumerable<T>)_list.ToArray()).GetEnumerator()) ?? Enumerable.Empty<T>().GetEnumerator();
-            return enumerator;
+            return ReadAction(() => ((IEnumerable<T>)_list.ToArray()).GetEnumerator()) ?? Enumerable.Empty<T>().GetEnumerator();
         }
 
         System.Collections.IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -240,19 +239,19 @@ namespace BrivaVo.ConnectHub3.Core.Utility {
         /// The pre-write read runs under the upgradeable lock, so no other writer can change the
         /// list before the write step gets its result, such as the index or count.
         /// </summary>
-        private void ReadAndWriteAction<TResult>(Func<TResult> readBeforWAction, Action<TResult> writeAction,
+        private void ReadAndWriteAction<TResult>(Func<TResult> readBeforeWriteAction, Action<TResult> writeAction,
             Action<TResult> readAfterWAction) {
             #region コピー元
             //https://docs.microsoft.com/en-us/dotnet/api/system.threading.readerwriterlockslim.exitupgradeablereadlock?view=netframework-4.8#system-threading-readerwriterlockslim-exitupgradeablereadlock
             #endregion コピー元
 
-            if (readBeforWAction == null) { throw new ArgumentNullException("readBeforWAction"); }
+            if (readBeforeWriteAction == null) { throw new ArgumentNullException("readBeforeWriteAction"); }
             if (writeAction == null) { throw new ArgumentNullException("writeAction"); }
             if (readAfterWAction == null) { throw new ArgumentNullException("readAfterWAction"); }
 
             _lock.EnterUpgradeableReadLock();
             try {
-                TResult readResult = readBeforWAction();
+                TResult readResult = readBeforeWriteAction();
                 // The upgradeable lock can be raised to a write lock without releasing it, so the
                 // value read before the write is still valid when the write runs.
                 _lock.EnterWriteLock();

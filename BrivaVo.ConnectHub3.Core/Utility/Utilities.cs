@@ -15,8 +15,8 @@ namespace BrivaVo.ConnectHub3.Core.Utility
             // If the text parses as an IP address, the IPAddress is returned; otherwise the
             // original text is returned, so callers must check which type they got. A null port
             // throws NullReferenceException.
-            if (IPAddress.TryParse(port.ToString(), out var _valid)) {
-                return _valid;
+            if (IPAddress.TryParse(port.ToString(), out var address)) {
+                return address;
             }
             return port.ToString() ?? string.Empty;
         }
