@@ -20,7 +20,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud
 		/// Sign-out notifications have no matching Remove method.
 		/// </summary>
 		void AddSignOutNotification(Action<bool> notifyAction);
-		Task<bool> SignIn(bool intaractive);
+		Task<bool> SignIn(bool interactive);
 		Task<bool> SignUp();
 		Task<bool> SignOut();
 		Task<bool> ResetPassword();

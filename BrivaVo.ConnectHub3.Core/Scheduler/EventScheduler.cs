@@ -60,7 +60,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         private Type? searcherType;
         private Type? printerInfoType;
 
-        private bool _isExistsLatestCunnectHubVersion = false;
+        private bool _isExistsLatestConnectHubVersion = false;
         private bool _isExistsLatestDllVersion = false;
         private bool _isFailedUDPConnection = false;
         private bool _isCheckWhatsNew = false;
@@ -318,24 +318,24 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                 await Task.Delay(TimeSpan.FromMinutes(60));
                 if ((DateTimeOffset.Now.Subtract(prev).TotalHours) > 23)
                 {
-                    bool leatest = await CheckDllLeatest();
+                    bool latest = await CheckDllLatest();
                     // The flag means an update exists, so it is the opposite of "latest". Offline
                     // always counts as latest and so clears it.
-                    this.IsExistsLatestDllVersion = !leatest;
+                    this.IsExistsLatestDllVersion = !latest;
                     prev = DateTimeOffset.Now;
                 }
             }
         }
 
-        private async Task<bool> CheckDllLeatest()
+        private async Task<bool> CheckDllLatest()
         {
             if (this.OnlineMode)
             {
-                bool b_default = !await this._initializer.GetDllManagerInstance().CheckDefaultDllUpdate();
-                bool b_series = !await this._initializer.GetDllManagerInstance().CheckSeriesDllUpdate();
+                bool isDefaultLatest = !await this._initializer.GetDllManagerInstance().CheckDefaultDllUpdate();
+                bool isSeriesLatest = !await this._initializer.GetDllManagerInstance().CheckSeriesDllUpdate();
                 // This is true only when neither the default DLLs nor the series DLLs report an
                 // update.
-                return b_default && b_series;
+                return isDefaultLatest && isSeriesLatest;
             }
             return true;
         }
@@ -546,7 +546,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                 switch (type)
                 {
                     case TYPE_AUTO_FOUND_DEVICE_LIST:
-                        this._autoFoundDevices = Convert.ToString(value);
+                        this._autoFoundDevices = value;
                         typeList.Remove(TYPE_AUTO_FOUND_DEVICE_LIST);
                         break;
                     case TYPE_CHECK_WHATSNEW:
@@ -588,16 +588,16 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         public async Task UpdateHubSettings(string type, string value)
         {
             // 変更したい値
-            var limit = new ResourceList();
-            limit.Data.Add(new ResourceList.Resource() { Title = COLUMN_VALUE, DataType = "TEXT", Data = value });
-            limit.Data.Add(new ResourceList.Resource() { Title = COLUMN_CHANGE_DATETIME, DataType = "TEXT", Data = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz") });
+            var valueList = new ResourceList();
+            valueList.Data.Add(new ResourceList.Resource() { Title = COLUMN_VALUE, DataType = "TEXT", Data = value });
+            valueList.Data.Add(new ResourceList.Resource() { Title = COLUMN_CHANGE_DATETIME, DataType = "TEXT", Data = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz") });
 
             // 変更したい値のキー情報
-            var values = new ResourceList();
-            values.Data.Add(new ResourceList.Resource() { Title = COLUMN_TYPE, DataType = "TEXT", Data = type });
+            var keyList = new ResourceList();
+            keyList.Data.Add(new ResourceList.Resource() { Title = COLUMN_TYPE, DataType = "TEXT", Data = type });
             // This only updates an existing row matched on Type. Rows are created in
             // LoadHubSettings, so it relies on that having run.
-            await this._accessor.UpdateData(TABLE_HUB_SETTING, values, limit);
+            await this._accessor.UpdateData(TABLE_HUB_SETTING, keyList, valueList);
         }
 
         /// <summary>
@@ -638,7 +638,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         {
             if (this.OnlineMode)
             {
-                this.IsExistsLatestCunnectHubVersion = await ConnectHubVersionChecker.CheckHubUpdate(this._d2CInvoke, this._connectHubVersion);
+                this.IsExistsLatestConnectHubVersion = await ConnectHubVersionChecker.CheckHubUpdate(this._d2CInvoke, this._connectHubVersion);
             }
         }
 
@@ -788,7 +788,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                                     Action<bool, JObject> syncHandler = (result, args) => {
                                         if (result)
                                         {
-                                            this.synchronizingPrinters.TryRemove(model.MachineID, out var removedModel);
+                                            this.synchronizingPrinters.TryRemove(model.MachineID, out _);
                                         }
                                     };
                                     model.Request(syncObj, syncHandler);
@@ -870,7 +870,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                 {
                     if (!this._initializer.GetPrinterCommanderInstance().PrinterList.ContainsKey(item.Key))
                     {
-                        this.synchronizingPrinters.TryRemove(item.Key, out var removedModel);
+                        this.synchronizingPrinters.TryRemove(item.Key, out _);
                     }
                 }
             }
@@ -906,18 +906,18 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         /// <summary>
         /// 最新ConnectHubバージョン存在フラグ
         /// </summary>
-        public bool IsExistsLatestCunnectHubVersion
+        public bool IsExistsLatestConnectHubVersion
         {
             get
             {
-                return _isExistsLatestCunnectHubVersion;
+                return _isExistsLatestConnectHubVersion;
             }
             set
             {
-                if (this._isExistsLatestCunnectHubVersion != value)
+                if (this._isExistsLatestConnectHubVersion != value)
                 {
-                    _isExistsLatestCunnectHubVersion = value;
-                    RaisePropertyChanged(nameof(IsExistsLatestCunnectHubVersion));
+                    _isExistsLatestConnectHubVersion = value;
+                    RaisePropertyChanged(nameof(IsExistsLatestConnectHubVersion));
                 }
             }
         }

@@ -182,7 +182,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
 
         private void SchedulerPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(Core.Scheduler.EventScheduler.IsExistsLatestCunnectHubVersion) || e.PropertyName == nameof(Core.Scheduler.EventScheduler.IsExistsLatestDllVersion))
+            if (e.PropertyName == nameof(Core.Scheduler.EventScheduler.IsExistsLatestConnectHubVersion) || e.PropertyName == nameof(Core.Scheduler.EventScheduler.IsExistsLatestDllVersion))
             {
                 CheckUpdate();
             }
@@ -194,7 +194,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         private void CheckUpdate()
         {
             var scheduler = DIContainer.EventSchedulerInstance();
-            IsUpdateAvailable = scheduler.IsExistsLatestCunnectHubVersion || scheduler.IsExistsLatestDllVersion;
+            IsUpdateAvailable = scheduler.IsExistsLatestConnectHubVersion || scheduler.IsExistsLatestDllVersion;
             if (IsUpdateAvailable)
             {
                 ShowUpdateWindow?.Invoke(() => { });

@@ -43,8 +43,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
             bool? result = JsonParser.ToObject<bool?>(response["result"]);
             if (result.HasValue)
             {
-                bool resultOfSignIn = result.Value;
-                if (!resultOfSignIn)
+                if (!result.Value)
                 {
                     return false;
                 }
@@ -90,8 +89,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
                 bool? result = JsonParser.ToObject<bool?>(response["result"]);
                 if (result != null)
                 {
-                    bool resultOfSignIn = result.Value;
-                    if (!resultOfSignIn)
+                    if (!result.Value)
                     {
                         return false;
                     }

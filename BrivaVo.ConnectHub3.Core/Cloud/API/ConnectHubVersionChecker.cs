@@ -60,8 +60,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
             bool? result = JsonParser.ToObject<bool?>(response["result"]);
             if (result != null)
             {
-                bool resultOfGetData = result.Value;
-                if (!resultOfGetData)
+                if (!result.Value)
                 {
                     return false;
                 }

@@ -101,14 +101,14 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
         public static async Task<List<DLLVersionResponse>> GetSeriesDllVersions(
             HashSet<string> filenames, string container, Func<JObject, Task<JObject>> d2cInvoke)
         {
-            string joinContainerNames = string.Join(",", ConvertToFormatedList(filenames));
+            string joinedFilenames = string.Join(",", ConvertToFormatedList(filenames));
             JObject param = new()
             {
                 ["endpoint"] = $"dlls/series/{container}/file/version",
                 ["method"] = "Get",
                 ["param"] = new JObject()
                 {
-                    ["filenames"] = joinContainerNames,
+                    ["filenames"] = joinedFilenames,
                 },
             };
 
@@ -123,8 +123,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
                 bool? result = JsonParser.ToObject<bool?>(response["result"]);
                 if (result != null)
                 {
-                    bool resultOfPostData = result.Value;
-                    if (!resultOfPostData)
+                    if (!result.Value)
                     {
                         return new List<DLLVersionResponse>();
                     }
@@ -161,14 +160,14 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
         public static async Task<bool> DownloadSeriesDlls(
             HashSet<string> filenames, string container, string path, Func<JObject, Task<JObject>> d2cInvoke)
         {
-            string joinContainerNames = string.Join(",", ConvertToFormatedList(filenames));
+            string joinedFilenames = string.Join(",", ConvertToFormatedList(filenames));
             JObject param = new()
             {
                 ["endpoint"] = $"dlls/series/{container}/file/binary",
                 ["method"] = "Get",
                 ["param"] = new JObject()
                 {
-                    ["filenames"] = joinContainerNames,
+                    ["filenames"] = joinedFilenames,
                 },
             };
 
@@ -183,8 +182,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
                 bool? result = JsonParser.ToObject<bool?>(response["result"]);
                 if (result != null)
                 {
-                    bool resultOfPostData = result.Value;
-                    if (!resultOfPostData)
+                    if (!result.Value)
                     {
                         return false;
                     }
@@ -237,14 +235,14 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
         public static async Task<List<DLLVersionResponse>> GetDefaultDllVersions(
             string containerName, HashSet<string> filenames, Func<JObject, Task<JObject>> d2cInvoke)
         {
-            string joinContainerNames = string.Join(",", ConvertToFormatedList(filenames));
+            string joinedFilenames = string.Join(",", ConvertToFormatedList(filenames));
             JObject param = new()
             {
                 ["endpoint"] = "dlls/default/" + containerName + "/file/version",
                 ["method"] = "Get",
                 ["param"] = new JObject()
                 {
-                    ["filenames"] = joinContainerNames,
+                    ["filenames"] = joinedFilenames,
                 },
             };
 
@@ -259,8 +257,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
                 bool? result = JsonParser.ToObject<bool?>(response["result"]);
                 if (result != null)
                 {
-                    bool resultOfPostData = result.Value;
-                    if (!resultOfPostData)
+                    if (!result.Value)
                     {
                         return new List<DLLVersionResponse>();
                     }
@@ -296,14 +293,14 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
         public static async Task<bool> DownloadDefaultDlls(string containerName,
             HashSet<string> filenames, string path, Func<JObject, Task<JObject>> d2cInvoke)
         {
-            string joinContainerNames = string.Join(",", ConvertToFormatedList(filenames));
+            string joinedFilenames = string.Join(",", ConvertToFormatedList(filenames));
             JObject param = new()
             {
                 ["endpoint"] = "dlls/default/" + containerName + "/file/binary",
                 ["method"] = "Get",
                 ["param"] = new JObject()
                 {
-                    ["filenames"] = joinContainerNames,
+                    ["filenames"] = joinedFilenames,
                 },
             };
 
@@ -318,8 +315,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
                 bool? result = JsonParser.ToObject<bool?>(response["result"]);
                 if (result != null)
                 {
-                    bool resultOfPostData = result.Value;
-                    if (!resultOfPostData)
+                    if (!result.Value)
                     {
                         return false;
                     }
@@ -389,8 +385,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
                 bool? result = JsonParser.ToObject<bool?>(response["result"]);
                 if (result != null)
                 {
-                    bool resultOfPostData = result.Value;
-                    if (!resultOfPostData)
+                    if (!result.Value)
                     {
                         return new List<DLLVersionResponse>();
                     }

@@ -119,16 +119,16 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions {
 
         public async Task<CompanyContext> CompanyContext() {
             await WaitInitialize();
-            var context = await service.AquireCompanyContextSilentry();
+            var context = await service.AcquireCompanyContextSilently();
             IsSignIn = context.IsSignin;
             return context;
         }
 
-        public async Task<bool> SignIn(bool intaractive = false) {
+        public async Task<bool> SignIn(bool interactive = false) {
             try {
                 await WaitInitialize();
 
-                var signinResult = intaractive == false ? await service.SignInSilentlyAsync() : await service.SignInInteractivelyAsync();
+                var signinResult = interactive == false ? await service.SignInSilentlyAsync() : await service.SignInInteractivelyAsync();
                 IsSignIn = signinResult.IsSignin;
                 Log.logger.Info($"Result of signin process : {IsSignIn}");
                 return IsSignIn;
@@ -320,12 +320,12 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions {
 
             var infoList = new List<SigninInfoTableRecord>();
             foreach (var item in result) {
-                var reloadAreaList = item.Data.Find(x => x.Title == COLUMN_ID)?.Data?.ToString();
-                var reloadFilterList = item.Data.Find(x => x.Title == COLUMN_PASSWORD)?.Data?.ToString();
+                var storedId = item.Data.Find(x => x.Title == COLUMN_ID)?.Data?.ToString();
+                var storedPassword = item.Data.Find(x => x.Title == COLUMN_PASSWORD)?.Data?.ToString();
 
-                if (reloadAreaList != null && reloadFilterList != null) {
+                if (storedId != null && storedPassword != null) {
 
-                    infoList.Add(new SigninInfoTableRecord { ID = reloadAreaList, Password = reloadFilterList});
+                    infoList.Add(new SigninInfoTableRecord { ID = storedId, Password = storedPassword});
                 }
             }
 

@@ -26,7 +26,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
 
         /// <summary>
         /// One client application per policy, keyed by policy name. IsCurrentToken,
-        /// SelectAuthority, AquireAccessToken and SignOutAsync all work on the entry named by
+        /// SelectAuthority, AcquireAccessToken and SignOutAsync all work on the entry named by
         /// _userFlow.
         /// </summary>
         private readonly Dictionary<string, IPublicClientApplication> _pcas;        
@@ -99,7 +99,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
                 switch (await IsCurrentToken())
                 {
                     case TokenCompareResult.CURRENT_USER:
-                        return await AquireCompanyContext(B2CConstants.PolicySignIn);
+                        return await AcquireCompanyContext(B2CConstants.PolicySignIn);
 
                     case TokenCompareResult.TOKEN_EXPIRED:
                         throw new MsalUiRequiredException("INVALID_GRANT", "old account token.");
@@ -155,7 +155,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
         /// Test Methond for W2I Server. UI is not displayed.
         /// </summary>
         /// <returns></returns>
-        public async Task<CompanyContext> AquireCompanyContextSilentry()
+        public async Task<CompanyContext> AcquireCompanyContextSilently()
         {
             try
             {
@@ -165,7 +165,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
                 switch (await IsCurrentToken())
                 {
                     case TokenCompareResult.CURRENT_USER:
-                        return await AquireCompanyContext();
+                        return await AcquireCompanyContext();
 
                     case TokenCompareResult.TOKEN_EXPIRED:
                         return await SignInInteractivelyAsync();
@@ -252,7 +252,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
                 switch (await IsCurrentToken())
                 {
                     case TokenCompareResult.CURRENT_USER:
-                        return await AquireAccessToken();
+                        return await AcquireAccessToken();
 
                     case TokenCompareResult.TOKEN_EXPIRED:
                         throw new MsalUiRequiredException("INVALID_GRANT", "old account token.");
@@ -270,7 +270,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
                     await _accountManager.SetSigninInfo(_accountManager.CurrentSigninInfo);
                     // The retry's result is not checked; success is judged by the silent call
                     // below, and any exception yields an empty string.
-                    return await AquireAccessToken();
+                    return await AcquireAccessToken();
                 }
                 catch
                 {
@@ -361,9 +361,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
 
                 try
                 {
-                    var result = (await _pcas[_userFlow].GetAccountsAsync(_userFlow)).FirstOrDefault();
+                    var account = (await _pcas[_userFlow].GetAccountsAsync(_userFlow)).FirstOrDefault();
                     await _pcas[_userFlow]
-                        .AcquireTokenSilent(B2CConstants.Scopes, result)
+                        .AcquireTokenSilent(B2CConstants.Scopes, account)
                         .WithB2CAuthority(B2CConstants.AuthorityBase + _userFlow)
                         .ExecuteAsync();
                 }
@@ -385,7 +385,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
         /// <param name="userFlow">Policy used to login</param>
         /// <returns>internal result of authentication</returns>
 
-        private async Task<CompanyContext> AquireCompanyContext(string? userFlow = null)
+        private async Task<CompanyContext> AcquireCompanyContext(string? userFlow = null)
         {
             // With no policy given, SelectAuthority chooses one and may change _userFlow as a side
             // effect.
@@ -407,7 +407,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
         /// Get token.
         /// </summary>
         /// <returns></returns>
-        private async Task<string> AquireAccessToken()
+        private async Task<string> AcquireAccessToken()
         {
             // Uses _userFlow, so the token comes from whichever policy was last selected or
             // probed.

@@ -141,19 +141,19 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
         {
             lock (FileLock)
             {
-                byte[]? encrypted = null;
+                byte[]? decrypted = null;
                 try
                 {
                     // DPAPI with CurrentUser scope means only the same Windows user can read the
                     // file. Any read or unprotect failure counts as no cache.
-                    encrypted = File.Exists(CacheFilePath) ? ProtectedData.Unprotect(File.ReadAllBytes(CacheFilePath), null, DataProtectionScope.CurrentUser) : null;
+                    decrypted = File.Exists(CacheFilePath) ? ProtectedData.Unprotect(File.ReadAllBytes(CacheFilePath), null, DataProtectionScope.CurrentUser) : null;
                 }
                 catch
                 {
                     // Intentionally left blank.
                 }
 
-                return (encrypted != null) ? Encoding.UTF8.GetString(encrypted) : string.Empty;
+                return (decrypted != null) ? Encoding.UTF8.GetString(decrypted) : string.Empty;
             }
         }
 

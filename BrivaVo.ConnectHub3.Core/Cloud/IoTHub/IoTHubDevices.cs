@@ -491,7 +491,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
                 return false;
             }
             await deviceClient.SetMethodHandlerAsync(dmName, dmCallback, inst);
-            Log.logger.Info($"DirectMethod registration " + dmName + ".");
+            Log.logger.Info("DirectMethod registration " + dmName + ".");
             return true;
         }
     }

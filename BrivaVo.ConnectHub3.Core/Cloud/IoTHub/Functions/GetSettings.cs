@@ -65,13 +65,13 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
             {
                 return Task.FromResult(GetResponse(GET_SETTINGS_RESULT.NO_PRINTER, null));
             }
-            Dictionary<string, dynamic> dm = new Dictionary<string, dynamic>();
+            Dictionary<string, dynamic> values = new Dictionary<string, dynamic>();
 
             GET_SETTINGS_RESULT result = GET_SETTINGS_RESULT.NOT_SUPPORT_SETTING;
             //requestされた項目名
             foreach (var setting in settings)
             {
-                if (dm.ContainsKey(setting))
+                if (values.ContainsKey(setting))
                 {
                     continue;
                 }
@@ -95,14 +95,14 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     }
                 }
 
-                dm.Add(setting, value);
+                values.Add(setting, value);
                 if (value != null)
                 {
                     result = GET_SETTINGS_RESULT.SUCCEED;
                 }
             }
 
-            return Task.FromResult(GetResponse(result, dm));
+            return Task.FromResult(GetResponse(result, values));
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
 
             //status情報の応答payload初期化
             GET_STATUS_RESULT result = GET_STATUS_RESULT.NO_PRINTER;
-            Dictionary<string, dynamic> dm = null;
+            Dictionary<string, dynamic> values = null;
 
             //requestされたProperty
             List<string> statuses = request.Status?.Split(',').Select(item => item.Trim()).ToList() ?? new List<string>();
@@ -67,16 +67,16 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
             if(printer == null) 
             {
                 result = GET_STATUS_RESULT.NO_PRINTER;
-                return Task.FromResult(GetResponse(result, dm));
+                return Task.FromResult(GetResponse(result, values));
             }
 
             //該当するstatus情報
-            dm = new Dictionary<string, dynamic>();
+            values = new Dictionary<string, dynamic>();
 
             result = GET_STATUS_RESULT.NOT_SUPPORT_STATUS;
             foreach (var status in statuses)
             {
-                if(dm.ContainsKey(status))
+                if(values.ContainsKey(status))
                 {
                     continue;
                 }
@@ -100,14 +100,14 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     }
                 }
 
-                dm.Add(status, value);
+                values.Add(status, value);
                 if (value != null)
                 {
                     result = GET_STATUS_RESULT.SUCCEED;
                 }
             }
 
-            return Task.FromResult(GetResponse(result,dm));
+            return Task.FromResult(GetResponse(result,values));
         }
 
         /// <summary>

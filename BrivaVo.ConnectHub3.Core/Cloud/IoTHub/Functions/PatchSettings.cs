@@ -44,10 +44,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
         public async Task<MethodResponse> Run(MethodRequest methodRequest, object userContext)
         {
             //Json形式のリクエストボディ取得
-            string requestJsonstr = methodRequest.DataAsJson;
             // A body that fails to parse yields null and is answered as NO_PRINTER, the same as a
             // missing machine id.
-            var request = JsonParser.FromObject<PatchSettingsRequest>(requestJsonstr);
+            var request = JsonParser.FromObject<PatchSettingsRequest>(methodRequest.DataAsJson);
 
             // リプライResultチェック
             if (request == null || request.Machineid == null)
@@ -168,9 +167,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
 
             values = new Dictionary<string, object>();
             // Distinct prevents a duplicate key from throwing in Dictionary.Add.
-            foreach (var reuqestParameter in request.Request.Distinct())
+            foreach (var requestParameter in request.Request.Distinct())
             {
-                values.Add(reuqestParameter, parm.GetParameter(reuqestParameter));
+                values.Add(requestParameter, parm.GetParameter(requestParameter));
             }
 
             return GetResponse(resultCode, values);

@@ -88,8 +88,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     {
                         if (details.ContainsKey("reason"))
                         {
-                            var reason = JsonParser.ToObject<int>(details["reason"]);
-                            result = reason;
+                            result = JsonParser.ToObject<int>(details["reason"]);
                         }
                         else
                         {

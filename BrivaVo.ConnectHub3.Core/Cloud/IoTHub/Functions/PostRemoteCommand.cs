@@ -44,28 +44,27 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
         public async Task<MethodResponse> Run(MethodRequest methodRequest, object userContext)
         {
             //Json形式のリクエストボディ取得
-            string requestJsonstr = methodRequest.DataAsJson;
-            var requset = JsonParser.FromObject<PostRemoteCommandRequest>(requestJsonstr);
+            var request = JsonParser.FromObject<PostRemoteCommandRequest>(methodRequest.DataAsJson);
 
             // リクエスト情報のチェック
-            if (requset == null)
+            if (request == null)
             {
                 // An unparseable body gets only a bare result with no values object, unlike the
                 // other errors.
                 return C2dResponse(JsonConvert.SerializeObject(new JObject { ["result"] = (int)REMOTE_COMMAND_ERROR_RESULT.UNKNOWN }));
             }
 
-            if (string.IsNullOrEmpty(requset.CommandName) || string.IsNullOrEmpty(requset.Machineid))
+            if (string.IsNullOrEmpty(request.CommandName) || string.IsNullOrEmpty(request.Machineid))
             {
                 // The command name is echoed as empty because it is missing or invalid.
                 return GetResponse(REMOTE_COMMAND_ERROR_RESULT.REQUESTBODY_INVALID, false ,string.Empty ,new JObject());
             }
 
             // プリンタ検索
-            var comm = this._initializer.GetPrinterModelRequestFunction(requset.Machineid);
+            var comm = this._initializer.GetPrinterModelRequestFunction(request.Machineid);
             if (comm == null)
             {
-                return GetResponse(REMOTE_COMMAND_ERROR_RESULT.UNKNOWN, false ,requset.CommandName ,new JObject());
+                return GetResponse(REMOTE_COMMAND_ERROR_RESULT.UNKNOWN, false ,request.CommandName ,new JObject());
             }
 
             bool isReturn = false;
@@ -84,7 +83,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     Value = new JObject
                     {
                         ["type"] = "REMOTE_COMMAND",
-                        ["argument"] = new JObject { ["key"] = requset.CommandName, ["value"] = requset.Argument ?? string.Empty }
+                        ["argument"] = new JObject { ["key"] = request.CommandName, ["value"] = request.Argument ?? string.Empty }
                     }
                 };
 
@@ -98,7 +97,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     isReturn = true;
                 }))
                 {
-                    return GetResponse(REMOTE_COMMAND_ERROR_RESULT.NOT_SUPPORT_OPERATION, success  ,requset.CommandName, outArgument);
+                    return GetResponse(REMOTE_COMMAND_ERROR_RESULT.NOT_SUPPORT_OPERATION, success  ,request.CommandName, outArgument);
                 }
 
                 int cnt = 0;
@@ -108,16 +107,16 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     // Polls once per second and gives up after about 61 seconds.
                     if (60 <= cnt++)
                     {
-                        return GetResponse( REMOTE_COMMAND_ERROR_RESULT.TIMEOUT, false ,requset.CommandName, outArgument);
+                        return GetResponse( REMOTE_COMMAND_ERROR_RESULT.TIMEOUT, false ,request.CommandName, outArgument);
                     }
                 } while (!isReturn);
 
-                return GetResponse(result, success ,requset.CommandName, outArgument);
+                return GetResponse(result, success ,request.CommandName, outArgument);
             }
             catch (Exception)
             {
                 // Any exception while sending or waiting is reported as NOT_SUPPORT_OPERATION.
-                return GetResponse(REMOTE_COMMAND_ERROR_RESULT.NOT_SUPPORT_OPERATION, success ,requset.CommandName, outArgument);
+                return GetResponse(REMOTE_COMMAND_ERROR_RESULT.NOT_SUPPORT_OPERATION, success ,request.CommandName, outArgument);
             }
         }
 

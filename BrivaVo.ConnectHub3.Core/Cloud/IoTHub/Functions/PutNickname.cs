@@ -36,9 +36,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
         {
 
             //Json形式のリクエストボディ取得
-            string requestJsonstr = methodRequest.DataAsJson;
-
-            PutNicknameRequest? request = JsonParser.FromObject<PutNicknameRequest>(requestJsonstr);
+            PutNicknameRequest? request = JsonParser.FromObject<PutNicknameRequest>(methodRequest.DataAsJson);
             // リクエスト情報のチェック
             if (request == null)
             {

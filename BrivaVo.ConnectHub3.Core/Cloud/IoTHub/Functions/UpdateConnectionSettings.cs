@@ -51,7 +51,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                 return Task.FromResult(C2dResponse(JsonConvert.SerializeObject(new UpdateConnectionSettingsResponse() { Result = (int)UPDATE_CONNECTION_SETTINGS_RESULT.UNREGISTER })));
             }
 
-            var success = (int)UPDATE_CONNECTION_SETTINGS_RESULT.UNREGISTER;
+            var result = (int)UPDATE_CONNECTION_SETTINGS_RESULT.UNREGISTER;
 
             //接続設定を変更してResultをSUCCEEDに変更する
             switch (request.ConnectionSettings)
@@ -63,7 +63,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     {
                         model.ConnectionSettings = PrinterConnectSettingsEnum.INCHARGE;
                     }
-                    success = (int)UPDATE_CONNECTION_SETTINGS_RESULT.SUCCEED;
+                    result = (int)UPDATE_CONNECTION_SETTINGS_RESULT.SUCCEED;
                     break;
                 // VIEWONLY maps to OTHER in the same way.
                 case "VIEWONLY":
@@ -71,15 +71,15 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     {
                         model.ConnectionSettings = PrinterConnectSettingsEnum.OTHER;
                     }
-                    success = (int)UPDATE_CONNECTION_SETTINGS_RESULT.SUCCEED;
+                    result = (int)UPDATE_CONNECTION_SETTINGS_RESULT.SUCCEED;
                     break;
                 // Any other value, including null, leaves the printer unchanged.
                 default:
-                    success = (int)UPDATE_CONNECTION_SETTINGS_RESULT.INVALID_SETTINGS;
+                    result = (int)UPDATE_CONNECTION_SETTINGS_RESULT.INVALID_SETTINGS;
                     break;
             }
 
-            return Task.FromResult(C2dResponse(JsonConvert.SerializeObject(new UpdateConnectionSettingsResponse() { Result = success })));
+            return Task.FromResult(C2dResponse(JsonConvert.SerializeObject(new UpdateConnectionSettingsResponse() { Result = result })));
 
         }
 

@@ -33,7 +33,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions {
             var req = JsonParser.FromObject<UploadLocalDataRequest>(methodRequest.DataAsJson);
             if ((req == null) || string.IsNullOrEmpty(req.SASTOKEN)) {
                 return C2dResponse(JsonConvert.SerializeObject(new JObject {
-                    ["sucesscode"] = -1,
+                    ["sucesscode"] = (int)RESPONSE_STATUS.FAILURE_CRATE_ZIP,
                     ["message"] = "Failed to create zip file. (Request data is invalid.)"
                 }));
             }
@@ -81,9 +81,8 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions {
                 return CreateResponse(RESPONSE_STATUS.FAILURE_CRATE_ZIP, fileName);
             }
             try {
-                ShareDirectoryClient clinet = GetStorageClient(this._storageAccountName, this._storageFileSharePath, req.SASTOKEN);
-                ShareFileClient fileClinet;
-                fileClinet = clinet.GetFileClient(fileName + ".zip");
+                ShareDirectoryClient client = GetStorageClient(this._storageAccountName, this._storageFileSharePath, req.SASTOKEN);
+                ShareFileClient fileClient = client.GetFileClient(fileName + ".zip");
                 // If the zip is missing here, or the share does not report the file after upload,
                 // this falls through to the generic -1 reply. The staging folder is left in place
                 // in that case.
@@ -91,11 +90,11 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions {
                     using (var stream = new FileStream(destZipPath, FileMode.Open, FileAccess.Read)) {
                         // Azure file shares need the file created at its final size before content
                         // is written. The size is taken from the open stream.
-                        await fileClinet.CreateAsync(stream.Length);
-                        await fileClinet.UploadAsync(stream);
+                        await fileClient.CreateAsync(stream.Length);
+                        await fileClient.UploadAsync(stream);
                         // The staging folder is only cleared once the service confirms the file
                         // exists, and after the zip is closed so that it can be deleted.
-                        if (await fileClinet.ExistsAsync() == true) {
+                        if (await fileClient.ExistsAsync() == true) {
                             stream.Close();
                             if (Directory.Exists(destDirPath)) {
                                 DeleteInDirectory(destDirPath);
@@ -105,7 +104,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions {
                     }
                 }
                 return C2dResponse(JsonConvert.SerializeObject(new JObject {
-                    ["sucesscode"] = -1,
+                    ["sucesscode"] = (int)RESPONSE_STATUS.FAILURE_CRATE_ZIP,
                     ["message"] = "Failed to create zip file. (Request data is invalid.)"
                 }));
             } catch {
@@ -134,8 +133,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions {
             if (!string.IsNullOrEmpty(token)) {
                 sasTokenUriBuilder.Query = token;
             }
-            var clinet = new ShareDirectoryClient(sasTokenUriBuilder.Uri);
-            return clinet;
+            return new ShareDirectoryClient(sasTokenUriBuilder.Uri);
         }
 
         /// <summary>

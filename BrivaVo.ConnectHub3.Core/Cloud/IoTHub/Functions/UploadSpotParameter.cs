@@ -28,20 +28,20 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions {
                 var failed = new UploadSpotParameterResponse() { Result = false };
                 return Task.FromResult(C2dResponse(JsonConvert.SerializeObject(failed)));
             }
-            var CAT5Request = _initializer.GetPrinterModelRequestFunction(req.Machineid);
+            var cat5Request = _initializer.GetPrinterModelRequestFunction(req.Machineid);
             // A printer with no parameters yields an empty string. That deserializes to null, so
             // the code falls back to an empty object.
             var parametersString = _initializer.GetPrinterParameter(req.Machineid)?.GetParameterJsonString() ?? string.Empty; 
             var parameters = JsonConvert.DeserializeObject<JObject>(parametersString) ?? new JObject();
             var dateTimeString = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
-            var appVersons = CAT5Request?.GetType().Assembly.GetName().Version?.ToString() ?? "1.0.0.0";
+            var appVersion = cat5Request?.GetType().Assembly.GetName().Version?.ToString() ?? "1.0.0.0";
 
             // JObject.Add throws if the key already exists. A parameter set that already contains
             // any of these three names makes this command throw.
             parameters.Add("MachineID", req.Machineid);
             parameters.Add("UploadDateTime", dateTimeString);
-            parameters.Add("FormatVersion", appVersons);
-            var cAT5RequestJson = new RequestJsonModel {
+            parameters.Add("FormatVersion", appVersion);
+            var cat5RequestJson = new RequestJsonModel {
                 Key = RequestJsonModel.REQUEST_KEYS.SERVICE_REQUEST,
                 Value = new JObject { 
                     ["type"] = "D2CDiagnosticianRequest", 
@@ -53,7 +53,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions {
                             ["value"] = new JObject{
                                 ["machineid"] = req.Machineid,
                                 ["uploaddatetime"] = dateTimeString,
-                                ["formatversion"] = appVersons,
+                                ["formatversion"] = appVersion,
                                 ["parameterbody"] = JsonConvert.SerializeObject(parameters)
                             },
                         },
@@ -62,15 +62,15 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions {
             };
             // A serialize and parse round trip turns the typed model into the JObject shape the
             // request function takes.
-            var interpretingRequest = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(cAT5RequestJson));
+            var interpretingRequest = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(cat5RequestJson));
 
             // A missing request function is checked only here, after the payload has been built.
             // The result is then false.
-            if (interpretingRequest == null || CAT5Request == null) {
+            if (interpretingRequest == null || cat5Request == null) {
                 var failed = new UploadSpotParameterResponse() { Result = false };
                 return Task.FromResult(C2dResponse(JsonConvert.SerializeObject(failed)));
             }
-            var result = CAT5Request(interpretingRequest, null);
+            var result = cat5Request(interpretingRequest, null);
             return Task.FromResult(C2dResponse(JsonConvert.SerializeObject(new UploadSpotParameterResponse() { Result = result })));
         }
 
