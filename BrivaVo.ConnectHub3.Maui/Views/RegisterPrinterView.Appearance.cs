@@ -29,7 +29,7 @@ public partial class RegisterPrinterView : ContentView
         BindableLayout.SetItemTemplate(Detect, new DataTemplate(() => new ContentView
         {
             ControlTemplate = CreatePresenterTemplate(),
-            Content = (View)new df().LoadDataTemplate(),
+            Content = (View)new CandidateRowTemplate().LoadDataTemplate(),
         }));
 
         usbDriverPicker = new Dictionary.USBDriverPicker();

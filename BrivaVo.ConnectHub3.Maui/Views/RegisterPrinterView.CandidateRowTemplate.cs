@@ -6,18 +6,18 @@ using BrivaVo.ConnectHub3.Maui.ViewModels;
 
 namespace BrivaVo.ConnectHub3.Maui.Views {
 	public partial class RegisterPrinterView : ContentView {
-		private sealed partial class df
+		private sealed class CandidateRowTemplate
 		{
 			/// <summary>
 			/// Builds fresh controls on every call, so no row shares them.
 			/// </summary>
 			internal object LoadDataTemplate()
 			{
-				global::Microsoft.Maui.Controls.CheckBox cboCheckbox = new global::Microsoft.Maui.Controls.CheckBox();
-				global::Microsoft.Maui.Controls.Label lblPrinterId = new global::Microsoft.Maui.Controls.Label();
-				global::Microsoft.Maui.Controls.HorizontalStackLayout panelCrMonitor = new global::Microsoft.Maui.Controls.HorizontalStackLayout();
+				CheckBox cboCheckbox = new CheckBox();
+				Label lblPrinterId = new Label();
+				HorizontalStackLayout panelRow = new HorizontalStackLayout();
 
-				panelCrMonitor.SetBinding (StackBase.SpacingProperty, new Binding ("ControlSpacing", source: ViewModelSource ()));
+				panelRow.SetBinding (StackBase.SpacingProperty, new Binding ("ControlSpacing", source: ViewModelSource ()));
 
 				// With no source, this binding resolves against the row item, so each row keeps
 				// its own checked state.
@@ -26,16 +26,16 @@ namespace BrivaVo.ConnectHub3.Maui.Views {
 				cboCheckbox.SetBinding (VisualElement.ScaleProperty, new Binding ("CheckBoxScale", source: ViewModelSource ()));
 				cboCheckbox.SetBinding (VisualElement.IsEnabledProperty, new Binding ("IsEnable"));
 				cboCheckbox.SetValue (CursorBehavior.CursorProperty, CursorIcon.Hand);
-				panelCrMonitor.Children.Add (cboCheckbox);
+				panelRow.Children.Add (cboCheckbox);
 
 				lblPrinterId.SetBinding (Label.TextProperty, new Binding ("Machineid", BindingMode.OneWay));
 				lblPrinterId.VerticalTextAlignment = TextAlignment.Center;
 				// When Application.Current is null, both theme colours are null.
 				lblPrinterId.SetAppTheme<object> (Label.TextColorProperty, Application.Current?.Resources["Black"], Application.Current?.Resources["White"]);
 				lblPrinterId.SetBinding (Label.FontSizeProperty, new Binding ("TextSizeS", source: ViewModelSource ()));
-				panelCrMonitor.Children.Add (lblPrinterId);
+				panelRow.Children.Add (lblPrinterId);
 
-				return panelCrMonitor;
+				return panelRow;
 			}
 
 			private static RelativeBindingSource ViewModelSource()
