@@ -69,43 +69,43 @@ public class TrayService : NSObject, ITrayService
         NativeHandle path = NSString.CreateNative(Path.Combine(NSBundle.MainBundle.BundlePath, "Contents", "Resources", "Platforms", "MacCatalyst", "tray.png"));
         // The initialised image handle is what gets the template flag; the button gets the handle
         // from alloc, so both are assumed to be the same object.
-        var IntPtr = IntPtr_objc_msgSend_IntPtr(statusBarImage.Handle, Selector.GetHandle("initWithContentsOfFile:"), path);
+        var initializedImage = IntPtr_objc_msgSend_IntPtr(statusBarImage.Handle, Selector.GetHandle("initWithContentsOfFile:"), path);
         void_objc_msgSend_IntPtr(statusBarButton.Handle, Selector.GetHandle("setImage:"), statusBarImage.Handle);
         // Template images let macOS tint the icon to match light or dark menu bars.
-        void_objc_msgSend_bool(IntPtr, Selector.GetHandle("setTemplate:"), true);
+        void_objc_msgSend_bool(initializedImage, Selector.GetHandle("setTemplate:"), true);
 
         statusBarMenu = Runtime.GetNSObject(IntPtr_objc_msgSend(IntPtr_objc_msgSend(Class.GetHandle("NSMenu"), Selector.GetHandle("alloc")), Selector.GetHandle("init")));
 
-        NSObject m_mainMenu = Runtime.GetNSObject(IntPtr_objc_msgSend(Class.GetHandle("NSMenuItem"), Selector.GetHandle("alloc")));
-        if (m_mainMenu is not null)
+        NSObject showHideMenuItem = Runtime.GetNSObject(IntPtr_objc_msgSend(Class.GetHandle("NSMenuItem"), Selector.GetHandle("alloc")));
+        if (showHideMenuItem is not null)
         {
             // The action selector string must match an [Export] name on this class exactly, or
             // clicking does nothing.
-            IntPtr_objc_msgSend_str(m_mainMenu.Handle, Selector.GetHandle("initWithTitle:action:keyEquivalent:"),
+            IntPtr_objc_msgSend_str(showHideMenuItem.Handle, Selector.GetHandle("initWithTitle:action:keyEquivalent:"),
                 NSString.CreateNative(BrivaVo.ConnectHub3.Maui.Properties.Resources.WindowShowHide),
                 new Selector("WindowShowHideAction:").Handle,
                 NSString.CreateNative(""));
 
             // The target is this object's native handle, so this instance must stay alive while
             // the menu exists.
-            void_objc_msgSend_IntPtr(m_mainMenu.Handle, Selector.GetHandle("setTarget:"), Handle);
-            void_objc_msgSend_IntPtr(m_mainMenu.Handle, Selector.GetHandle("setAction:"), new Selector("WindowShowHideAction:").Handle);
+            void_objc_msgSend_IntPtr(showHideMenuItem.Handle, Selector.GetHandle("setTarget:"), Handle);
+            void_objc_msgSend_IntPtr(showHideMenuItem.Handle, Selector.GetHandle("setAction:"), new Selector("WindowShowHideAction:").Handle);
 
-            void_objc_msgSend_IntPtr(statusBarMenu.Handle, Selector.GetHandle("addItem:"), m_mainMenu.Handle);
+            void_objc_msgSend_IntPtr(statusBarMenu.Handle, Selector.GetHandle("addItem:"), showHideMenuItem.Handle);
         }
 
-        NSObject m_exitMenu = Runtime.GetNSObject(IntPtr_objc_msgSend(Class.GetHandle("NSMenuItem"), Selector.GetHandle("alloc")));
-        if (m_exitMenu is not null)
+        NSObject exitMenuItem = Runtime.GetNSObject(IntPtr_objc_msgSend(Class.GetHandle("NSMenuItem"), Selector.GetHandle("alloc")));
+        if (exitMenuItem is not null)
         {
-            IntPtr_objc_msgSend_str(m_exitMenu.Handle, Selector.GetHandle("initWithTitle:action:keyEquivalent:"),
+            IntPtr_objc_msgSend_str(exitMenuItem.Handle, Selector.GetHandle("initWithTitle:action:keyEquivalent:"),
                 NSString.CreateNative(BrivaVo.ConnectHub3.Maui.Properties.Resources.AppExit),
                 new Selector("AppExit:").Handle,
                 NSString.CreateNative(""));
 
-            void_objc_msgSend_IntPtr(m_exitMenu.Handle, Selector.GetHandle("setTarget:"), Handle);
-            void_objc_msgSend_IntPtr(m_exitMenu.Handle, Selector.GetHandle("setAction:"), new Selector("AppExit:").Handle);
+            void_objc_msgSend_IntPtr(exitMenuItem.Handle, Selector.GetHandle("setTarget:"), Handle);
+            void_objc_msgSend_IntPtr(exitMenuItem.Handle, Selector.GetHandle("setAction:"), new Selector("AppExit:").Handle);
 
-            void_objc_msgSend_IntPtr(statusBarMenu.Handle, Selector.GetHandle("addItem:"), m_exitMenu.Handle);
+            void_objc_msgSend_IntPtr(statusBarMenu.Handle, Selector.GetHandle("addItem:"), exitMenuItem.Handle);
         }
 
         // Attaching the menu makes a click on the icon open it instead of sending the button's own
@@ -123,8 +123,8 @@ public class TrayService : NSObject, ITrayService
     {
         try
         {
-            var w = Application.Current.Windows.FirstOrDefault();
-            if (w is not null)
+            var mauiWindow = Application.Current.Windows.FirstOrDefault();
+            if (mauiWindow is not null)
             {
                 var app = Runtime.GetNSObject(Class.GetHandle("NSApplication")).PerformSelector(new Selector("sharedApplication"));
                 var keyWindow = app.PerformSelector(new Selector("keyWindow"));
@@ -133,7 +133,7 @@ public class TrayService : NSObject, ITrayService
                 {
                     if (windows.Length > 0)
                     {
-                        NSObject keyWindow2 = null;
+                        NSObject hubWindow = null;
                         foreach (var window in windows)
                         {
                             var title = Runtime.GetNSObject<NSString>(window.PerformSelector(new Selector("title")).Handle);
@@ -141,24 +141,24 @@ public class TrayService : NSObject, ITrayService
                             // step.
                             if (title.ToString() == "BrivaVo Connect Hub")
                             {
-                                keyWindow2 = window;
+                                hubWindow = window;
                                 break;
                             }
                         }
 
-                        if (keyWindow2 is not null)
+                        if (hubWindow is not null)
                         {
-                            var i = keyWindow2.ValueForKey(new NSString("isMiniaturized")) as NSNumber;
+                            var isMiniaturized = hubWindow.ValueForKey(new NSString("isMiniaturized")) as NSNumber;
                             // Only a minimised window is brought to the front here; activation
                             // below handles the rest.
-                            if (i is not null && i.BoolValue) { keyWindow2.PerformSelector(new Selector("orderFront:")); }
+                            if (isMiniaturized is not null && isMiniaturized.BoolValue) { hubWindow.PerformSelector(new Selector("orderFront:")); }
                         }
                     }
                     void_objc_msgSend_bool(app.Handle, global::ObjCRuntime.Selector.GetHandle("activateIgnoringOtherApps:"), true);
                 }
                 else
                 {
-                    Application.Current.CloseWindow(w);
+                    Application.Current.CloseWindow(mauiWindow);
                 }
             }
             else

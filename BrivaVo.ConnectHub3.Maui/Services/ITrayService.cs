@@ -4,9 +4,9 @@ namespace BrivaVo.ConnectHub3.Maui.Services;
 
 public interface ITrayService
 {
-  Action ClickHandler { get; set; }
   /// <summary>
   /// The handler is called when the tray icon is clicked.
   /// </summary>
+  Action ClickHandler { get; set; }
   Task Initialize(Window window);
 }

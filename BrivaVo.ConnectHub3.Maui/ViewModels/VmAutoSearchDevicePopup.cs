@@ -160,17 +160,17 @@ public partial class VmAutoSearchDevicePopup : ViewModel
 					}
 					if (DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(checkedPrinter.Machineid))
 					{
-						PrinterModel pr = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
+						PrinterModel model = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
 						// A printer that is already registered is not re-registered; it only takes
 						// the new address, and auto-reconnect is requested only when it is not
 						// Disconnect. It also stays in the candidate list.
-						if (!Equals(pr.GetPort(), address))
+						if (!Equals(model.GetPort(), address))
 						{
-							if (pr.SetPort(address))
+							if (model.SetPort(address))
 							{
-								if (pr.ConnectionStatus != PrinterConnectStatusEnum.Disconnect)
+								if (model.ConnectionStatus != PrinterConnectStatusEnum.Disconnect)
 								{
-									_ = await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(pr, PrinterConnectSettingsEnum.AutoReconnect, true);
+									_ = await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(model, PrinterConnectSettingsEnum.AutoReconnect, true);
 								}
 							}
 						}
@@ -181,15 +181,15 @@ public partial class VmAutoSearchDevicePopup : ViewModel
 						if (result)
 						{
 							_ = CandidatePrinterList.Remove(checkedPrinter);
-							PrinterModel pr = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
+							PrinterModel model = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
 
 							// An Unsupported printer still counts as registered and still gets the
 							// auto-reconnect request; the message only informs the user.
-							if (pr.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
+							if (model.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
 							{
 								alertText.Add(checkedPrinter.Machineid + ": " + BrivaVo.ConnectHub3.Maui.Properties.Resources.UnsupportedMsg);
 							}
-							_ = await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(pr, PrinterConnectSettingsEnum.AutoReconnect, true);
+							_ = await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(model, PrinterConnectSettingsEnum.AutoReconnect, true);
 						}
 						else
 						{
@@ -215,12 +215,12 @@ public partial class VmAutoSearchDevicePopup : ViewModel
 					if (result)
 					{
 						_ = CandidatePrinterList.Remove(checkedPrinter);
-						PrinterModel pr = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
-						if (pr.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
+						PrinterModel model = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
+						if (model.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
 						{
 							alertText.Add(checkedPrinter.Machineid + ": " + BrivaVo.ConnectHub3.Maui.Properties.Resources.UnsupportedMsg);
 						}
-						_ = await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(pr, PrinterConnectSettingsEnum.AutoReconnect, true);
+						_ = await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(model, PrinterConnectSettingsEnum.AutoReconnect, true);
 					}
 					else
 					{

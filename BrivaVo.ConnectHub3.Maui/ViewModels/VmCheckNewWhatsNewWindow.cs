@@ -13,7 +13,7 @@ public partial class VmCheckNewWhatsNewWindow : ViewModel
     /// <summary>
     /// What's newページのURL。
     /// </summary>
-    public string _whatsNewUrl { get; set; }
+    public string WhatsNewUrl { get; set; }
 
     /// <summary>
     /// OKボタンの色。
@@ -99,7 +99,7 @@ public partial class VmCheckNewWhatsNewWindow : ViewModel
     /// <param name="whatsNewUrl">What's newページのURL。</param>
     public VmCheckNewWhatsNewWindow(string whatsNewUrl)
     {
-        _whatsNewUrl = whatsNewUrl;
+        WhatsNewUrl = whatsNewUrl;
     }
 
     /// <summary>
@@ -132,7 +132,7 @@ public partial class VmCheckNewWhatsNewWindow : ViewModel
             try
             {
                 // What's Newページを表示
-                await Browser.Default.OpenAsync(_whatsNewUrl);
+                await Browser.Default.OpenAsync(WhatsNewUrl);
                 
                 // What's newを最後に読んだ時のハッシュを取得
                 string hash = Preferences.Default.Get("WhatsNewHash", string.Empty);
@@ -143,7 +143,7 @@ public partial class VmCheckNewWhatsNewWindow : ViewModel
                     // A slow server stops the download after 10 seconds; the exception is
                     // swallowed and no hash is written.
                     httpClient.Timeout = TimeSpan.FromSeconds(10.0);
-                    string contents = await httpClient.GetStringAsync(_whatsNewUrl);
+                    string contents = await httpClient.GetStringAsync(WhatsNewUrl);
                     // The stored value becomes a hash of the downloaded page text, replacing the
                     // value read above, so any change to the page gives a different hash on the
                     // next comparison.

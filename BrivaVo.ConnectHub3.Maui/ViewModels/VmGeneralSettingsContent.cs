@@ -21,7 +21,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         /// <summary>
         /// Read once when the view model is built; Theme's setter writes through to the same key.
         /// </summary>
-        private string _theme = Preferences.Default.Get(AppThemeSettingKey, "Default");
+        private string _theme = Preferences.Default.Get(AppThemeSettingKey, DEFAULT);
 
         /// <summary>
         /// Each get returns a new RelayCommand, so bindings that read the property again get a

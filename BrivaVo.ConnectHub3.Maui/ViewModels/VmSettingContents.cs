@@ -79,11 +79,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             // The general page gets a callback that reapplies the highlight. GetSelectedColor
             // reads the theme only when called, so a colour set earlier stays on the old theme
             // until this runs.
-            Action action = () =>
-            {
-                SetButtonColor();
-            };
-            _generalSettingsContent = new GeneralSettingsContent(action);
+            _generalSettingsContent = new GeneralSettingsContent(SetButtonColor);
             _whatsNewSettingsContent = new WhatsNewSettingsContent();
             _licencesSettingsContent = new LicencesSettingsContent();
             _aboutSettingsContent = new AboutSettingsContent();

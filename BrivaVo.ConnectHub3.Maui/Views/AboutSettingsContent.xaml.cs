@@ -31,8 +31,7 @@ public partial class AboutSettingsContent : ContentView
     /// <returns>色</returns>
     private static object GetControlColor()
     {
-        DeviceHandler device = new();
-        return device.GetControlColor();
+        return new DeviceHandler().GetControlColor();
     }
 
     /// <summary>

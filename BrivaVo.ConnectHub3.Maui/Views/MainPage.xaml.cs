@@ -439,8 +439,7 @@ namespace BrivaVo.ConnectHub3.Maui.Views
 
                 // The bound item is only used for its Machineid. The colour is set on the matching
                 // entry in the pinned list, and nothing changes when no entry matches.
-                var item = button.BindingContext;
-                if (item is PrinterListItem printerItem)
+                if (button.BindingContext is PrinterListItem printerItem)
                 {
                     var changeItem = ViewModel.PrinterListForShowingPinned.Find(item => item.Machineid == printerItem.Machineid);
                     if (changeItem != null)
@@ -465,8 +464,7 @@ namespace BrivaVo.ConnectHub3.Maui.Views
                     return;
                 }
 
-                var item = button.BindingContext;
-                if (item is PrinterListItem printerItem)
+                if (button.BindingContext is PrinterListItem printerItem)
                 {
                     var changeItem = ViewModel.PrinterListForShowingPinned.Find(item => item.Machineid == printerItem.Machineid);
                     if (changeItem != null)
@@ -491,8 +489,7 @@ namespace BrivaVo.ConnectHub3.Maui.Views
                     return;
                 }
 
-                var item = button.BindingContext;
-                if (item is PrinterListItem printerItem)
+                if (button.BindingContext is PrinterListItem printerItem)
                 {
                     // Looks up the unpinned list by Machineid; an item found only in the pinned
                     // list is left unchanged.
@@ -519,8 +516,7 @@ namespace BrivaVo.ConnectHub3.Maui.Views
                     return;
                 }
 
-                var item = button.BindingContext;
-                if (item is PrinterListItem printerItem)
+                if (button.BindingContext is PrinterListItem printerItem)
                 {
                     var changeItem = ViewModel.PrinterListForShowing.Find(item => item.Machineid == printerItem.Machineid);
                     if (changeItem != null)

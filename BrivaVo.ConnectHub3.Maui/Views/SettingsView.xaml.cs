@@ -8,7 +8,7 @@ namespace BrivaVo.ConnectHub3.Maui.Views;
 
 public partial class SettingsView : ContentView
 {
-    private readonly VmSettingsView VmSettingsView;
+    private readonly VmSettingsView ViewModel;
 
     /// <summary>
     /// The dialog helpers are built here and handed to the view model, so the view model shows
@@ -43,8 +43,8 @@ public partial class SettingsView : ContentView
             return result;
         };
 
-        VmSettingsView = new VmSettingsView(printerModel, close, ShowMessageDialogAsync, ShowConfirmDialogAsync);
-        BindingContext = VmSettingsView;
+        ViewModel = new VmSettingsView(printerModel, close, ShowMessageDialogAsync, ShowConfirmDialogAsync);
+        BindingContext = ViewModel;
 
         // USBドライバー選択（プリンター登録画面と同じピッカー）
         var usbDriverPicker = new USBDriverPicker();
@@ -91,14 +91,14 @@ public partial class SettingsView : ContentView
     {
         // Both the IP and USB check buttons share this handler and the CheckPrinterButtonColor
         // property, so hovering either one tints both.
-        VmSettingsView.CheckPrinterButtonColor = GetControlColor();
+        ViewModel.CheckPrinterButtonColor = GetControlColor();
     }
     /// <summary>
     /// Checkボタン：上からポインタが去った際に、コントロールの色を変更する
     /// </summary>
     private void OnCheckPrinterButtonPointerExited(object? sender, PointerEventArgs e)
     {
-        VmSettingsView.CheckPrinterButtonColor = Colors.Transparent;
+        ViewModel.CheckPrinterButtonColor = Colors.Transparent;
     }
 
     /// <summary>
@@ -106,14 +106,14 @@ public partial class SettingsView : ContentView
     /// </summary>
     private void OnRegisterPrinterButtonPointerEntered(object? sender, PointerEventArgs e)
     {
-        VmSettingsView.RegisterPrinterButtonColor = GetControlColor();
+        ViewModel.RegisterPrinterButtonColor = GetControlColor();
     }
     /// <summary>
     /// Registerボタン：上からポインタが去った際に、コントロールの色を変更する
     /// </summary>
     private void OnRegisterPrinterButtonPointerExited(object? sender, PointerEventArgs e)
     {
-        VmSettingsView.RegisterPrinterButtonColor = Colors.Transparent;
+        ViewModel.RegisterPrinterButtonColor = Colors.Transparent;
     }
 
     /// <summary>
@@ -121,14 +121,14 @@ public partial class SettingsView : ContentView
     /// </summary>
     private void OnDeletePrinterButtonPointerEntered(object? sender, PointerEventArgs e)
     {
-        VmSettingsView.DeletePrinterButtonColor = GetControlColor();
+        ViewModel.DeletePrinterButtonColor = GetControlColor();
     }
     /// <summary>
     /// Deleteボタン：上からポインタが去った際に、コントロールの色を変更する
     /// </summary>
     private void OnDeletePrinterButtonPointerExited(object? sender, PointerEventArgs e)
     {
-        VmSettingsView.DeletePrinterButtonColor = Colors.Transparent;
+        ViewModel.DeletePrinterButtonColor = Colors.Transparent;
     }
 
     /// <summary>
@@ -141,7 +141,7 @@ public partial class SettingsView : ContentView
         // A hidden button keeps its colour, so hover cannot tint an OK button that is not shown.
         if (!button.IsVisible) return;
 
-        VmSettingsView.OkButtonColor = "#7F9FD6";
+        ViewModel.OkButtonColor = "#7F9FD6";
     }
     /// <summary>
     /// OKボタン：上からポインタが去った際に、コントロールの色を変更する
@@ -154,11 +154,11 @@ public partial class SettingsView : ContentView
         // rather than the enabled blue.
         if (button.IsEnabled)
         {
-            VmSettingsView.OkButtonColor = "#4472C4";
+            ViewModel.OkButtonColor = "#4472C4";
         }
         else
         {
-            VmSettingsView.OkButtonColor = "#D3DEF1";
+            ViewModel.OkButtonColor = "#D3DEF1";
         }
     }
     /// <summary>
@@ -166,14 +166,14 @@ public partial class SettingsView : ContentView
     /// </summary>
     private void OnCancelButtonPointerEntered(object? sender, PointerEventArgs e)
     {
-        VmSettingsView.CancelButtonColor = "#7F9FD6";
+        ViewModel.CancelButtonColor = "#7F9FD6";
     }
     /// <summary>
     /// Cancelボタン：上からポインタが去った際に、コントロールの色を変更する
     /// </summary>
     private void OnCancelButtonPointerExited(object? sender, PointerEventArgs e)
     {
-        VmSettingsView.CancelButtonColor = "#4472C4";
+        ViewModel.CancelButtonColor = "#4472C4";
     }
 
     /// <summary>

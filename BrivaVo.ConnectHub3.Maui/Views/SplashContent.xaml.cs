@@ -37,7 +37,7 @@ public partial class SplashContent : ContentPage {
             };
             ViewModel.CanProceedSplashProcess = false;
             var popup = new Popup() {
-                Color = (Color)Colors.White,
+                Color = Colors.White,
                 CanBeDismissedByTappingOutsideOfPopup = false
             };
             popup.Content = new VerticalStackLayout() {
@@ -92,7 +92,7 @@ public partial class SplashContent : ContentPage {
                 else {
                     // 終了選択
                     ViewModel.FinishApplication = true;
-                };
+                }
             });
         };
 

@@ -14,9 +14,9 @@ public class CommunicationInitializer : ICommunicationInitializer
     public void ProcessSocketCommand(string machineid, SocketCommand command)
     {
         if (string.IsNullOrEmpty(machineid)) return;
-        var n = DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(machineid) ? DIContainer.PrinterCommanderInstance().PrinterList[machineid] : null;
-        if (n is null) return;
-        n.ProcessSocketCommand(command);
+        var printer = DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(machineid) ? DIContainer.PrinterCommanderInstance().PrinterList[machineid] : null;
+        if (printer is null) return;
+        printer.ProcessSocketCommand(command);
     }
 
     /// <summary>
@@ -57,10 +57,10 @@ public class CommunicationInitializer : ICommunicationInitializer
     public void SetSendResult(string machineid, SendResult result)
     {
         if (string.IsNullOrEmpty(machineid)) return;
-        var n = DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(machineid) ? DIContainer.PrinterCommanderInstance().PrinterList[machineid] : null;
-        if (n is null || n.ConnectionStatus is PrinterConnectStatusEnum.Offline) return;
+        var printer = DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(machineid) ? DIContainer.PrinterCommanderInstance().PrinterList[machineid] : null;
+        if (printer is null || printer.ConnectionStatus is PrinterConnectStatusEnum.Offline) return;
         if (result == SendResult.CANCELED) return;
-        n.ConnectionStatus = (result == SendResult.OK) ? PrinterConnectStatusEnum.Online : PrinterConnectStatusEnum.Unstable;
+        printer.ConnectionStatus = (result == SendResult.OK) ? PrinterConnectStatusEnum.Online : PrinterConnectStatusEnum.Unstable;
     }
 
     public DLLManager GetDllManagerInstance()

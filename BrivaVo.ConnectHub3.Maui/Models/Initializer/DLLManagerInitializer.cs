@@ -62,37 +62,35 @@ public class DLLManagerInitializer : IDLLManagerInitializer
   public async Task<bool> DownloadDLLs(HashSet<string> dllNames)
   {
     var defaults = await this.GetDefaultDllVersions();
-    bool b_default = false;
-    bool b_series = false;
+    bool hasDefault = false;
+    bool hasSeries = false;
     // Any requested name in the default list turns on the default download, and any requested name
     // that is not in it turns on the series download.
     foreach(var name in dllNames)
     {
       if(defaults.ContainsKey(name))
       {
-        b_default = true;
+        hasDefault = true;
       }
       else
       {
-        b_series = true;
+        hasSeries = true;
       }
     }
     // download default DLLs
-    if(b_default)
+    if(hasDefault)
     {
-      var res1 = await DllFunctions.DownloadDefaultDlls(this._container, dllNames, this._folderPath, d2cInvoke);
-      if(!res1)
+      if(!await DllFunctions.DownloadDefaultDlls(this._container, dllNames, this._folderPath, d2cInvoke))
         return false;
     }
 
     // download series DLLs
-    if(b_series)
+    if(hasSeries)
     {
       var os = OperatingSystem.IsWindows() ? "" : "-maccatalyst";
       // For version 3.2.1 this gives "3-2-1" on Windows and "3-2-1-maccatalyst" elsewhere.
       var series = $"{_commonDLLVersion.Major}-{_commonDLLVersion.Minor}-{_commonDLLVersion.Build}{os}";
-      var res2 = await DllFunctions.DownloadSeriesDlls(dllNames, series, this._folderPath, d2cInvoke);
-      if(!res2)
+      if(!await DllFunctions.DownloadSeriesDlls(dllNames, series, this._folderPath, d2cInvoke))
         return false;
     }
     return true;
@@ -105,25 +103,25 @@ public class DLLManagerInitializer : IDLLManagerInitializer
   public async Task<Dictionary<string, Version>> GetLatestVersions(HashSet<string> dllNames)
   {
     var defaults = await this.GetDefaultDllVersions();
-    bool b_default = false;
-    bool b_series = false;
+    bool hasDefault = false;
+    bool hasSeries = false;
     foreach(var name in dllNames)
     {
       if(defaults.ContainsKey(name))
       {
-        b_default = true;
+        hasDefault = true;
       }
       else
       {
-        b_series = true;
+        hasSeries = true;
       }
     }
     var dlls = new Dictionary<string, Version>();
     // get default DLL versions
-    if(b_default)
+    if(hasDefault)
     {
-      var dlls1 = await DllFunctions.GetDefaultDllVersions(this._container, dllNames, d2cInvoke);
-      foreach(var dll in dlls1)
+      var defaultDlls = await DllFunctions.GetDefaultDllVersions(this._container, dllNames, d2cInvoke);
+      foreach(var dll in defaultDlls)
       {
         // Version.Parse throws on a malformed version string from the cloud.
         dlls.Add(dll.FileName, Version.Parse(dll.Version));
@@ -131,12 +129,12 @@ public class DLLManagerInitializer : IDLLManagerInitializer
     }
 
     // get series DLL versions
-    if(b_series)
+    if(hasSeries)
     {
       var os = OperatingSystem.IsWindows() ? "" : "-maccatalyst";
       var series = $"{_commonDLLVersion.Major}-{_commonDLLVersion.Minor}-{_commonDLLVersion.Build}{os}";
-      var dlls2 = await DllFunctions.GetSeriesDllVersions(dllNames, series, d2cInvoke);
-      foreach(var dll in dlls2)
+      var seriesDlls = await DllFunctions.GetSeriesDllVersions(dllNames, series, d2cInvoke);
+      foreach(var dll in seriesDlls)
       {
         dlls.Add(dll.FileName, Version.Parse(dll.Version));
       }

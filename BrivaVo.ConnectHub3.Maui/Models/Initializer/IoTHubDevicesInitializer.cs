@@ -39,13 +39,9 @@ class IoTHubDevicesInitializer : IIoTHubDevicesInitializer
     return dictionary[machineid];
   }
 
-  /// <summary>
-  /// The cast assumes PrinterList is an ObservableCollection of key/value pairs; any other type
-  /// throws InvalidCastException.
-  /// </summary>
   public void SetPrinterListChangedNotificationHandler(System.Collections.Specialized.NotifyCollectionChangedEventHandler handler)
   {
-    ((System.Collections.ObjectModel.ObservableCollection<ObservableKeyValuePair<string, print.PrinterModel>>)DIContainer.PrinterCommanderInstance().PrinterList).CollectionChanged += handler;
+    DIContainer.PrinterCommanderInstance().PrinterList.CollectionChanged += handler;
     // The printers registered before the handler was set are handed over as a reset of the list.
     handler(DIContainer.PrinterCommanderInstance().PrinterList, new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
   }

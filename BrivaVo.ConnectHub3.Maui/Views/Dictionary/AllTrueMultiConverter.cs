@@ -34,18 +34,7 @@ public class AllTrueMultiConverter : IMultiValueConverter
         // nothing to reject, so it gives true.
         foreach (var value in values)
         {
-            bool state;
-
-            if (value is bool)
-            {
-                state = (bool)value!;
-            }
-            else
-            {
-                return false;
-            }
-
-            if (!state)
+            if ((value is not bool state) || !state)
             {
                 return false;
             }

@@ -205,7 +205,7 @@ public class IPAddressInputFormHandlerMaccatalyst : ViewHandler<IIPAddressInputF
             UserInteractionEnabled = true,
             BorderStyle = UITextBorderStyle.RoundedRect,
         };
-        var firstSpopt = new UILabel() { Text = ".", TextAlignment = UITextAlignment.Center };
+        var firstDot = new UILabel() { Text = ".", TextAlignment = UITextAlignment.Center };
 
         var secondSegment = new UITextField()
         {
@@ -214,7 +214,7 @@ public class IPAddressInputFormHandlerMaccatalyst : ViewHandler<IIPAddressInputF
             UserInteractionEnabled = true,
             BorderStyle = UITextBorderStyle.RoundedRect,
         };
-        var secondSpopt = new UILabel() { Text = ".", TextAlignment = UITextAlignment.Center };
+        var secondDot = new UILabel() { Text = ".", TextAlignment = UITextAlignment.Center };
 
         var thirdSegment = new UITextField()
         {
@@ -223,7 +223,7 @@ public class IPAddressInputFormHandlerMaccatalyst : ViewHandler<IIPAddressInputF
             UserInteractionEnabled = true,
             BorderStyle = UITextBorderStyle.RoundedRect,
         };
-        var thirdSpopt = new UILabel() { Text = ".", TextAlignment = UITextAlignment.Center };
+        var thirdDot = new UILabel() { Text = ".", TextAlignment = UITextAlignment.Center };
 
         var fourthSegment = new UITextField()
         {
@@ -236,24 +236,26 @@ public class IPAddressInputFormHandlerMaccatalyst : ViewHandler<IIPAddressInputF
         // The order in which subviews are added sets the indexes the mappers rely on: fields at 0,
         // 2, 4 and 6, dots at 1, 3 and 5.
         parent.AddSubview(firstSegment);
-        parent.AddSubview(firstSpopt);
+        parent.AddSubview(firstDot);
         parent.AddSubview(secondSegment);
-        parent.AddSubview(secondSpopt);
+        parent.AddSubview(secondDot);
         parent.AddSubview(thirdSegment);
-        parent.AddSubview(thirdSpopt);
+        parent.AddSubview(thirdDot);
         parent.AddSubview(fourthSegment);
 
         // Set the frame
-        firstSegment.Frame = new CoreGraphics.CGRect(0, 0, IPAddressInputForm.FormSizeProperty.DefaultValue is double d ? d : 50, IPAddressInputForm.FormSizeProperty.DefaultValue is double d2 ? d2 : 50);
-        firstSpopt.Frame = new CoreGraphics.CGRect(IPAddressInputForm.FormSizeProperty.DefaultValue is double d3 ? d3 : 50, 0, IPAddressInputForm.DotSizeProperty.DefaultValue is double d4 ? d4 : 10, IPAddressInputForm.FormSizeProperty.DefaultValue is double d5 ? d5 : 50);
-        secondSegment.Frame = new CoreGraphics.CGRect((IPAddressInputForm.FormSizeProperty.DefaultValue is double d6 ? d6 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d7 ? d7 : 10), 0, IPAddressInputForm.FormSizeProperty.DefaultValue is double d8 ? d8 : 50, IPAddressInputForm.FormSizeProperty.DefaultValue is double d9 ? d9 : 50);
-        secondSpopt.Frame = new CoreGraphics.CGRect((IPAddressInputForm.FormSizeProperty.DefaultValue is double d10 ? d10 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d11 ? d11 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d12 ? d12 : 50), 0, IPAddressInputForm.DotSizeProperty.DefaultValue is double d13 ? d13 : 10, IPAddressInputForm.FormSizeProperty.DefaultValue is double d14 ? d14 : 50);
-        thirdSegment.Frame = new CoreGraphics.CGRect((IPAddressInputForm.FormSizeProperty.DefaultValue is double d15 ? d15 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d16 ? d16 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d17 ? d17 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d18 ? d18 : 10), 0, IPAddressInputForm.FormSizeProperty.DefaultValue is double d19 ? d19 : 50, IPAddressInputForm.FormSizeProperty.DefaultValue is double d20 ? d20 : 50);
-        thirdSpopt.Frame = new CoreGraphics.CGRect((IPAddressInputForm.FormSizeProperty.DefaultValue is double d21 ? d21 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d22 ? d22 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d23 ? d23 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d24 ? d24 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d25 ? d25 : 50), 0, IPAddressInputForm.DotSizeProperty.DefaultValue is double d26 ? d26 : 10, IPAddressInputForm.FormSizeProperty.DefaultValue is double d27 ? d27 : 50);
-        fourthSegment.Frame = new CoreGraphics.CGRect((IPAddressInputForm.FormSizeProperty.DefaultValue is double d28 ? d28 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d29 ? d29 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d30 ? d30 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d31 ? d31 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d32 ? d32 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d33 ? d33 : 10), 0, IPAddressInputForm.FormSizeProperty.DefaultValue is double d34 ? d34 : 50, IPAddressInputForm.FormSizeProperty.DefaultValue is double d35 ? d35 : 50);
+        var formSize = (double)IPAddressInputForm.FormSizeProperty.DefaultValue;
+        var dotSize = (double)IPAddressInputForm.DotSizeProperty.DefaultValue;
+        firstSegment.Frame = new CoreGraphics.CGRect(0, 0, formSize, formSize);
+        firstDot.Frame = new CoreGraphics.CGRect(formSize, 0, dotSize, formSize);
+        secondSegment.Frame = new CoreGraphics.CGRect(formSize + dotSize, 0, formSize, formSize);
+        secondDot.Frame = new CoreGraphics.CGRect(formSize + dotSize + formSize, 0, dotSize, formSize);
+        thirdSegment.Frame = new CoreGraphics.CGRect(formSize + dotSize + formSize + dotSize, 0, formSize, formSize);
+        thirdDot.Frame = new CoreGraphics.CGRect(formSize + dotSize + formSize + dotSize + formSize, 0, dotSize, formSize);
+        fourthSegment.Frame = new CoreGraphics.CGRect(formSize + dotSize + formSize + dotSize + formSize + dotSize, 0, formSize, formSize);
         // The total width is four fields plus three dots: 4 × 50 + 3 × 10 = 290.
-        parent.Frame = new CoreGraphics.CGRect(0, 0, (IPAddressInputForm.FormSizeProperty.DefaultValue is double d36 ? d36 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d37 ? d37 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d38 ? d38 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d39 ? d39 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d40 ? d40 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d41 ? d41 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d42 ? d42 : 50), IPAddressInputForm.FormSizeProperty.DefaultValue is double d43 ? d43 : 50);
-        VirtualView.Frame = new Rect(VirtualView.Frame.X, VirtualView.Frame.Y, (IPAddressInputForm.FormSizeProperty.DefaultValue is double d44 ? d44 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d45 ? d45 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d46 ? d46 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d47 ? d47 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d48 ? d48 : 50) + (IPAddressInputForm.DotSizeProperty.DefaultValue is double d49 ? d49 : 10) + (IPAddressInputForm.FormSizeProperty.DefaultValue is double d50 ? d50 : 50), IPAddressInputForm.FormSizeProperty.DefaultValue is double d51 ? d51 : 50);
+        parent.Frame = new CoreGraphics.CGRect(0, 0, formSize + dotSize + formSize + dotSize + formSize + dotSize + formSize, formSize);
+        VirtualView.Frame = new Rect(VirtualView.Frame.X, VirtualView.Frame.Y, formSize + dotSize + formSize + dotSize + formSize + dotSize + formSize, formSize);
 
         firstSegment.EditingChanged += (sender, e) =>
         {
@@ -473,7 +475,7 @@ public class IPAddressInputFormHandlerMaccatalyst : ViewHandler<IIPAddressInputF
             fourthSegument = "0";
         }
 
-        var ipAddress = $"{firstSegument}{"."}{secondSegument}{"."}{thirdSegument}{"."}{fourthSegument}";
+        var ipAddress = $"{firstSegument}.{secondSegument}.{thirdSegument}.{fourthSegument}";
 
         // A segment above 255, such as "300", fails to parse, and then the bound address keeps its
         // last valid value even though the field shows the typed text.
