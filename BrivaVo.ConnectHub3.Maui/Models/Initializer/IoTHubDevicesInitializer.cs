@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 
-using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub3.Core.Cloud.IoTHub;
 using BrivaVo.ConnectHub3.Core.Dlls;
 using BrivaVo.ConnectHub3.Core.Cloud;
